@@ -1,0 +1,5 @@
+namespace Campaign.Management.Campaigns;
+
+public partial class CampaignManager : ICampaignManager
+{
+}

@@ -1,0 +1,305 @@
+using Campaign.Management.Campaigns.Calculations;
+using Campaign.Management.Campaigns.Calculations.Dto;
+using Campaign.Management.Campaigns.Dto;
+using Campaign.Management.Campaigns.GeoFilters;
+using Campaign.Management.Campaigns.GeoFilters.Dto;
+using Campaign.Management.GeoObjects.Services;
+using Campaign.Management.Retailers;
+using Campaign.Storage;
+using Core.Contracts.Http;
+using Core.Serialization;
+using Core.Storage;
+using Core.Storage.EntityFrameworkCore;
+using Core.Storage.EntityFrameworkCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using NetTopologySuite.Features;
+using NetTopologySuite.IO.Converters;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Campaign.Management.Campaigns
+{
+	public partial class CampaignManager(ICampaignRepository campaignRepository, ICampaignMechanicsCalculator campaignMechanicsCalculator, ICampaignGeoFiltersCalculator campaignGeoFiltersCalculator, ICampaignSaver campaignSaver, IGeoService geoService, ILogger<CampaignManager> logger, GeoObjectDbContext dbContext) : ICampaignManager
+	{
+		public async IAsyncEnumerable<CampaignIdCodesOutputDto> GetCampaignsIdCodes(GetIdsAndCodesRequest request, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
+		{
+			var r = campaignRepository.Campaigns
+				.AsQueryable()
+				.Include(c => c.CampaignMechanics)
+				.AsNoTracking()
+				.NotDeleted();
+
+			// Null or empty Ids or Codes apply no filter. When both are given, a campaign must
+			// match both.
+			if (request.Ids?.Any() == true) {
+				r = r.Where(c => request.Ids.Contains(c.Id));
+			}
+
+			if (request.Codes?.Any() == true) {
+				r = r.Where(c => request.Codes.Contains(c.Code));
+			}
+
+			// Campaigns are streamed as they are read, not buffered, and the token stops the
+			// enumeration.
+			await foreach (var campaign in r.AsAsyncEnumerable().WithCancellation(ct)) {
+				yield return new CampaignIdCodesOutputDto()
+				{
+					Id = campaign.Id,
+					Code = campaign.Code,
+					Mechanics = campaign.CampaignMechanics
+						.Select(cm => new IdCodeDto()
+						{
+							Id = cm.Id,
+							Code = cm.Code
+						})
+						.ToArray()
+				};
+			}
+		}
+
+		public async Task<PageableReadOnlyCollection<CampaignOutputDto>> GetPage(GetCampaignsPageRequest request, CancellationToken ct)
+		{
+			var campaignPage = await campaignRepository.GetPage(request, ct);
+			return new PageableReadOnlyCollection<CampaignOutputDto>(
+				campaignPage.Items.Select(i => GetOutputCampaign(i, true)),
+				campaignPage.CurrentPage,
+				campaignPage.PagedCount
+			);
+		}
+
+		public async Task<CampaignOutputDto> AddCampaign(CampaignInputDto input, CancellationToken ct)
+		{
+			return await UpsertCampaign(input, ct);
+		}
+
+		public async Task<CampaignOutputDto> UpdateCampaign(Guid id, CampaignInputDto input, CancellationToken ct)
+		{
+			return await UpsertCampaign(input, ct, id);
+		}
+
+		public async Task UpsertPatchCampaigns(CampaignPatchInputDto[] inputPatchModel, CancellationToken ct)
+		{
+			foreach (var inputPatch in inputPatchModel)
+			{
+				// Soft-deleted mechanics, filters and hash groups are left out. CampaignMechanics
+				// is included twice with the same filter; EF Core requires the filter to be
+				// identical each time the same navigation is included.
+				var campaign = await campaignRepository.Campaigns
+									.Include(m => m.CampaignMechanics.Where(e => !e.TimeDeleted.HasValue))
+									.ThenInclude(cm => cm.FilterMechanicsGeoObjects.Where(e => !e.TimeDeleted.HasValue))
+									.Include(m => m.CampaignMechanics.Where(e => !e.TimeDeleted.HasValue))
+									.ThenInclude(cm => cm.FilterMechanicsRetailers.Where(e => !e.TimeDeleted.HasValue))
+									.Include(m => m.CampaignsHashGroups.Where(e => !e.TimeDeleted.HasValue))
+									.FindByGuid(inputPatch.Id, ct);
+
+				// A null field leaves the stored value as it is; an empty collection replaces it
+				// with an empty one. The same rule applies to every Upsert field below.
+				if (inputPatch.ExcludedCampaignCodes != null)
+				{
+					campaign.ExcludedCampaignCodes = inputPatch.ExcludedCampaignCodes;
+				}
+
+				var campaignMechanicsUpdates = inputPatch.CampaignMechanicsUpdates ?? [];
+				if (campaignMechanicsUpdates.Any())
+				{
+					foreach (var campaignMechanicUpdate in inputPatch.CampaignMechanicsUpdates)
+					{
+						// Mechanic updates are matched by Code, and geo filter updates below by
+						// Id. Entries that match nothing are skipped without an error.
+						var campaignMechanic = campaign.CampaignMechanics.FirstOrDefault(cm => cm.Code == campaignMechanicUpdate.Code);
+						if (campaignMechanic != null)
+						{
+							if (campaignMechanicUpdate.MechanicsDiscountRestrictionTypesUpsert != null)
+							{
+								campaignMechanic.MechanicsDiscountRestrictionTypes = campaignMechanicUpdate.MechanicsDiscountRestrictionTypesUpsert;
+							}
+
+							if (campaignMechanicUpdate.DistributionSegmentLimitsUpsert != null)
+							{
+								campaignMechanic.DistributionSegmentLimits = campaignMechanicUpdate.DistributionSegmentLimitsUpsert;
+							}
+
+							if (campaignMechanicUpdate.UniqueBuyersMetadataUpsert != null)
+							{
+								campaignMechanic.UniqueBuyersMetadata = campaignMechanicUpdate.UniqueBuyersMetadataUpsert;
+							}
+						}
+					}
+				}
+
+				var campaignMechanicsGeoFiltersUpdates = inputPatch.CampaignMechanicsGeoFiltersUpdates ?? [];
+				if (campaignMechanicsGeoFiltersUpdates.Any())
+				{
+					foreach (var campaignMechanicGeoFilterUpdate in inputPatch.CampaignMechanicsGeoFiltersUpdates)
+					{
+						var campaignMechanicGeoFilter = campaign.CampaignMechanics.FirstOrDefault(cm => cm.Id == campaignMechanicGeoFilterUpdate.Id);
+						if (campaignMechanicGeoFilter != null)
+						{
+							if (campaignMechanicGeoFilterUpdate.FilterMechanicsGeoObjectsUpsert != null)
+							{
+								campaignMechanicGeoFilter.FilterMechanicsGeoObjects = campaignMechanicGeoFilterUpdate.FilterMechanicsGeoObjectsUpsert;
+							}
+
+							if (campaignMechanicGeoFilterUpdate.FilterMechanicsRetailersUpsert != null)
+							{
+								campaignMechanicGeoFilter.FilterMechanicsRetailers = campaignMechanicGeoFilterUpdate.FilterMechanicsRetailersUpsert;
+							}
+						}
+					}
+				}
+
+				var campaignHashUpdates = inputPatch.CampaignHashGroupUpdates ?? [];
+				if (campaignHashUpdates.Any())
+				{
+					foreach (var campaignHashUpdate in inputPatch.CampaignHashGroupUpdates)
+					{
+						var campaignHash = campaign.CampaignsHashGroups.FirstOrDefault(c => c.Id == campaignHashUpdate.Id);
+						if (campaignHash != null)
+						{
+							campaignHash.HashValues = campaignHashUpdate.HashValues;
+							campaignHash.NonFixedSizeHashValuesCount = campaignHashUpdate.NonFixedSizeHashValuesCount;
+						}
+					}
+				}
+				// Changes are saved once per patch entry, so entries already handled stay saved if
+				// a later one fails.
+				await campaignRepository.SaveChangesAsync(ct);
+			}
+		}
+
+		public async Task<CampaignOutputDto> GetById(Guid id, CancellationToken ct)
+		{
+			var campaign = await campaignRepository.GetCampaignById(id, ct);
+			return GetOutputCampaign(campaign, true);
+		}
+
+		public async Task<CampaignOutputDto> GetMechanicsById(Guid id, CancellationToken ct)
+		{
+			var campaign = await campaignRepository.GetCampaignWithMechanicsById(id, ct);
+			return GetOutputCampaign(campaign, false);
+		}
+
+		public async Task<GeometryCampaignOutputDto> GetMechanicsWithGeometryById(Guid id, CancellationToken ct)
+		{
+			var campaign = await campaignRepository.GetCampaignWithMechanicsById(id, ct);
+			var campaignMechanics = campaign.CampaignMechanics
+				.Select(cm => new GeometryMechanicOutputDto
+				{
+					Code = cm.Code,
+					MechanicsTypeCode = cm.MechanicsType,
+					FilterGeometry = GetFeatureCollectionFromCampaignMechanicGeometry(cm),
+					FilterRetailers = cm.FilterMechanicsRetailers
+						.Where(r => r.RetailersFilterType == RetailersFilterType.Include
+									|| r.RetailersFilterType == RetailersFilterType.NetworkInclude
+									|| r.RetailersFilterType == RetailersFilterType.TaxpayerInclude
+									|| r.RetailersFilterType == RetailersFilterType.ObjectInclude)
+						.Select(r => new FilterRetailerOutputDto
+						{
+							Id = r.Id,
+							FilterType = (RetailersFilterTypeDto)r.RetailersFilterType,
+							ListContent = r.ListContent
+						})
+						.ToArray()
+				})
+				.OrderByDescending(m => m.Code == campaign.DefaultMechanic)
+				.ToArray();
+
+			return new GeometryCampaignOutputDto()
+			{
+				Id = campaign.Id,
+				Code = campaign.Code,
+				PublisherId = campaign.PublisherId,
+				StartDateTime = campaign.StartTime,
+				EndDateTime = campaign.EndTime,
+				LoyaltyPaymentLimit = campaign.LoyaltyPaymentLimit,
+				MaxDiscountTotal = campaign.MaxDiscountSum,
+				Mechanics = campaignMechanics
+			};
+		}
+
+		public async Task<CampaignOutputDto> SetStateById(Guid id, CampaignState state, CancellationToken ct)
+		{
+			var strategy = dbContext.Database.CreateExecutionStrategy();
+			// EF Core execution strategies do not allow a user-started transaction outside them,
+			// so the transaction is begun inside the delegate. A retry then reruns the whole
+			// block: it opens a new transaction, reloads the campaign and sets the state again.
+			var campaignDto = await strategy.ExecuteAsync(async cancellationToken =>
+			{
+				await using var transaction = await dbContext.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+
+				var campaign = await campaignRepository.GetCampaignById(id, cancellationToken);
+				campaign.CurrentState = state;
+
+				await campaignRepository.SaveChangesAsync(cancellationToken);
+
+				await transaction.CommitAsync(cancellationToken);
+				// The output is built only after the commit, so it reflects the state that was
+				// saved.
+				return GetOutputCampaign(campaign, true);
+			}, ct);
+			return campaignDto;
+		}
+
+		private async Task<CampaignOutputDto> UpsertCampaign(CampaignInputDto input, CancellationToken ct, Guid? campaignId = null)
+		{
+			var sw = Stopwatch.StartNew();
+			// Geo filters and mechanics are both worked out from the same input and run at the
+			// same time; neither depends on the other.
+			var campaignGeoFiltersTask = HandleCampaignGeoFilters(input, ct);
+			var campaignMechanicsTask = campaignMechanicsCalculator.HandleCampaignMechanics(input, ct);
+
+			// Both tasks have finished here, so the .Result reads on the next line return at once
+			// and do not block.
+			await Task.WhenAll(campaignMechanicsTask, campaignGeoFiltersTask);
+			await campaignSaver.Save(campaignMechanicsTask.Result, campaignGeoFiltersTask.Result, input, ct, campaignId);
+			logger.LogInformation("Запись ({0}) завершена за {1}", JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
+			Campaign.Storage.Campaign campaign;
+			// A new campaign's id is not known here, so it is read back by its code.
+			if (campaignId == null)
+			{
+				campaign = await campaignRepository.GetCampaignByCode(input.Code, ct);
+			}
+			else
+			{
+				campaign = await campaignRepository.GetCampaignById(campaignId.Value, ct);
+			}
+			logger.LogInformation("Чтение кампании по коду {Code} {1} за {2}", input.Code, JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
+
+			return GetOutputCampaign(campaign, true);
+		}
+
+		private async Task<ICollection<CampaignMechanics>> HandleCampaignGeoFilters(CampaignInputDto input, CancellationToken ct)
+		{
+			var filtersInput = MapToFilters(input);
+			var mechanicsGeoObjectFilters = new ConcurrentBag<CampaignMechanics>();
+			// The filter hashes are computed at the same time, so results go into a ConcurrentBag.
+			// The returned list follows completion order, not the order of filtersInput.
+			await Task.WhenAll(filtersInput.Select(async (filter, _) => {
+				var newGeoHash = await campaignGeoFiltersCalculator.GetCampaignGeoFiltersHashes(filter);
+				mechanicsGeoObjectFilters.Add(MapMechanicsGeoObjectFilter(newGeoHash, filter));
+			}));
+			return mechanicsGeoObjectFilters.ToList();
+		}
+
+		public async IAsyncEnumerable<Campaign.Storage.Campaign> GetCampaigns()
+		{
+			await foreach (var campaign in campaignRepository.GetCampaigns().AsAsyncEnumerable()) {
+				yield return campaign;
+			}
+		}
+
+		public async Task<Campaign.Storage.Campaign?> GetCampaignByCode(string code, CancellationToken ct)
+		{
+			return await campaignRepository.GetCampaignByCode(code, ct);
+		}
+	}
+}

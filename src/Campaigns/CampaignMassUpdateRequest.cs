@@ -1,0 +1,41 @@
+namespace Campaign.Management.Campaigns;
+
+/// <summary>
+/// Bulk change applied to several campaigns at once. Null fields are optional; the INN lists and
+/// InnsMode follow CampaignBulkUpdateValidator.
+/// </summary>
+public class CampaignMassUpdateRequest
+{
+    public Guid[] PublisherIds { get; set; }
+    
+    public CampaignType? Type { get; set; }
+
+    public CampaignPublishersUpdateMode PublishersUpdateMode { get; set; }
+    
+    public DateTime? StartedAt { get; set; }
+    
+    public DateTime? FinishedAt { get; set; }
+    
+    public CampaignStatus? Status { get; set; }
+    
+    public long? Budget { get; set; }
+    
+    public IdDto Owner { get; set; }
+    
+    public IdDto Brand { get; set; }
+
+    public CampaignTaxationType[] TaxationTypes { get; set; }
+    
+    public string[] ExceptForInns { get; set; }
+    
+    public string[] OnlyForInns { get; set; }
+    
+    /// <summary>
+    /// Must be set exactly when OnlyForInns or ExceptForInns is given.
+    /// </summary>
+    public InnsUpdateMode? InnsMode { get; set; }
+    
+    public IReadOnlyCollection<Guid> IncludeRetailersGroupsIds { get; set; }
+    
+    public IReadOnlyCollection<Guid> ExcludeRetailersGroupsIds { get; set; }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using Platform.ReceiptRequestRecalculator.Contracts;
+
+namespace Campaign.Management.Tracks.DeleteAndReenqueueByReceiptsId;
+
+/// <summary>
+/// Both collections are empty when the receipt was locked or had no tracks.
+/// </summary>
+public sealed record Response(
+    IReadOnlyCollection<Guid> DeletedTracksIds,
+    IReadOnlyCollection<RecalculationResponse> Results);
