@@ -1,4 +1,3 @@
-using Campaign.Management.AcceptGroups.GetListOfAcceptGroupsForCurrentUser;
 using Campaign.Storage;
 using Core.Storage.EntityFrameworkCore;
 using FluentValidation;

@@ -1,5 +1,7 @@
 using Campaign.Contracts;
 using Campaign.Management.Campaigns.Mechanics;
+using Campaign.Management.Contracts;
+using Campaign.Management.Contracts.Campaigns.Mechanics;
 using Campaign.Storage;
 using Campaign.Storage.AdditionalRewards;
 using Campaign.Storage.CampaignMechanicsSwitching;
@@ -95,6 +97,18 @@ public class CampaignDto
     
     public CampaignConstraints Constraints { get; set; }
     public GroupCampaignDto GroupCampaign { get; set; }
+
+    public long? Start { get; set; }
+    public long? Finish { get; set; }
+    public string? DetailedDescription { get; set; }
+    public int? Priority { get; set; }
+    public EmissionMethod EmissionMethod { get; set; }
+    public TimeSpan? RewardDelayInterval { get; set; }
+    public CampaignType CampaignType { get; set; }
+    public CampaignDtoFacetList? FacetGroupsList { get; set; }
+    public CampaignDtoAdditionalList? AdditionalGroupsList { get; set; }
+    public CampaignDtoMechanicsList? MechanicsList { get; set; }
+    public CampaignDtoKktLists? KktLists { get; set; }
 }
 
 public class CampaignDtoFacetGroup
@@ -103,20 +117,33 @@ public class CampaignDtoFacetGroup
     public string Name { get; set; }
     public string Description { get; set; }
     public string CampaignProductCode { get; set; }
+    [JsonIgnore] public string Code { get => CampaignProductCode; set => CampaignProductCode = value; }
     public FacetCriteria FacetCriteria { get; set; }
     public bool IsRewardable { get; set; }
     public uint? FacetsCount { get; set; }
 
     public IReadOnlyCollection<Guid> IncludeClassIds { get; set; }
     public IReadOnlyCollection<Guid> ExcludeClassIds { get; set; }
+
+    public string? CampaignProductName { get; set; }
+    public string? UnitOfMeasure { get; set; }
+    public string? NomenclatureGroupCode { get; set; }
+    public Guid CampaignFacetGroupId { get; set; }
 }
 
 public class CampaignDtoAdditionalGroup
 {
     public Guid Id { get; set; }
     public string CampaignProductCode { get; set; }
+    [JsonIgnore] public string Code { get => CampaignProductCode; set => CampaignProductCode = value; }
     public bool IsRewardable { get; set; }
     public AdditionalCampaignCriteria Criteria { get; set; }
+
+    public string? CampaignProductName { get; set; }
+    public string? UnitOfMeasure { get; set; }
+    public string? Name { get; set; }
+    public string? NomenclatureGroupCode { get; set; }
+    public Guid CampaignAdditionalGroupId { get; set; }
 }
 
 /// <summary>
@@ -139,6 +166,20 @@ public class CampaignDtoMechanicsDefinition
     public IReadOnlyCollection<CampaignDtoStage> Stages { get; set; }
 
     public CampaignDtoMechanicsConstraints Constraints { get; set; }
+
+    public IReadOnlyCollection<string>? RewardableProductCodes { get; set; }
+    public Guid? RewardRewardingStrategyId { get; set; }
+    public Guid? AwardRewardingStrategyId { get; set; }
+
+    public TimeSpan? RewardLifetime { get; set; }
+    public CampaignMechanicsType? MechanicsType { get; set; }
+    public uint? MaxCalculationsCount { get; set; }
+    public string? TimeZone { get; set; }
+    public string? LimitGoalReachOperand { get; set; }
+    public IReadOnlyCollection<CampaignDtoStage>? StagesForPurchasedProducts { get; set; }
+    public IReadOnlyCollection<CampaignDtoStage>? StagesForRewardableProducts { get; set; }
+    public IReadOnlyCollection<CampaignDtoStage>? ScoreStages { get; set; }
+    public CampaignMechanicsValueType? PurchaseType { get; set; }
 }
 
 /// <summary>

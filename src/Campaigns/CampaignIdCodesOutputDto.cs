@@ -6,4 +6,6 @@ namespace Campaign.Management.Campaigns;
 public class CampaignIdCodesOutputDto : IdCodeDto
 {
     public IdCodeDto[]? Mechanics { get; set; }
+
+    public DateTime? LastUpdate { get; set; }
 }

@@ -19,6 +19,9 @@ using Microsoft.EntityFrameworkCore;
 
 using Newtonsoft.Json;
 
+using AdditionalRewards = Campaign.Storage.AdditionalRewards;
+using CampaignMechanicsSwitching = Campaign.Storage.CampaignMechanicsSwitching;
+
 namespace Campaign.Management.Campaigns
 {
     public partial class CampaignManager : ICampaignManager
@@ -154,10 +157,10 @@ namespace Campaign.Management.Campaigns
                 Budget = campaign.Budget,
                 BudgetSpent = campaign.BudgetSpent,
                 Images = !string.IsNullOrWhiteSpace(campaign.Images)
-                    ? _campaignMediaResourceUrlsJsonConverter.Deserialize(campaign.Images)
+                    ? _imagesDictionaryConverter.Deserialize(campaign.Images)
                     : new Dictionary<string, CampaignImage>(),
                 MarkupTags = !string.IsNullOrWhiteSpace(campaign.MarkupTags)
-                    ? _campaignMarkupJsonConverter.Deserialize(campaign.MarkupTags)
+                    ? _dictionaryConverter.Deserialize(campaign.MarkupTags)
                     : null,
                 Mechanics = mechanicsDefinitions
                     .Select(x => MechanicsDefinitionToDto(x.mechanics, x.mechanicsDefinition))
@@ -172,7 +175,7 @@ namespace Campaign.Management.Campaigns
                             Description = x.FacetGroup?.Description,
                             CampaignProductCode = x.Code,
                             FacetCriteria = x.FacetCriteria != null
-                                ? _facetCriteriaJsonConverter.Deserialize(x.FacetCriteria)
+                                ? _facetGroupCriteriaConverter.Deserialize(x.FacetCriteria)
                                 : null,
                             FacetsCount = (uint?)x.FacetGroup?.FacetGroupFacets?.Count(y => y.DeletedAt == null) ?? 0,
                             IncludeClassIds = x.IncludeClassIds,
@@ -186,7 +189,7 @@ namespace Campaign.Management.Campaigns
                         {
                             Id = x.Id,
                             CampaignProductCode = x.Code,
-                            Criteria = x.Criteria == null ? null : _additionalCampaignCriteriaJsonConverter.Deserialize(x.Criteria)
+                            Criteria = x.Criteria == null ? null : _additionalCampaignCriteriaConverter.Deserialize(x.Criteria)
                         })
                     .ToPageableReadOnlyCollection(),
                 PublisherIds = (PageableReadOnlyCollection<Guid>)campaign.PublisherCampaigns
@@ -253,7 +256,7 @@ namespace Campaign.Management.Campaigns
                      ? null
                      : new GroupCampaignDto
                      {
-                         Restrictions = _restrictionsDefinitionJsonConverter
+                         Restrictions = _groupCampaignRestrictionsConverter
                              .Deserialize(campaign.CampaignGroup.RestrictionsDefinition),
                          ChildrenCampaignIds = campaign.CampaignGroup.CampaignGroupItems
                                 .Where(x => x.DeletedAt == null)
@@ -302,7 +305,7 @@ namespace Campaign.Management.Campaigns
                 throw new InvalidOperationException("Campaign mechanics definition is not set.");
             }
 
-            return _mechanicsDefinitionJsonConverter.Deserialize(mechanics.Definition);
+            return _mechanicsDefinitionConverter.Deserialize(mechanics.Definition);
         }
     }
 }

@@ -77,7 +77,7 @@ public partial class CampaignManager : ICampaignManager
         return dto;
     }
 
-    private MechanicsDefinition MechanicsDtoToMechanicsDefinition(CampaignDtoMechanicsDefinition dto, IEnumerable<string> rewardableCodes)
+    internal static MechanicsDefinition MechanicsDtoToMechanicsDefinition(CampaignDtoMechanicsDefinition dto, IEnumerable<string> rewardableCodes)
     {
         // A missing enum value becomes the type's default member rather than an error, so an
         // omitted Type is stored as the zero-valued member.
@@ -125,31 +125,6 @@ public partial class CampaignManager : ICampaignManager
         return mechanicsDefinition;
     }
 
-    private CampaignMechanics MechanicsDtoToCampaignMechanics(CampaignDtoMechanicsDefinition dto, IEnumerable<string> rewardableCodes)
-    {
-        var mechanicsDefinition = MechanicsDtoToMechanicsDefinition(dto, rewardableCodes);
-
-        // A fresh Id is generated on every call, so the result is always a new mechanics row,
-        // never an update of an existing one. CreatedAt and UpdatedAt come from two clock reads
-        // and may differ by a few ticks.
-        var campaignMechanics = new CampaignMechanics
-        {
-            Id = Guid.NewGuid(),
-            Code = dto.Code,
-            Name = dto.Name,
-            IsDefault = dto.IsDefault,
-            CreatedAt = DateTime.UtcNow,
-            UpdatedAt = DateTime.UtcNow,
-            Class = "default",
-            Version = 1, 
-            DefinitionVersion = 1, 
-            
-            Definition = _mechanicsDefinitionConverter.Serialize(mechanicsDefinition)
-        };
-        
-        return campaignMechanics;
-    }
-    
     /// <summary>
     /// Facet groups and their facets are listed oldest first, while publishers are listed newest
     /// first. Id breaks CreatedAt ties so the order is the same on every load. Each facet group
@@ -177,7 +152,7 @@ public partial class CampaignManager : ICampaignManager
     /// be dropped afterwards by FilterDeletedEntities. FacetGroupFacets is not included here and
     /// may be null.
     /// </summary>
-    private IQueryable<Storage.Campaign> GetQueryableForCampaign() => _context.Campaigns
+    private IQueryable<Storage.Campaign> GetQueryableForCampaign() => _dbContext.Campaigns
         .Include(x => x.CampaignMechanics)
         .Include(x => x.PublisherCampaigns)
         .Include(x => x.CampaignAdditionalGroups)
@@ -232,7 +207,7 @@ public partial class CampaignManager : ICampaignManager
     private Task PublishFacetGroupChanged(Campaign.Contracts.FacetGroupVersion oldValue, Campaign.Contracts.FacetGroupVersion newValue)
     {
         var evt = new FacetGroupChangedEvent(oldValue, newValue);
-        return _busPublisher.Publish(evt);
+        return _facetChangedPublisher.Publish(evt);
     }
 
     /// <summary>
@@ -243,7 +218,7 @@ public partial class CampaignManager : ICampaignManager
         return new Campaign.Contracts.FacetGroupVersion
         {
             FacetGroupId = facetGroup.FacetGroupId,
-            FacetCriteria = facetGroup.FacetCriteria != null ? _facetCriteriaConverter.Deserialize(facetGroup.FacetCriteria) : null
+            FacetCriteria = facetGroup.FacetCriteria != null ? _facetGroupCriteriaConverter.Deserialize(facetGroup.FacetCriteria) : null
         };
     }
 

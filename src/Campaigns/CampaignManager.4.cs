@@ -16,18 +16,12 @@ using Core.Exceptions;
 using Core.Storage.EntityFrameworkCore;
 using Core.Storage.EntityFrameworkCore.Http;
 
-using Platform.Receipts.Contracts.ReceiptsHandling;
-using Platform.ReceiptRequests.Contracts.SaveReceiptRequests;
-using Platform.BackgroundJobs.Contracts.CreateJob;
-using Platform.ReceiptRequests.Contracts;
-
 using System.Collections.Immutable;
 using System.Linq.Expressions;
 
 using Core.Extensions;
 using Campaign.Management.Contracts;
 using Platform.ReceiptRequests.App.Client;
-using Campaign.Management.Contracts.Campaigns.MassUpdate;
 using Core.CallAsync;
 
 namespace Campaign.Management.Campaigns;
@@ -39,7 +33,7 @@ public partial class CampaignManager : ICampaignManager
         bool showCombinedCampaigns = false, 
         CancellationToken cancellationToken = default)
     {
-        var campaignsQuery = capmaignDataContext.Campaigns
+        var campaignsQuery = _dbContext.Campaigns
             .Where(c => c.Id == campaignId);
 
         // The combined form leaves out both cash-register list collections. Filtered includes drop
@@ -54,8 +48,8 @@ public partial class CampaignManager : ICampaignManager
                 .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
                 .FirstOrDefaultAsync(cancellationToken)
             : await campaignsQuery
-                .Include(c => c.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue))
-                .Include(c => c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue))
+                .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
+                .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
                 .Include(c => c.CampaignAdditionalGroups.Where(cag => !cag.DeletedAt.HasValue))
                 .Include(c => c.CampaignFacetGroups.Where(cfg => !cfg.DeletedAt.HasValue))
                     .ThenInclude(cfg => cfg.FacetGroup!.FacetGroupFacets.Where(f => !f.DeletedAt.HasValue))
@@ -76,13 +70,13 @@ public partial class CampaignManager : ICampaignManager
     {
         // Read-only view: entities are not tracked, and only children that are not soft-deleted
         // are loaded.
-        var campaignsQuery = capmaignDataContext.Campaigns.AsNoTracking()
+        var campaignsQuery = _dbContext.Campaigns.AsNoTracking()
             .Where(c => c.Id == campaignId);
 
         var campaign = showCombinedCampaigns
            ? await campaignsQuery
                .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
-               .Include(c => c.CampaignTags)
+               .Include(c => c.CampaignCampaignTags)
                    .ThenInclude(ct => ct.Tag)
                .Include(c => c.CampaignAdditionalGroups.Where(cag => !cag.DeletedAt.HasValue))
                .Include(c => c.CampaignFacetGroups.Where(cfg => !cfg.DeletedAt.HasValue))
@@ -91,10 +85,10 @@ public partial class CampaignManager : ICampaignManager
                .FirstOrDefaultAsync(cancellationToken)
            : await campaignsQuery
                .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
-               .Include(c => c.CampaignTags)
+               .Include(c => c.CampaignCampaignTags)
                    .ThenInclude(ct => ct.Tag)
-               .Include(c => c.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue))
-               .Include(c => c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue))
+               .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
+               .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
                .Include(c => c.CampaignAdditionalGroups.Where(cag => !cag.DeletedAt.HasValue))
                .Include(c => c.CampaignFacetGroups.Where(cfg => !cfg.DeletedAt.HasValue))
                    .ThenInclude(cfg => cfg.FacetGroup!.FacetGroupFacets.Where(f => !f.DeletedAt.HasValue))
@@ -112,7 +106,7 @@ public partial class CampaignManager : ICampaignManager
         CancellationToken cancellationToken = default)
     {
         // Only the three columns are read.
-        var interval = await capmaignDataContext.Campaigns
+        var interval = await _dbContext.Campaigns
             .Where(c => c.Id == campaignId)
             .Select(c => new { 
                 c.Start, 
@@ -133,10 +127,10 @@ public partial class CampaignManager : ICampaignManager
         bool showCombinedCampaigns = false,
         CancellationToken cancellationToken = default)
     {
-        var query = capmaignDataContext.Campaigns
+        var query = _dbContext.Campaigns
             .AsNoTracking()
-            .Include(c => c.CampaignKktListKktLists)
-            .Include(c => c.CampaignTags)
+            .Include(c => c.OnlyForKktLists)
+            .Include(c => c.CampaignCampaignTags)
                 .ThenInclude(ct => ct.Tag)
             .AsQueryable();
 
@@ -145,10 +139,10 @@ public partial class CampaignManager : ICampaignManager
             // In combined mode a campaign matches if the list is among its live include lists.
             // Otherwise it also must not have the list among its live exclusions.
             query = showCombinedCampaigns
-                ? query.Where(c => c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId))
+                ? query.Where(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId))
                 : query.Where(c =>
-                    !c.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId) &&
-                    c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId)
+                    !c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId) &&
+                    c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue).Any(o => o.KktListId == kktListId)
             );
         }
         // Soft-deleted campaigns are never listed, whatever the filter.
@@ -170,7 +164,7 @@ public partial class CampaignManager : ICampaignManager
                 PersonalDataConsentRequired = c.PersonalDataConsentRequired,
                 Status = MapCampaignStatus(c),
                 Priority = c.Priority,
-                Tags = [.. c.CampaignTags.Select(cct => cct?.Tag?.Name)]
+                Tags = [.. c.CampaignCampaignTags.Select(cct => cct?.Tag?.Name)]
             }).ToArray();
         return dtos;
     }
@@ -183,15 +177,15 @@ public partial class CampaignManager : ICampaignManager
 
         // All three reference sets are checked before failing, so the message lists every missing
         // kind at once rather than only the first.
-        var existedFacetCodes = await capmaignDataContext.FacetGroups.Where(o => !o.DeletedAt.HasValue).Select(o => o.Code).ToListAsync(cancellationToken);
+        var existedFacetCodes = await _dbContext.FacetGroups.Where(o => !o.DeletedAt.HasValue).Select(o => o.Code).ToListAsync(cancellationToken);
         if (existedFacetCodes.Count == 0)
             msg += "Не создано ни одной группы товаров. ";
 
-        var existedKktListIds = await capmaignDataContext.KktLists.Where(o => !o.DeletedAt.HasValue).Select(o => o.Id).ToListAsync(cancellationToken);
+        var existedKktListIds = await _dbContext.KktLists.Where(o => !o.DeletedAt.HasValue).Select(o => o.Id).ToListAsync(cancellationToken);
         if (existedKktListIds.Count == 0)
             msg += "Не создано ни одного списка ККТ. ";
 
-        var existedPublisherIds = await capmaignDataContext.Publishers.Where(o => !o.DeletedAt.HasValue).Select(o => o.Id).ToListAsync(cancellationToken);
+        var existedPublisherIds = await _dbContext.Publishers.Where(o => !o.DeletedAt.HasValue).Select(o => o.Id).ToListAsync(cancellationToken);
         if (existedPublisherIds.Count == 0)
             msg += "Не создано ни одного поставщика. ";
 
@@ -229,7 +223,7 @@ public partial class CampaignManager : ICampaignManager
                 UpdatedAt = utcNow,
                 CampaignId = campaignId,
                 Code = x.CampaignProductCode,
-                FacetCriteria = x.FacetCriteria == null ? null : facetCriteriaSerializer.Serialize(x.FacetCriteria),
+                FacetCriteria = x.FacetCriteria == null ? null : _facetGroupCriteriaConverter.Serialize(x.FacetCriteria),
                 IncludeClassIds = x.IncludeClassIds?.ToArray(),
                 ExcludeClassIds = x.ExcludeClassIds?.ToArray(),
                 FacetGroup = new()
@@ -247,7 +241,7 @@ public partial class CampaignManager : ICampaignManager
                 Id = Guid.NewGuid(),
                 Code = x.CampaignProductCode,
                 CampaignId = campaignId,
-                Criteria = x.Criteria == null ? null : additionalCriteriaSerializer.Serialize(x.Criteria),
+                Criteria = x.Criteria == null ? null : _additionalCampaignCriteriaConverter.Serialize(x.Criteria),
                 CreatedAt = utcNowOffset,
                 UpdatedAt = utcNowOffset,
                 DeletedAt = null,
@@ -264,7 +258,7 @@ public partial class CampaignManager : ICampaignManager
         // Tag names are trimmed and lower-cased before lookup, so existing tags are reused
         // regardless of case and surrounding spaces.
         var formedNames = request.Tags?.Select(x => x.Trim().ToLowerInvariant()).ToImmutableList() ?? [];
-        var existedTags = await capmaignDataContext.CampaignTags
+        var existedTags = await _dbContext.CampaignTags
             .Where(o => !o.DeletedAt.HasValue && formedNames.Contains(o.Name))
             .ToListAsync(cancellationToken);
         IEnumerable<string> existedNames = existedTags.Select(x => x.Name);
@@ -274,7 +268,7 @@ public partial class CampaignManager : ICampaignManager
             CreatedAt = DateTime.UtcNow,
             Name = x.Trim().ToLowerInvariant()
         }).ToImmutableList();
-        campaign.CampaignTags = [
+        campaign.CampaignCampaignTags = [
             .. newTags.Select(x => new Storage.CampaignCampaignTag()
             {
                 CampaignId = campaignId,
@@ -305,14 +299,14 @@ public partial class CampaignManager : ICampaignManager
         // When the request carries a list object whose include items are empty, the campaign gets
         // one include entry with a fixed id derived from a constant string instead of none. A null
         // KktLists leaves the include collection null.
-        if (campaign.CampaignKktListKktLists is not null && request is { KktLists.Include.Items: [] })
-            campaign.CampaignKktListKktLists = [new()
+        if (campaign.OnlyForKktLists is not null && request is { KktLists.Include.Items: [] })
+            campaign.OnlyForKktLists = [new()
             {
                 KktListId = "allstrings".ToGuid(),
                 CreatedAt = DateTime.UtcNow,
             }];
         else
-            campaign.CampaignKktListKktLists = request.KktLists?.Include.Items
+            campaign.OnlyForKktLists = request.KktLists?.Include.Items
                 .Where(o => o != null && o.Id != default)
                 .Select(o => new Storage.CampaignKktList()
                 {
@@ -321,7 +315,7 @@ public partial class CampaignManager : ICampaignManager
                 }).ToArray();
 
         // Exclusions skip null entries and empty ids. A null KktLists leaves this collection null.
-        campaign.CampaignKktListExceptedKktLists = request.KktLists?.Exclude.Items
+        campaign.ExceptForKktLists = request.KktLists?.Exclude.Items
             .Where(o => o != null && o.Id != default)
             .Select(o => new Storage.ExceptedCampaignKktList()
             {
@@ -329,31 +323,18 @@ public partial class CampaignManager : ICampaignManager
                 CreatedAt = DateTime.UtcNow,
             }).ToArray();
 
-        campaign.CampaignGroupItems = [new Storage.CampaignGroupItem()
-        {
-            Id = Guid.NewGuid(),
-            CampaignGroupId = campaign.CampaignGroup.Id,
-            CampaignId = campaign.Id,
-            CreatedAt = utcNowOffset,
-            UpdatedAt = utcNowOffset,
-            DeletedAt = null,
-        }];
-
-        await capmaignDataContext.Campaigns.AddAsync(campaign, cancellationToken);
-        await capmaignDataContext.PublisherCampaigns.AddRangeAsync(campaign.PublisherCampaigns, cancellationToken);
-        await capmaignDataContext.FacetGroups.AddRangeAsync(campaign.CampaignFacetGroups.Select(o => o.FacetGroup!), cancellationToken);
-        await capmaignDataContext.CampaignFacetGroups.AddRangeAsync(campaign.CampaignFacetGroups, cancellationToken);
+        await _dbContext.Campaigns.AddAsync(campaign, cancellationToken);
+        await _dbContext.PublisherCampaigns.AddRangeAsync(campaign.PublisherCampaigns, cancellationToken);
+        await _dbContext.FacetGroups.AddRangeAsync(campaign.CampaignFacetGroups.Select(o => o.FacetGroup!), cancellationToken);
+        await _dbContext.CampaignFacetGroups.AddRangeAsync(campaign.CampaignFacetGroups, cancellationToken);
         // Additional groups are optional, so the range is added only when there is at least one.
         if (campaign.CampaignAdditionalGroups?.Any() == true)
-            await capmaignDataContext.CampaignAdditionalGroups.AddRangeAsync(campaign.CampaignAdditionalGroups, cancellationToken);
-        await capmaignDataContext.CampaignMechanics.AddRangeAsync(campaign.CampaignMechanics, cancellationToken);
-        await capmaignDataContext.CampaignAcceptGroups.AddAsync(campaign.CampaignGroup.CampaignAcceptGroup, cancellationToken);
-        await capmaignDataContext.CampaignGroups.AddAsync(campaign.CampaignGroup, cancellationToken);
-        await capmaignDataContext.CampaignGroupItems.AddRangeAsync(campaign.CampaignGroupItems, cancellationToken);
-        await capmaignDataContext.CampaignTags.AddRangeAsync(newTags, cancellationToken);
-        await capmaignDataContext.CampaignCampaignTags.AddRangeAsync(campaign.CampaignTags, cancellationToken);
+            await _dbContext.CampaignAdditionalGroups.AddRangeAsync(campaign.CampaignAdditionalGroups, cancellationToken);
+        await _dbContext.CampaignMechanics.AddRangeAsync(campaign.CampaignMechanics, cancellationToken);
+        await _dbContext.CampaignTags.AddRangeAsync(newTags, cancellationToken);
+        await _dbContext.CampaignCampaignTags.AddRangeAsync(campaign.CampaignCampaignTags, cancellationToken);
 
-        await capmaignDataContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
 
         // The campaign is re-read in the non-combined form so the result includes the
         // cash-register lists. It cannot be null because it was just saved.
@@ -372,7 +353,7 @@ public partial class CampaignManager : ICampaignManager
     {
         // Loaded with tracking, so the field changes below are saved by the single save at the
         // end.
-        var campaigns = await capmaignDataContext.Campaigns
+        var campaigns = await _dbContext.Campaigns
             .Where(o => ids.Contains(o.Id))
             .Include(o => o.PublisherCampaigns.Where(o => !o.DeletedAt.HasValue))
             .Include(o => o.CampaignFacetGroups.Where(o => !o.DeletedAt.HasValue))
@@ -396,14 +377,13 @@ public partial class CampaignManager : ICampaignManager
             if (request.RewardDelayInterval is not null)
                 campaign.RewardDelayInterval = request.RewardDelayInterval;
 
-            foreach (var publisherCampaign in campaign.PublisherCampaigns.Where(o => !request.PublisherIds.Contains(o.Id)))
+            foreach (var publisherCampaign in campaign.PublisherCampaigns.Where(o => !request.PublisherIds.Contains(o.PublisherId)))
                 publisherCampaign.DeletedAt = utcNow;
 
             var toAdd = request.PublisherIds?
-                .Where(o => !campaign.PublisherCampaigns.Select(c => c.Id).Contains(o))
+                .Where(o => !campaign.PublisherCampaigns.Select(c => c.PublisherId).Contains(o))
                 .Select(o => new Storage.PublisherCampaign()
                 {
-                    Id = Guid.NewGuid(),
                     CreatedAt = utcNow,
                     CampaignId = campaignId,
                     PublisherId = o
@@ -412,7 +392,7 @@ public partial class CampaignManager : ICampaignManager
             campaign.PublisherCampaigns = [.. campaign.PublisherCampaigns, .. toAdd ?? []];
         }
 
-        await capmaignDataContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
     }
 
     public async Task EditCampaignAsync(
@@ -424,20 +404,20 @@ public partial class CampaignManager : ICampaignManager
         var utcNowOffset = DateTimeOffset.UtcNow;
 
         // Загрузим существующую кампанию с включёнными связями (без отслеживания)
-        var campaign = await capmaignDataContext.Campaigns.AsNoTracking()
+        var campaign = await _dbContext.Campaigns.AsNoTracking()
             .Where(c => c.Id == campaignId)
             .Include(c => c.CampaignGroup)
                 .ThenInclude(g => g.CampaignGroupItems.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.PublisherCampaigns.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignTags.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.CampaignCampaignTags.Where(o => !o.DeletedAt.HasValue))
                 .ThenInclude(ct => ct.Tag)
             .Include(c => c.CampaignAdditionalGroups.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.CampaignMechanics.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.CampaignFacetGroups.Where(o => !o.DeletedAt.HasValue))
                 .ThenInclude(x => x.FacetGroup)
                     .ThenInclude(x => x!.FacetGroupFacets.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
             .FirstOrDefaultAsync(cancellationToken);
 
         if (campaign == null)
@@ -486,7 +466,7 @@ public partial class CampaignManager : ICampaignManager
                 CreatedAt = utcNow,
                 UpdatedAt = utcNow,
                 Code = item.CampaignProductCode,
-                FacetCriteria = item.FacetCriteria is { } facetCriteria ? facetCriteriaSerializer.Serialize(facetCriteria) : null,
+                FacetCriteria = item.FacetCriteria is { } facetCriteria ? _facetGroupCriteriaConverter.Serialize(facetCriteria) : null,
                 IncludeClassIds = item.IncludeClassIds?.ToArray(),
                 ExcludeClassIds = item.ExcludeClassIds?.ToArray(),
                 FacetGroup = new()
@@ -549,9 +529,9 @@ public partial class CampaignManager : ICampaignManager
         campaign.CampaignMechanics.ToList().ForEach(x => x.CampaignId = campaign.Id);
 
         // --- Group Projects Version (FacetGroupVersions) ---
-        if (capmaignDataContext.CampaignFacetGroups.Local.FirstOrDefault(cfg => cfg.CampaignId == campaign.Id && cfg.Id == campaign.DefaultFacetGroupVersionId) is { } initialFacetGroup)
+        if (_dbContext.CampaignFacetGroups.Local.FirstOrDefault(cfg => cfg.CampaignId == campaign.Id && cfg.Id == campaign.DefaultFacetGroupVersionId) is { } initialFacetGroup)
         {
-            capmaignDataContext.CampaignFacetGroups.Local.Remove(initialFacetGroup);
+            _dbContext.CampaignFacetGroups.Local.Remove(initialFacetGroup);
         }
 
         // --- Additional Projects (Additional Campaign Groups) ---
@@ -563,7 +543,7 @@ public partial class CampaignManager : ICampaignManager
         {
             // Include entries are compared by KktListId. Dropped ones are soft-deleted, and
             // missing ones are added without repeating an id already present.
-            foreach (var item in campaign.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue).ToArray())
+            foreach (var item in campaign.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue).ToArray())
             {
                 if (!request.KktLists.Include.Items.Select(x => x.Id).Contains(item.KktListId))
                     item.DeletedAt = utcNow;
@@ -571,8 +551,8 @@ public partial class CampaignManager : ICampaignManager
 
             foreach (var requestOnlyForKktList in request.KktLists.Include.Items)
             {
-                if (!campaign.CampaignKktListKktLists.Any(o => o.KktListId == requestOnlyForKktList.Id))
-                    campaign.CampaignKktListKktLists.Add(new CampaignKktList()
+                if (!campaign.OnlyForKktLists.Any(o => o.KktListId == requestOnlyForKktList.Id))
+                    campaign.OnlyForKktLists.Add(new CampaignKktList()
                     {
                         CreatedAt = DateTime.UtcNow,
                         KktListId = requestOnlyForKktList.Id,
@@ -581,7 +561,7 @@ public partial class CampaignManager : ICampaignManager
 
             if (request.KktLists.Exclude is not null)
             {
-                foreach (var item in campaign.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue).ToArray())
+                foreach (var item in campaign.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue).ToArray())
                 {
                     if (!request.KktLists.Exclude.Items.Select(x => x.Id).Contains(item.KktListId))
                         item.DeletedAt = utcNow;
@@ -589,8 +569,8 @@ public partial class CampaignManager : ICampaignManager
 
                 foreach (var requestExceptForKktList in request.KktLists.Exclude.Items)
                 {
-                    if (!campaign.CampaignKktListExceptedKktLists.Any(o => o.KktListId == requestExceptForKktList.Id))
-                        campaign.CampaignKktListExceptedKktLists.Add(new ExceptedCampaignKktList()
+                    if (!campaign.ExceptForKktLists.Any(o => o.KktListId == requestExceptForKktList.Id))
+                        campaign.ExceptForKktLists.Add(new ExceptedCampaignKktList()
                         {
                             CreatedAt = DateTime.UtcNow,
                             KktListId = requestExceptForKktList.Id
@@ -604,7 +584,7 @@ public partial class CampaignManager : ICampaignManager
         var editedTagsNames = request.Tags!.Select(x => x.Trim().ToLowerInvariant()).ToList();
 
         // Удаляем устаревшие CampaignCampaignTag
-        foreach (var item in campaign.CampaignTags
+        foreach (var item in campaign.CampaignCampaignTags
             .Where(x => !editedTagsNames.Contains(x.Tag.Name))
             .ToArray())
         {
@@ -615,7 +595,7 @@ public partial class CampaignManager : ICampaignManager
         var formedTags = request.Tags!.Select(x => x.Trim().ToLowerInvariant()).ToImmutableList();
         // Every non-deleted tag name is read so that a tag row is created only for names no
         // campaign uses yet.
-        var existedNames = await capmaignDataContext.CampaignTags.Where(o => !o.DeletedAt.HasValue).Select(x => x.Name).ToArrayAsync(cancellationToken);
+        var existedNames = await _dbContext.CampaignTags.Where(o => !o.DeletedAt.HasValue).Select(x => x.Name).ToArrayAsync(cancellationToken);
         var newTags = formedTags.Where(x => !existedNames.Contains(x)).Select(x => new CampaignTag()
         {
             Id = Guid.NewGuid(),
@@ -626,20 +606,20 @@ public partial class CampaignManager : ICampaignManager
         // the new tags or, failing that, from a query per name, which throws if no live tag has
         // the name.
         var newCampaignTags = formedTags
-            .Where(x => !campaign.CampaignTags.Any(o => !o.DeletedAt.HasValue && o.Tag.Name == x))
+            .Where(x => !campaign.CampaignCampaignTags.Any(o => !o.DeletedAt.HasValue && o.Tag.Name == x))
             .Select(x => new CampaignCampaignTag()
             {
                 CampaignId = campaignId,
                 CampaignTagId = (newTags.FirstOrDefault(o => o.Name == x) ??
-                    capmaignDataContext.CampaignTags.First(o => !o.DeletedAt.HasValue && o.Name == x)).Id,
+                    _dbContext.CampaignTags.First(o => !o.DeletedAt.HasValue && o.Name == x)).Id,
                 CreatedAt = DateTime.UtcNow,
                 Tag = newTags.FirstOrDefault(o => o.Name == x) ??
-                    capmaignDataContext.CampaignTags.First(o => !o.DeletedAt.HasValue && o.Name == x)
+                    _dbContext.CampaignTags.First(o => !o.DeletedAt.HasValue && o.Name == x)
             }).ToArray();
 
         foreach (var item in newCampaignTags)
         {
-            campaign.CampaignTags.Add(item);
+            campaign.CampaignCampaignTags.Add(item);
         }
 
         // Additional groups are matched by id. Matched ones get the requested code and criteria,
@@ -649,7 +629,7 @@ public partial class CampaignManager : ICampaignManager
         {
             var newData = requestAdditionalGroups!.First(x => x.Id == item.Id);
             item.Code = newData.CampaignProductCode;
-            item.Criteria = newData.Criteria == null ? null : additionalCriteriaSerializer.Serialize(newData.Criteria);
+            item.Criteria = newData.Criteria == null ? null : _additionalCampaignCriteriaConverter.Serialize(newData.Criteria);
             item.UpdatedAt = utcNowOffset;
         }
 
@@ -667,7 +647,7 @@ public partial class CampaignManager : ICampaignManager
                 Id = item.Id == Guid.Empty ? Guid.NewGuid() : item.Id,
                 Code = item.CampaignProductCode!,
                 CampaignId = campaignId,
-                Criteria = item.Criteria == null ? null : additionalCriteriaSerializer.Serialize(item.Criteria),
+                Criteria = item.Criteria == null ? null : _additionalCampaignCriteriaConverter.Serialize(item.Criteria),
                 CreatedAt = utcNowOffset,
                 UpdatedAt = utcNowOffset,
                 DeletedAt = null,
@@ -675,13 +655,13 @@ public partial class CampaignManager : ICampaignManager
 
             campaign.CampaignAdditionalGroups.Add(campaignAdditionalGroup);
 
-            // A tracked instance with the same key would make Attach throw, so any such instance
-            // is removed from the local view before the new group is attached.
-            if (capmaignDataContext.CampaignAdditionalGroups.Local.FirstOrDefault(aci => aci.CampaignId == campaign.Id && aci.Id == campaignAdditionalGroup.Id) is { } addGroup)
+            // A tracked instance with the same key would make Add throw, so any such instance
+            // is removed from the local view before the new group is added.
+            if (_dbContext.CampaignAdditionalGroups.Local.FirstOrDefault(aci => aci.CampaignId == campaign.Id && aci.Id == campaignAdditionalGroup.Id) is { } addGroup)
             {
-                capmaignDataContext.CampaignAdditionalGroups.Local.Remove(addGroup);
+                _dbContext.CampaignAdditionalGroups.Local.Remove(addGroup);
             }
-            capmaignDataContext.CampaignAdditionalGroups.Attach(campaignAdditionalGroup);
+            _dbContext.CampaignAdditionalGroups.Add(campaignAdditionalGroup);
         }
 
         // --- CampaignPublishers ---
@@ -698,15 +678,14 @@ public partial class CampaignManager : ICampaignManager
         {
             campaign.PublisherCampaigns.Add(new()
             {
-                Id = Guid.NewGuid(),
                 CreatedAt = utcNow,
                 CampaignId = campaignId,
                 PublisherId = item,
             });
         }
 
-        existingIds = campaign.CampaignGroup.CampaignGroupItems.Select(o => o.CampaignId).ToArray();
-        if (request.AdditionalGroupsList is not null)
+        existingIds = campaign.CampaignGroup?.CampaignGroupItems.Select(o => o.CampaignId).ToArray() ?? [];
+        if (request.AdditionalGroupsList is not null && campaign.CampaignGroup is not null)
         {
             foreach (var id in request.AdditionalGroupsList.Items.Select(o => o.Id)
                 .Where(id => !existingIds.Contains(id))
@@ -714,7 +693,6 @@ public partial class CampaignManager : ICampaignManager
             {
                 var addedCampaignGroupItem = new CampaignGroupItem()
                 {
-                    Id = Guid.NewGuid(),
                     CampaignGroupId = campaign.CampaignGroup.Id,
                     CampaignId = id,
                     CreatedAt = utcNowOffset,
@@ -729,19 +707,15 @@ public partial class CampaignManager : ICampaignManager
         // the save succeeds.
         await StartTransactionAsync(cancellationToken);
 
-        capmaignDataContext.Campaigns.Update(campaign);
-        capmaignDataContext.CampaignFacetGroups.UpdateRange(campaign.CampaignFacetGroups);
-        if (campaign.CampaignAdditionalGroups?.Any() == true)
-            capmaignDataContext.CampaignAdditionalGroups.UpdateRange(campaign.CampaignAdditionalGroups);
-        capmaignDataContext.CampaignMechanics.UpdateRange(campaign.CampaignMechanics);
+        _dbContext.Campaigns.Update(campaign);
 
         // New tag rows are added explicitly so they are inserted along with the links that
         // reference them.
-        capmaignDataContext.CampaignTags.AddRange(newTags);
+        _dbContext.CampaignTags.AddRange(newTags);
 
-        capmaignDataContext.CampaignCampaignTags.AddRange(newCampaignTags);
+        _dbContext.CampaignCampaignTags.AddRange(newCampaignTags);
 
-        await capmaignDataContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
 
         await CommitTransaction();
     }
@@ -758,15 +732,15 @@ public partial class CampaignManager : ICampaignManager
         var utcNow = DateTime.UtcNow;
 
         // SingleOrDefault throws if more than one campaign has this id.
-        var campaign = await capmaignDataContext.Campaigns
+        var campaign = await _dbContext.Campaigns
             .Where(c => c.Id == campaignId)
             .Include(c => c.CampaignMechanics.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.CampaignFacetGroups.Where(o => !o.DeletedAt.HasValue))
                 .ThenInclude(cfg => cfg.FacetGroup)
                     .ThenInclude(fg => fg!.FacetGroupFacets.Where(f => !f.DeletedAt.HasValue))
-            .Include(c => c.CampaignGroupItems.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignKktListKktLists.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignKktListExceptedKktLists.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.CampaignGroupItem)
+            .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
             .AsTracking()
             .SingleOrDefaultAsync(cancellationToken);
 
@@ -788,16 +762,16 @@ public partial class CampaignManager : ICampaignManager
                     facet.DeletedAt = utcNow;
         }
 
-        foreach (var item in campaign.CampaignKktListKktLists)
+        foreach (var item in campaign.OnlyForKktLists)
             item.DeletedAt = utcNow;
 
-        foreach (var item in campaign.CampaignKktListExceptedKktLists)
+        foreach (var item in campaign.ExceptForKktLists)
             item.DeletedAt = utcNow;
 
-        foreach (var item in campaign.CampaignGroupItems)
-            item.DeletedAt = utcNow;
+        if (campaign.CampaignGroupItem is { DeletedAt: null } groupItem)
+            groupItem.DeletedAt = utcNow;
 
-        await capmaignDataContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
     }
 
     // --- Helpers ---
@@ -843,7 +817,7 @@ public partial class CampaignManager : ICampaignManager
                     {
                         Id = a.Id,
                         CampaignProductCode = a.Code,
-                        Criteria = a.Criteria == null ? null : additionalCriteriaSerializer.Deserialize(a.Criteria),
+                        Criteria = a.Criteria == null ? null : _additionalCampaignCriteriaConverter.Deserialize(a.Criteria),
                     }).ToArray()
             },
             FacetGroupsList = new CampaignDtoFacetList
@@ -857,7 +831,7 @@ public partial class CampaignManager : ICampaignManager
                         Description = x.FacetGroup?.Description,
                         CampaignProductCode = x.Code,
                         FacetCriteria = x.FacetCriteria != null
-                            ? facetCriteriaSerializer.Deserialize(x.FacetCriteria)
+                            ? _facetGroupCriteriaConverter.Deserialize(x.FacetCriteria)
                             : null,
                         FacetsCount = (uint)(x.FacetGroup?.FacetGroupFacets?.Count(y => !y.DeletedAt.HasValue) ?? 0),
                         IncludeClassIds = x.IncludeClassIds,
@@ -870,20 +844,20 @@ public partial class CampaignManager : ICampaignManager
                         .Select(x => MechanicsDefinitionToDto(x.Entity, x.Definition))
                         .ToArray()
             },
-            PublisherIds = [.. campaign.PublisherCampaigns.Where(x => !x.DeletedAt.HasValue).Select(x => x.PublisherId).OrderBy(o => o)],
-            Tags = [.. campaign.CampaignTags.Select(x => x?.Tag?.Name)],
+            PublisherIds = new() { Items = [.. campaign.PublisherCampaigns.Where(x => !x.DeletedAt.HasValue).Select(x => x.PublisherId).OrderBy(o => o)] },
+            Tags = [.. campaign.CampaignCampaignTags.Select(x => x?.Tag?.Name)],
             KktLists = new CampaignDtoKktLists
             {
                 Include = new IdNameList
                 {
-                    Items = campaign.CampaignKktListKktLists!
+                    Items = campaign.OnlyForKktLists!
                         .Where(x => x != null && !x.DeletedAt.HasValue)
                         .Select(k => new IdNameDto { Id = k.KktListId })
                         .ToArray()
                 },
                 Exclude = new IdNameList
                 {
-                    Items = campaign.CampaignKktListExceptedKktLists!
+                    Items = campaign.ExceptForKktLists!
                         .Where(x => x != null && !x.DeletedAt.HasValue)
                         .Select(k => new IdNameDto { Id = k.KktListId })
                         .ToArray()
@@ -937,7 +911,7 @@ public partial class CampaignManager : ICampaignManager
             {
                 CampaignAdditionalGroupId = a.Id,
                 CampaignProductCode = a.Code,
-                Criteria = a.Criteria is not null ? additionalCriteriaSerializer.Deserialize(a.Criteria) : null,
+                Criteria = a.Criteria is not null ? _additionalCampaignCriteriaConverter.Deserialize(a.Criteria) : null,
             }).ToArray()
         },
         FacetGroupsList = new CampaignDtoFacetList
@@ -950,7 +924,7 @@ public partial class CampaignManager : ICampaignManager
                 Description = x.FacetGroup?.Description,
                 CampaignProductCode = x.Code,
                 FacetCriteria = x.FacetCriteria is not null
-                    ? facetCriteriaSerializer.Deserialize(x.FacetCriteria)
+                    ? _facetGroupCriteriaConverter.Deserialize(x.FacetCriteria)
                     : null,
                 FacetsCount = (uint?)x.FacetGroup?.FacetGroupFacets?.Count(y => !y.DeletedAt.HasValue),
                 IncludeClassIds = x.IncludeClassIds,
@@ -971,18 +945,18 @@ public partial class CampaignManager : ICampaignManager
                     .ToArray()
         },
         PublisherIds = [.. campaign.PublisherCampaigns.Select(o => o.PublisherId).OrderBy(o => o)],
-        Tags = [.. campaign.CampaignTags.Select(o => o?.Tag?.Name)],
+        Tags = [.. campaign.CampaignCampaignTags.Select(o => o?.Tag?.Name)],
         KktLists = new CampaignDtoKktLists
         {
             Include = new IdNameList
             {
-                Items = campaign.CampaignKktListKktLists!
+                Items = campaign.OnlyForKktLists!
                     .Select(k => new IdNameDto { Id = k.KktListId })
                     .ToArray()
             },
             Exclude = new IdNameList
             {
-                Items = campaign.CampaignKktListExceptedKktLists!
+                Items = campaign.ExceptForKktLists!
                     .Select(k => new IdNameDto { Id = k.KktListId })
                     .ToArray()
             }
@@ -1054,11 +1028,18 @@ public partial class CampaignManager : ICampaignManager
         return new CampaignMechanics
         {
             Id = mechanics.Id ?? Guid.Empty,
+            Code = mechanics.Code,
+            Name = mechanics.Name,
+            IsDefault = mechanics.IsDefault,
             Type = (MechanicsType)(int)(mechanics.Type ?? MechanicsType.Accumulative),
             MechanicsType = mechanics.MechanicsType?.ToString(),
             ParticipantWinsLimit = null,
             CreatedAt = DateTime.UtcNow,
-            Definition = capmaignDataContext.Json.Serialize(def),
+            UpdatedAt = DateTime.UtcNow,
+            Class = "default",
+            Version = 1,
+            DefinitionVersion = 1,
+            Definition = _dbContext.Json.Serialize(def),
         };
     }
 
@@ -1067,4 +1048,16 @@ public partial class CampaignManager : ICampaignManager
     /// give 4.
     /// </summary>
     private static uint NextVersion(List<uint> versions) => versions.Count > 0 ? versions.Max() + 1 : 1;
+
+    private Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? _transaction;
+
+    private async Task StartTransactionAsync(CancellationToken cancellationToken) =>
+        _transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
+
+    private async Task CommitTransaction()
+    {
+        await using var transaction = _transaction!;
+        _transaction = null;
+        await transaction.CommitAsync();
+    }
 }

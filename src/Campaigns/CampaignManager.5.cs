@@ -18,7 +18,7 @@ public partial class CampaignManager : ICampaignManager
 {
     public async Task<CampaignOutputDto> Create(CampaignDto request)
     {
-        await _validator.ValidateAndThrowAsync(request);
+        await _dtoValidator.ValidateAndThrowAsync(request);
         await _mediator.Send(new ValidateRetailersGroups.Command(request.IncludeRetailersGroupsIds, request.ExcludeRetailersGroupsIds));
 
         // One id and one timestamp pair are shared by every child row, so all rows of this
@@ -27,7 +27,7 @@ public partial class CampaignManager : ICampaignManager
         var utcNow = DateTime.UtcNow;
         var utcNowOffset = DateTimeOffset.UtcNow;
 
-        var facetGroups = ImmutableList<FacetGroup>.Empty;
+        var facetGroups = ImmutableList<CampaignFacetGroup>.Empty;
         var additionalGroups = ImmutableList<CampaignAdditionalGroup>.Empty;
         // Facet groups are built only for standard product campaigns. Receipt, additional and
         // group campaigns, and VisibleOnly ones, keep the empty list; the same condition guards
@@ -40,22 +40,34 @@ public partial class CampaignManager : ICampaignManager
             // Each item is validated before any entity is built, so an invalid item throws before
             // anything is added to the context.
             foreach (var facetGroup in request.FacetGroups.Items)
-                await _dtoFacetGroupValidator.ValidateAndThrowAsync(facetGroup);
+                await _brandValidator.ValidateAndThrowAsync(facetGroup);
 
             facetGroups = request.FacetGroups.Items.Select(x =>
-                new FacetGroup
+                new CampaignFacetGroup
                 {
                     Id = Guid.NewGuid(),
                     CampaignId = campaignId,
-                    CampaignProductCode = x.CampaignProductCode,
-                    CampaignProductName = x.CampaignProductName,
-                    Name = x.Name,
+                    Code = x.CampaignProductCode,
                     CreatedAt = utcNow,
                     UpdatedAt = utcNow,
-                    UnitOfMeasure = x.UnitOfMeasure,
-                    RemainingVolume = null,
-                    IsRewardable = x.IsRewardable,
-                    NomenclatureGroupCode = x.NomenclatureGroupCode
+                    FacetCriteria = x.FacetCriteria is null ? null : _facetGroupCriteriaConverter.Serialize(x.FacetCriteria),
+                    IncludeClassIds = x.IncludeClassIds?.ToArray(),
+                    ExcludeClassIds = x.ExcludeClassIds?.ToArray(),
+                    FacetGroup = new FacetGroup
+                    {
+                        Id = Guid.NewGuid(),
+                        Code = x.CampaignProductCode,
+                        CampaignProductName = x.CampaignProductName,
+                        Name = x.Name,
+                        Description = x.Description,
+                        CreatedAt = utcNow,
+                        UpdatedAt = utcNow,
+                        UnitOfMeasure = x.UnitOfMeasure,
+                        RemainingVolume = null,
+                        IsRewardable = x.IsRewardable,
+                        NomenclatureGroupCode = x.NomenclatureGroupCode,
+                        FacetGroupFacets = []
+                    }
                 }
             ).ToImmutableList();
         }
@@ -67,10 +79,11 @@ public partial class CampaignManager : ICampaignManager
                 {
                     Id = Guid.NewGuid(),
                     CampaignId = campaignId,
-                    CampaignProductCode = x.CampaignProductCode,
+                    Code = x.CampaignProductCode,
+                    Criteria = x.Criteria == null ? null : _additionalCampaignCriteriaConverter.Serialize(x.Criteria),
                     CampaignProductName = x.CampaignProductName,
                     IsAccepted = default,
-                    CreatedAt = utcNow,
+                    CreatedAt = utcNowOffset,
                     UnitOfMeasure = x.UnitOfMeasure!,
                     IsRewardable = x.IsRewardable,
                     Name = x.Name,
@@ -82,12 +95,12 @@ public partial class CampaignManager : ICampaignManager
         {
             // Group campaigns get an extra validation pass against the database before any group
             // rows are created.
-            var validator = new CampaignGroupValidator(null, dbContext);
+            var validator = new CampaignGroupValidator(null, _dbContext);
             await validator.ValidateAndThrowAsync(request);
 
             // Only group items with DeletedAt set are loaded here; they are revived and re-pointed
             // at the new group below instead of being duplicated.
-            var allGroupItems = await dbContext.CampaignGroupItems
+            var allGroupItems = await _dbContext.CampaignGroupItems
                 .Where(x => request.GroupCampaign!.ChildrenCampaignIds.Contains(x.CampaignId) && x.DeletedAt != null)
                 .ToListAsync();
 
@@ -101,13 +114,13 @@ public partial class CampaignManager : ICampaignManager
             {
                 Id = campaignGroupId,
                 CampaignId = campaignId,
-                RestrictionsDefinition = jsonProcessor.Serialize(request.GroupCampaign!.Restrictions),
+                RestrictionsDefinition = _groupCampaignRestrictionsConverter.Serialize(request.GroupCampaign!.Restrictions),
                 CreatedAt = utcNowOffset,
                 UpdatedAt = utcNowOffset,
                 DeletedAt = null
             };
 
-            await dbContext.CampaignGroup.AddAsync(campaignGroup);
+            await _dbContext.CampaignGroups.AddAsync(campaignGroup);
 
             // These rows are tracked by the context, so the changes are saved by SaveChangesAsync
             // without an explicit Update call.
@@ -131,7 +144,7 @@ public partial class CampaignManager : ICampaignManager
                     UpdatedAt = utcNowOffset,
                     DeletedAt = null
                 };
-                await dbContext.CampaignGroupItems.AddAsync(campaignGroupItem);
+                await _dbContext.CampaignGroupItems.AddAsync(campaignGroupItem);
             }
         }
 
@@ -147,7 +160,7 @@ public partial class CampaignManager : ICampaignManager
         // same stored tag. Duplicate names in the request are not removed.
         var formedNames = request.Tags?.Select(x => x.Trim().ToLowerInvariant()).ToImmutableList() ?? ImmutableList<string>.Empty;
         // This query runs synchronously, unlike the other database calls in this method.
-        var existedNames = dbContext.CampaignTags.Where(x => formedNames.Contains(x.Name)).ToImmutableList();
+        var existedNames = _dbContext.CampaignTags.Where(x => formedNames.Contains(x.Name)).ToImmutableList();
 
         List<string> existedTagNames = existedNames.Select(x => x.Name).ToList();
 
@@ -193,9 +206,9 @@ public partial class CampaignManager : ICampaignManager
             Name = request.Name!,
             Description = request.Description!,
             Budget = request.Budget ?? 0,
-            Images = request.Images != null ? jsonProcessor.Serialize(request.Images!) : null,
+            Images = request.Images != null ? _imagesDictionaryConverter.Serialize(request.Images!) : null,
             IsAvailableForAll = request.IsAvailableForAll ?? true,
-            MarkupTags = request.MarkupTags != null ? jsonProcessor.Serialize(request.MarkupTags!.ToDictionary(pair => pair.Key, pair => pair.Value)) : null,
+            MarkupTags = request.MarkupTags != null ? _dictionaryConverter.Serialize(request.MarkupTags!.ToDictionary(pair => pair.Key, pair => pair.Value)) : null,
             OwnerId = request.Owner?.Id,
             BrandId = request.Brand?.Id,
             AdditionalValidators = request.AdditionalValidators?.Cast<Storage.AdditionalCampaignValidator>()?.ToArray()!,
@@ -223,19 +236,21 @@ public partial class CampaignManager : ICampaignManager
                 .Distinct()
                 .ToArray();
 
-            campaign.CampaignMechanics = request.Mechanics.Select(md => new CampaignMechanics
+            campaign.CampaignMechanics = request.Mechanics.Select(md =>
             {
-                CampaignId = campaignId,
-                Type = md.Type!.Value,
-                Attributes = JsonConvert.SerializeObject(md),
-                RewardableProductCodes = md.RewardableProductCodes != null
+                var mechanics = MechanicsDtoToCampaignMechanics(md, rewardableCodes);
+                mechanics.CampaignId = campaignId;
+                mechanics.Type = md.Type!.Value;
+                mechanics.Attributes = JsonConvert.SerializeObject(md);
+                mechanics.RewardableProductCodes = md.RewardableProductCodes != null
                     ? md.RewardableProductCodes
                         .Where(code => rewardableCodes.Contains(code))
                         .Distinct()
                         .ToArray()
-                    : [],
-                RewardRewardingStrategyId = md.RewardRewardingStrategyId,
-                AwardRewardingStrategyId = md.AwardRewardingStrategyId
+                    : [];
+                mechanics.RewardRewardingStrategyId = md.RewardRewardingStrategyId;
+                mechanics.AwardRewardingStrategyId = md.AwardRewardingStrategyId;
+                return mechanics;
             }).ToImmutableArray();
 
             // A null request list stays null, which is kept apart from an empty list.
@@ -271,20 +286,20 @@ public partial class CampaignManager : ICampaignManager
                     CampaignId = campaign.Id
                 };
 
-                await dbContext.CampaignAcceptGroups.AddAsync(acceptGroupEntity);
+                await _dbContext.CampaignAcceptGroups.AddAsync(acceptGroupEntity);
             }
         }
 
         // All new entities are added first and written by a single SaveChangesAsync, so a failure
         // at 258 leaves none of them stored.
-        await dbContext.FacetGroups.AddRangeAsync(facetGroups);
-        await dbContext.CampaignAdditionalGroups.AddRangeAsync(additionalGroups);
-        await dbContext.PublisherCampaigns.AddRangeAsync(publishers);
-        await dbContext.Campaigns.AddAsync(campaign);
-        await dbContext.CampaignTags.AddRangeAsync(tags);
-        await dbContext.CampaignCampaignTags.AddRangeAsync(campaignTags);
+        await _dbContext.CampaignFacetGroups.AddRangeAsync(facetGroups);
+        await _dbContext.CampaignAdditionalGroups.AddRangeAsync(additionalGroups);
+        await _dbContext.PublisherCampaigns.AddRangeAsync(publishers);
+        await _dbContext.Campaigns.AddAsync(campaign);
+        await _dbContext.CampaignTags.AddRangeAsync(tags);
+        await _dbContext.CampaignCampaignTags.AddRangeAsync(campaignTags);
 
-        await dbContext.SaveChangesAsync();
+        await _dbContext.SaveChangesAsync();
 
         // Change events are published only after the save succeeds, so consumers never see a facet
         // group version that was not stored.

@@ -1,9 +1,7 @@
 using Campaign.Management.Campaigns.Calculations;
-using Campaign.Management.Campaigns.Calculations.Dto;
 using Campaign.Management.Campaigns.Dto;
 using Campaign.Management.Campaigns.GeoFilters;
 using Campaign.Management.Campaigns.GeoFilters.Dto;
-using Campaign.Management.GeoObjects.Services;
 using Campaign.Management.Retailers;
 using Campaign.Storage;
 using Core.Contracts.Http;
@@ -28,7 +26,7 @@ using System.Threading.Tasks;
 
 namespace Campaign.Management.Campaigns
 {
-	public partial class CampaignManager(ICampaignRepository campaignRepository, ICampaignMechanicsCalculator campaignMechanicsCalculator, ICampaignGeoFiltersCalculator campaignGeoFiltersCalculator, ICampaignSaver campaignSaver, IGeoService geoService, ILogger<CampaignManager> logger, GeoObjectDbContext dbContext) : ICampaignManager
+	public partial class CampaignManager : ICampaignManager
 	{
 		public async IAsyncEnumerable<CampaignIdCodesOutputDto> GetCampaignsIdCodes(GetIdsAndCodesRequest request, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
 		{
@@ -66,16 +64,6 @@ namespace Campaign.Management.Campaigns
 			}
 		}
 
-		public async Task<PageableReadOnlyCollection<CampaignOutputDto>> GetPage(GetCampaignsPageRequest request, CancellationToken ct)
-		{
-			var campaignPage = await campaignRepository.GetPage(request, ct);
-			return new PageableReadOnlyCollection<CampaignOutputDto>(
-				campaignPage.Items.Select(i => GetOutputCampaign(i, true)),
-				campaignPage.CurrentPage,
-				campaignPage.PagedCount
-			);
-		}
-
 		public async Task<CampaignOutputDto> AddCampaign(CampaignInputDto input, CancellationToken ct)
 		{
 			return await UpsertCampaign(input, ct);
@@ -94,11 +82,11 @@ namespace Campaign.Management.Campaigns
 				// is included twice with the same filter; EF Core requires the filter to be
 				// identical each time the same navigation is included.
 				var campaign = await campaignRepository.Campaigns
-									.Include(m => m.CampaignMechanics.Where(e => !e.TimeDeleted.HasValue))
-									.ThenInclude(cm => cm.FilterMechanicsGeoObjects.Where(e => !e.TimeDeleted.HasValue))
-									.Include(m => m.CampaignMechanics.Where(e => !e.TimeDeleted.HasValue))
-									.ThenInclude(cm => cm.FilterMechanicsRetailers.Where(e => !e.TimeDeleted.HasValue))
-									.Include(m => m.CampaignsHashGroups.Where(e => !e.TimeDeleted.HasValue))
+									.Include(m => m.CampaignMechanics.Where(e => !e.DeletedAt.HasValue))
+									.ThenInclude(cm => cm.FilterMechanicsGeoObjects.Where(e => !e.DeletedAt.HasValue))
+									.Include(m => m.CampaignMechanics.Where(e => !e.DeletedAt.HasValue))
+									.ThenInclude(cm => cm.FilterMechanicsRetailers.Where(e => !e.DeletedAt.HasValue))
+									.Include(m => m.CampaignsHashGroups.Where(e => !e.DeletedAt.HasValue))
 									.FindByGuid(inputPatch.Id, ct);
 
 				// A null field leaves the stored value as it is; an empty collection replaces it
@@ -228,13 +216,13 @@ namespace Campaign.Management.Campaigns
 
 		public async Task<CampaignOutputDto> SetStateById(Guid id, CampaignState state, CancellationToken ct)
 		{
-			var strategy = dbContext.Database.CreateExecutionStrategy();
+			var strategy = _dbContext.Database.CreateExecutionStrategy();
 			// EF Core execution strategies do not allow a user-started transaction outside them,
 			// so the transaction is begun inside the delegate. A retry then reruns the whole
 			// block: it opens a new transaction, reloads the campaign and sets the state again.
 			var campaignDto = await strategy.ExecuteAsync(async cancellationToken =>
 			{
-				await using var transaction = await dbContext.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+				await using var transaction = await _dbContext.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
 
 				var campaign = await campaignRepository.GetCampaignById(id, cancellationToken);
 				campaign.CurrentState = state;
@@ -261,7 +249,7 @@ namespace Campaign.Management.Campaigns
 			// and do not block.
 			await Task.WhenAll(campaignMechanicsTask, campaignGeoFiltersTask);
 			await campaignSaver.Save(campaignMechanicsTask.Result, campaignGeoFiltersTask.Result, input, ct, campaignId);
-			logger.LogInformation("Запись ({0}) завершена за {1}", JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
+			_logger.LogInformation("Запись ({0}) завершена за {1}", JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
 			Campaign.Storage.Campaign campaign;
 			// A new campaign's id is not known here, so it is read back by its code.
 			if (campaignId == null)
@@ -272,7 +260,7 @@ namespace Campaign.Management.Campaigns
 			{
 				campaign = await campaignRepository.GetCampaignById(campaignId.Value, ct);
 			}
-			logger.LogInformation("Чтение кампании по коду {Code} {1} за {2}", input.Code, JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
+			_logger.LogInformation("Чтение кампании по коду {Code} {1} за {2}", input.Code, JsonConvert.SerializeObject(input, JsonSetting.JsonSerializerSettings), sw.Elapsed);
 
 			return GetOutputCampaign(campaign, true);
 		}
@@ -300,6 +288,66 @@ namespace Campaign.Management.Campaigns
 		public async Task<Campaign.Storage.Campaign?> GetCampaignByCode(string code, CancellationToken ct)
 		{
 			return await campaignRepository.GetCampaignByCode(code, ct);
+		}
+
+		private CampaignOutputDto GetOutputCampaign(Campaign.Storage.Campaign campaign, bool full)
+		{
+			return full ? CampaignStorageEntityToDto(campaign) : CampaignStorageEntityToHeadDto(campaign);
+		}
+
+		private static IEnumerable<CampaignGeoFilterInput> MapToFilters(CampaignInputDto input)
+		{
+			return (input.MechanicsFilters ?? [])
+				.Select(f => new CampaignGeoFilterInput(f.MechanicCode, f.FilterGeometry, f.FilterRetailers ?? []));
+		}
+
+		// Returns a carrier of the filter rows and the hash group, joined to the stored mechanic by code in the saver.
+		// Ids stay empty, so the rows are inserted as new ones.
+		private static CampaignMechanics MapMechanicsGeoObjectFilter(CampaignGeoFiltersHashes hashes, CampaignGeoFilterInput filter)
+		{
+			var utcNow = DateTime.UtcNow;
+			return new CampaignMechanics
+			{
+				Code = filter.MechanicCode,
+				FilterMechanicsGeoObjects = filter.Geometry?
+					.Select(f => new FilterMechanicsGeoObject
+					{
+						Geometry = JsonConvert.SerializeObject(f, JsonSetting.JsonSerializerSettings),
+						CreatedAt = utcNow
+					})
+					.ToList() ?? [],
+				FilterMechanicsRetailers = filter.Retailers
+					.Select(r => new FilterMechanicsRetailer
+					{
+						RetailersFilterType = (RetailersFilterType)r.FilterType,
+						ListContent = r.ListContent,
+						CreatedAt = utcNow
+					})
+					.ToList(),
+				HashGroup = hashes.HashValues.Length == 0
+					? null
+					: new CampaignsHashGroup
+					{
+						HashValues = hashes.HashValues,
+						NonFixedSizeHashValuesCount = hashes.NonFixedSizeHashValuesCount,
+						CreatedAt = utcNow
+					}
+			};
+		}
+
+		// Null when the mechanic has no geo filter rows, so "no geo restriction" differs from an empty collection.
+		private static FeatureCollection? GetFeatureCollectionFromCampaignMechanicGeometry(CampaignMechanics cm)
+		{
+			if (cm.FilterMechanicsGeoObjects is not { Count: > 0 })
+			{
+				return null;
+			}
+			var featureCollection = new FeatureCollection();
+			foreach (var geoObject in cm.FilterMechanicsGeoObjects)
+			{
+				featureCollection.Add(JsonConvert.DeserializeObject<IFeature>(geoObject.Geometry, JsonSetting.JsonSerializerSettings));
+			}
+			return featureCollection;
 		}
 	}
 }

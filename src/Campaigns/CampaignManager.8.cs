@@ -4,8 +4,6 @@ using Core.Contracts.Exceptions.Factory;
 using Core.Contracts.Exceptions.Types;
 using Core.Contracts.Http;
 using Campaign.Contracts;
-using Campaign.Management.Campaigns.ValidateAdsGroups;
-using Campaign.Management.Campaigns.ValidatePublishersTraffic;
 using Campaign.Management.Campaigns.Validation;
 using Campaign.Management.Campaigns.ValidateRetailersGroups;
 using Campaign.Management.Contracts;
@@ -39,7 +37,7 @@ public partial class CampaignManager : ICampaignManager
         await _mediator.Send(new ValidateRetailersGroups.Command(
             request.IncludeRetailersGroupsIds, request.ExcludeRetailersGroupsIds));
         
-        var campaigns = await _context.Campaigns.NotDeleted()
+        var campaigns = await _dbContext.Campaigns.NotDeleted()
             .Where(o => ids.Contains(o.Id))
             .Include(o => o.PublisherCampaigns)
             .Include(o => o.CampaignCampaignTags).ThenInclude(cct => cct.Tag)
@@ -56,7 +54,7 @@ public partial class CampaignManager : ICampaignManager
         {
             // The scope is opened before any field changes, so the audit can compare old and new
             // state. It is disposed at the end of each iteration.
-            using var scope = _auditor.GetScope(campaign);
+            using var scope = _campaignAudit.GetScope(campaign);
             var hasChanges = false;
 
             if (request.PublisherIds != null)
@@ -65,7 +63,7 @@ public partial class CampaignManager : ICampaignManager
                 {
                     case CampaignPublishersUpdateMode.Default:
                         foreach (var campaignPublisher in campaign.PublisherCampaigns.Where(o =>
-                                     request.PublisherIds.Contains(o.PublisherId) && o.DeletedAt == null))
+                                     !request.PublisherIds.Contains(o.PublisherId) && o.DeletedAt == null))
                         {
                             campaignPublisher.DeletedAt = now;
                             hasChanges = true;
@@ -76,7 +74,7 @@ public partial class CampaignManager : ICampaignManager
                         foreach (var requestPublisherId in request.PublisherIds.Where(requestPublisherId =>
                                      campaign.PublisherCampaigns.All(o => o.PublisherId != requestPublisherId)))
                         {
-                            await _context.PublisherCampaigns.AddAsync(new PublisherCampaign
+                            await _dbContext.PublisherCampaigns.AddAsync(new PublisherCampaign
                             {
                                 CampaignId = campaign.Id,
                                 PublisherId = requestPublisherId,
@@ -103,7 +101,7 @@ public partial class CampaignManager : ICampaignManager
 
                             if (campaignPublisher == null)
                             {
-                                await _context.PublisherCampaigns.AddAsync(new PublisherCampaign
+                                await _dbContext.PublisherCampaigns.AddAsync(new PublisherCampaign
                                 {
                                     Id = Guid.NewGuid(),
                                     CampaignId = campaign.Id,
@@ -250,7 +248,7 @@ public partial class CampaignManager : ICampaignManager
                 campaign.UpdatedAt = DateTime.UtcNow;
                 try
                 {
-                    await _context.SaveChangesAsync();
+                    await _dbContext.SaveChangesAsync();
 
                     // Counted only after the database save succeeds. The audit is written after
                     // it, so a failed save is neither counted nor audited.

@@ -1,5 +1,4 @@
 using Campaign.Contracts;
-using Campaign.Contracts.Mechanics;
 using Campaign.Management.Campaigns.Mechanics;
 using Campaign.Management.Campaigns.Validation;
 using Campaign.Management.Mapping;
@@ -34,7 +33,7 @@ public partial class CampaignManager : ICampaignManager
 		var facetGroupChanges = new List<(FacetGroupVersion From, FacetGroupVersion? To)>();
 
 		// Валидация внешних зависимостей
-		await sender.Send(new ValidateRetailersGroups.Command(request.IncludeRetailersGroupsIds, request.ExcludeRetailersGroupsIds));
+		await _mediator.Send(new ValidateRetailersGroups.Command(request.IncludeRetailersGroupsIds, request.ExcludeRetailersGroupsIds));
 
 		var campaign = await GetQueryableForCampaign()
 			.Include(x => x.CampaignFacetGroups).ThenInclude(x => x.FacetGroup).ThenInclude(x => x.FacetGroupFacets)
@@ -49,7 +48,7 @@ public partial class CampaignManager : ICampaignManager
 
 		// The audit scope is opened on the loaded entity before any change, so it records the
 		// state before the update. It is saved only after SaveChangesAsync succeeds.
-		using var scope = auditScopeFactory.GetScope(campaign);
+		using var scope = _campaignAudit.GetScope(campaign);
 
 		if (request.PublisherIds is not null)
 		{
@@ -63,7 +62,7 @@ public partial class CampaignManager : ICampaignManager
 				.Except(campaign.PublisherCampaigns.Where(x => x.DeletedAt is null).Select(x => x.PublisherId))
 				.Select(pId => new PublisherCampaign { CampaignId = campaignId, PublisherId = pId, CreatedAt = utcNow, UpdatedAt = utcNow });
 
-			dbContext.PublisherCampaigns.AddRange(toAdd);
+			_dbContext.PublisherCampaigns.AddRange(toAdd);
 		}
 
 		// Partner campaigns skip product groups, group items, add-ons, mechanics and the OnlyFor
@@ -75,7 +74,7 @@ public partial class CampaignManager : ICampaignManager
 			{
 				foreach (var facetGroup in request.FacetGroups.Items)
 				{
-					await facetGroupValidator.ValidateAndThrowAsync(facetGroup);
+					await _brandValidator.ValidateAndThrowAsync(facetGroup);
 				}
 
 				var codes = request.FacetGroups.Items.Select(x => x.Code).ToImmutableList();
@@ -121,7 +120,7 @@ public partial class CampaignManager : ICampaignManager
 
 					existingCampaignFacetGroup.FacetGroup.Name = dto.Name ?? existingCampaignFacetGroup.FacetGroup.Name;
 					existingCampaignFacetGroup.FacetGroup.Description = dto.Description ?? existingCampaignFacetGroup.FacetGroup.Description;
-					existingCampaignFacetGroup.FacetCriteria = dto.FacetCriteria is not null ? facetCriteriaConverter.Serialize(dto.FacetCriteria) : null;
+					existingCampaignFacetGroup.FacetCriteria = dto.FacetCriteria is not null ? _facetGroupCriteriaConverter.Serialize(dto.FacetCriteria) : null;
 					existingCampaignFacetGroup.IncludeClassIds = dto.IncludeClassIds?.ToArray();
 					existingCampaignFacetGroup.ExcludeClassIds = dto.ExcludeClassIds?.ToArray();
 
@@ -138,11 +137,11 @@ public partial class CampaignManager : ICampaignManager
 				seenCodes.Clear();
 			}
 
-			if (request.GroupCampaign is not null && campaign.ObjectType == CampaignObjectType.Group)
+			if (request.GroupCampaign is not null && campaign.ObjectType == CampaignObjectType.GroupCampaign)
 			{
-				await new CampaignGroupValidator(campaignId, dbContext).ValidateAndThrowAsync(request);
+				await new CampaignGroupValidator(campaignId, _dbContext).ValidateAndThrowAsync(request);
 
-				campaign.CampaignGroup.RestrictionsDefinition = groupRestrictionsConverter.Serialize(request.GroupCampaign.Restrictions);
+				campaign.CampaignGroup.RestrictionsDefinition = _groupCampaignRestrictionsConverter.Serialize(request.GroupCampaign.Restrictions);
 				campaign.CampaignGroup.UpdatedAt = utcNowOffset;
 
 				var newChildCampaignIds = request.GroupCampaign.ChildrenCampaignIds;
@@ -180,7 +179,7 @@ public partial class CampaignManager : ICampaignManager
 				{
 					toAdd.Add(new CampaignGroupItem
 					{
-						CampaignGroupId = campaignId,
+						CampaignGroupId = campaign.CampaignGroup.Id,
 						CampaignId = newChildCampaignId,
 						CreatedAt = utcNowOffset,
 						UpdatedAt = utcNowOffset,
@@ -188,10 +187,10 @@ public partial class CampaignManager : ICampaignManager
 					});
 				}
 
-				await dbContext.CampaignGroupItems.AddRangeAsync(toAdd);
+				await _dbContext.CampaignGroupItems.AddRangeAsync(toAdd);
 			}
 
-			if (request.AdditionalCampaignGroups is not null && campaign.ObjectType == CampaignObjectType.Additional)
+			if (request.AdditionalCampaignGroups is not null && campaign.ObjectType == CampaignObjectType.AdditionalCampaign)
 			{
 				var codes = request.AdditionalCampaignGroups.Items.Select(x => x.Id).ToImmutableList();
 				var seenIds = new List<Guid>();
@@ -214,7 +213,7 @@ public partial class CampaignManager : ICampaignManager
 
 					existingGroup.Code = dto.CampaignProductCode;
 					existingGroup.UpdatedAt = utcNowOffset;
-					existingGroup.Criteria = dto.Criteria is null ? null : additionalGroupCriteriaConverter.Serialize(dto.Criteria);
+					existingGroup.Criteria = dto.Criteria is null ? null : _additionalCampaignCriteriaConverter.Serialize(dto.Criteria);
 
 					seenIds.Add(existingGroup.Id);
 				}
@@ -226,12 +225,12 @@ public partial class CampaignManager : ICampaignManager
 						Id = Guid.NewGuid(),
 						CampaignId = campaign.Id,
 						Code = dto.CampaignProductCode,
-						Criteria = dto.Criteria is null ? null : additionalGroupCriteriaConverter.Serialize(dto.Criteria),
+						Criteria = dto.Criteria is null ? null : _additionalCampaignCriteriaConverter.Serialize(dto.Criteria),
 						CreatedAt = utcNowOffset,
 						UpdatedAt = utcNowOffset,
 						DeletedAt = null,
 					};
-					await dbContext.CampaignAdditionalGroups.AddAsync(additionalGroup);
+					await _dbContext.CampaignAdditionalGroups.AddAsync(additionalGroup);
 				}
 			}
 
@@ -253,7 +252,7 @@ public partial class CampaignManager : ICampaignManager
 				{
 					// Passing the string "null" makes the converter return null when there is no
 					// Stage mechanics. The ?? then falls back to an empty definition.
-					var oldMechanics = mechanicsDefinitionConverter.Deserialize(campaign.CampaignMechanics?.Where(x => x.Type == CampaignMechanicsType.Stage).FirstOrDefault()?.Definition ?? "null")
+					var oldMechanics = _mechanicsDefinitionConverter.Deserialize(campaign.CampaignMechanics?.Where(x => x.Type == MechanicsType.Stage).FirstOrDefault()?.Definition ?? "null")
 						?? new Campaign.Management.Campaigns.Mechanics.MechanicsDefinition { RewardableCampaignProductCodes = ImmutableArray<string>.Empty };
 					rewardableFacetGroupCodes = oldMechanics.RewardableCampaignProductCodes?.ToImmutableArray() ?? [];
 				}
@@ -274,7 +273,7 @@ public partial class CampaignManager : ICampaignManager
 						throw new NotSupportedException("Campaign mechanics definition version is unknown.");
 					}
 
-					var mechanicsDefinition = mechanicsDefinitionConverter.Deserialize(cm.Definition);
+					var mechanicsDefinition = _mechanicsDefinitionConverter.Deserialize(cm.Definition);
 
 					// For these fields, null in the request keeps the stored value. Stages are
 					// replaced as a whole. Constraints are merged field by field.
@@ -336,41 +335,17 @@ public partial class CampaignManager : ICampaignManager
 						mechanicsDefinition.RewardableCampaignProductCodes = rewardableFacetGroupCodes.ToImmutableArray();
 					}
 
-					cm.Definition = mechanicsDefinitionConverter.Serialize(mechanicsDefinition);
+					cm.Definition = _mechanicsDefinitionConverter.Serialize(mechanicsDefinition);
 					cm.UpdatedAt = utcNow;
 				}
 
-				var additionalMechanics = request.Mechanics.Where(x => x.Id == Guid.Empty).Select(dto => new CampaignMechanics
+				var additionalMechanics = request.Mechanics.Where(x => x.Id == Guid.Empty).Select(dto =>
 				{
-					CampaignId = campaign.Id,
-					Definition = mechanicsDefinitionConverter.Serialize(new Campaign.Management.Campaigns.Mechanics.MechanicsDefinition
-					{
-						Type = dto.Type,
-						RewardRoundingStrategy = dto.RewardRoundingStrategy,
-						StageGoalType = dto.StageGoalType,
-						StageRewardType = dto.StageRewardType,
-						Stages = [.. dto.Stages.Select(x => x.ToModel())],
-						Constraints = dto.Constraints is null ? null : new MechanicsDefinitionConstraints
-						{
-							MinPrice = dto.Constraints.MinPrice,
-							MinAmountForProgress = dto.Constraints.MinAmountForProgress,
-							MaxAmount = dto.Constraints.MaxAmount,
-							MaxAmountForProgress = dto.Constraints.MaxAmountForProgress,
-							MaxTrackReward = dto.Constraints.MaxTrackReward,
-							MaxTracksCount = dto.Constraints.MaxTracksCount,
-							MaxConsiderableAmountForReceipt = dto.Constraints.MaxConsiderableAmountForReceipt,
-							MaxConsiderableProgressAmountForReceipt = dto.Constraints.MaxConsiderableProgressAmountForReceipt,
-							MaxConsiderableObjectsCountForReceipt = dto.Constraints.MaxConsiderableObjectsCountForReceipt,
-							MaxConsiderableProgressObjectsCountForReceipt = dto.Constraints.MaxConsiderableProgressObjectsCountForReceipt,
-							MaxRewardForOneBuyerAddress = dto.Constraints.MaxRewardForOneBuyerAddress,
-							MaxTracksCountForPeriod = dto.Constraints.MaxTracksCountForPeriod,
-						},
-						RewardableCampaignProductCodes = [.. rewardableFacetGroupCodes],
-					}),
-					CreatedAt = utcNow,
-					UpdatedAt = utcNow,
+					var mechanics = MechanicsDtoToCampaignMechanics(dto, rewardableFacetGroupCodes);
+					mechanics.CampaignId = campaign.Id;
+					return mechanics;
 				}).ToImmutableArray();
-				await dbContext.CampaignMechanics.AddRangeAsync(additionalMechanics);
+				await _dbContext.CampaignMechanics.AddRangeAsync(additionalMechanics);
 			}
 
 			// A null list clears all links, while a list marks the missing ones as deleted.
@@ -468,7 +443,7 @@ public partial class CampaignManager : ICampaignManager
 			{
 				if (group.AcceptGroupId != request.AcceptGroup.Id)
 				{
-					dbContext.CampaignAcceptGroups.Remove(group);
+					_dbContext.CampaignAcceptGroups.Remove(group);
 					isChanged = true;
 				}
 			}
@@ -486,7 +461,7 @@ public partial class CampaignManager : ICampaignManager
 					AcceptGroupId = request.AcceptGroup.Id,
 					CampaignId = campaign.Id
 				};
-				dbContext.CampaignAcceptGroups.Add(campaignAccepted);
+				_dbContext.CampaignAcceptGroups.Add(campaignAccepted);
 			}
 		}
 
@@ -502,7 +477,7 @@ public partial class CampaignManager : ICampaignManager
 				campaign.CampaignCampaignTags.Remove(deletedEntity);
 			}
 
-			dbContext.CampaignCampaignTags.RemoveRange(deletedEntities);
+			_dbContext.CampaignCampaignTags.RemoveRange(deletedEntities);
 
 			// Names that are already linked are removed from the list, so that only new names
 			// remain to be linked or created.
@@ -511,7 +486,7 @@ public partial class CampaignManager : ICampaignManager
 				editedTagsNames.Remove(remainEntity.Tag.Name);
 			}
 
-			var existingCampaignTagsQuery = await dbContext.CampaignTags
+			var existingCampaignTagsQuery = await _dbContext.CampaignTags
 				.Where(x => editedTagsNames.Contains(x.Name))
 				.ToListAsync();
 
@@ -520,9 +495,9 @@ public partial class CampaignManager : ICampaignManager
 			if (existingCampaignTagsQuery.Empty())
 			{
 				var campaignTags = CreateCampaignTags(editedTagsNames);
-				dbContext.CampaignTags.AddRange(campaignTags);
+				_dbContext.CampaignTags.AddRange(campaignTags);
 				var campaignCampaignTags = CreateCampaignCampaignTags(campaignTags, campaignId);
-				dbContext.CampaignCampaignTags.AddRange(campaignCampaignTags);
+				_dbContext.CampaignCampaignTags.AddRange(campaignCampaignTags);
 			}
 			else
 			{
@@ -533,14 +508,14 @@ public partial class CampaignManager : ICampaignManager
 					// must be created as new tags.
 					editedTagsNames.Remove(cct.Tag.Name);
 				}
-				dbContext.CampaignCampaignTags.AddRange(campaignCampaignTags);
+				_dbContext.CampaignCampaignTags.AddRange(campaignCampaignTags);
 
 				if (editedTagsNames.Any())
 				{
 					var campaignTags = CreateCampaignTags(editedTagsNames);
-					dbContext.CampaignTags.AddRange(campaignTags);
+					_dbContext.CampaignTags.AddRange(campaignTags);
 					var newCampaignCampaignTags = CreateCampaignCampaignTags(campaignTags, campaignId);
-					dbContext.CampaignCampaignTags.AddRange(newCampaignCampaignTags);
+					_dbContext.CampaignCampaignTags.AddRange(newCampaignCampaignTags);
 				}
 			}
 		}
@@ -557,10 +532,10 @@ public partial class CampaignManager : ICampaignManager
 		campaign.Budget = request.Budget ?? campaign.Budget;
 		// Unlike most fields here, a null Images, OnlyForInns, ExceptForInns, Brand or Owner
 		// clears the stored value instead of keeping it.
-		campaign.Images = request.Images is not null ? imagesConverter.Serialize(request.Images) : null;
+		campaign.Images = request.Images is not null ? _imagesDictionaryConverter.Serialize(request.Images) : null;
 		campaign.IsAvailableForAll = request.IsAvailableForAll ?? campaign.IsAvailableForAll;
 		campaign.MarkupTags = request.MarkupTags is not null
-			? markupTagsConverter.Serialize(request.MarkupTags.ToDictionary(x => x.Key, x => x.Value))
+			? _dictionaryConverter.Serialize(request.MarkupTags.ToDictionary(x => x.Key, x => x.Value))
 			: campaign.MarkupTags;
 		campaign.OnlyForInns = request.OnlyForInns?.ToArray();
 		campaign.ExceptForInns = request.ExceptForInns?.ToArray();
@@ -592,9 +567,9 @@ public partial class CampaignManager : ICampaignManager
 
 		// The output is built and validated before SaveChangesAsync, so a campaign that fails
 		// validation throws here and nothing is written.
-		await campaignOutputValidator.ValidateAndThrowAsync(output);
+		await _outputDtoValidator.ValidateAndThrowAsync(output);
 
-		await dbContext.SaveChangesAsync();
+		await _dbContext.SaveChangesAsync();
 
 		await scope.SaveAsync();
 
@@ -619,7 +594,7 @@ public partial class CampaignManager : ICampaignManager
 				CampaignId = campaign.Id,
 				CreatedAt = utcNow,
 				UpdatedAt = utcNow,
-				FacetCriteria = f.FacetCriteria is null ? null : facetCriteriaConverter.Serialize(f.FacetCriteria),
+				FacetCriteria = f.FacetCriteria is null ? null : _facetGroupCriteriaConverter.Serialize(f.FacetCriteria),
 				IncludeClassIds = f.IncludeClassIds?.ToArray(),
 				ExcludeClassIds = f.ExcludeClassIds?.ToArray(),
 				FacetGroup = new()

@@ -1,6 +1,8 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using Campaign.Contracts;
+using Campaign.Management.Campaigns.Calculations;
+using Campaign.Management.Campaigns.GeoFilters;
 using Campaign.Storage;
 using Core.Contracts.Http;
 using Core.RabbitMqTransport;
@@ -39,7 +41,11 @@ public partial class CampaignManager
         CampaignEntityAudit campaignAudit,
         ILogger<CampaignManager> logger,
         IJsonObjectConverter<GroupCampaignRestrictions>
-            groupCampaignRestrictionsConverter
+            groupCampaignRestrictionsConverter,
+        ICampaignRepository campaignRepository,
+        ICampaignMechanicsCalculator campaignMechanicsCalculator,
+        ICampaignGeoFiltersCalculator campaignGeoFiltersCalculator,
+        ICampaignSaver campaignSaver
     )
     {
         _mediator                       = mediator;
@@ -58,6 +64,10 @@ public partial class CampaignManager
         _campaignAudit                  = campaignAudit;
         _logger                         = logger;
         _groupCampaignRestrictionsConverter = groupCampaignRestrictionsConverter;
+        this.campaignRepository         = campaignRepository;
+        this.campaignMechanicsCalculator = campaignMechanicsCalculator;
+        this.campaignGeoFiltersCalculator = campaignGeoFiltersCalculator;
+        this.campaignSaver              = campaignSaver;
     }
 
     public async Task<CampaignOutputDto?> Get(Guid campaignId)
@@ -256,14 +266,14 @@ public partial class CampaignManager
             CancellationToken       ct = default)
     {
         var query = QueryCampaigns();
-        var pageCollection = await query.ToPageAsync(request.Pagination, ct);
+        var pageCollection = await query.ToPageableReadOnlyCollectionAsync(request, ct);
 
-        var campaignsDtos = pageCollection.Collection
+        var campaignsDtos = pageCollection.Items
             .Select(CampaignStorageEntityToDto)
             .ToImmutableArray();
 
         await _kktListNameEnricher.Enrich(campaignsDtos);
-        return pageCollection.WithCollection(campaignsDtos);
+        return new PageableReadOnlyCollection<CampaignOutputDto> { TotalCount = pageCollection.TotalCount, Items = campaignsDtos };
     }
 
     /// <summary>
@@ -291,7 +301,7 @@ public partial class CampaignManager
         CampaignsCursor? forwardCursor = null;
         if (pageCollection.Count() > pageSize)
         {
-            var campaign = pageCollection.Last();
+            var campaign = pageCollection[pageSize - 1];
             var lastId = campaign.Id;
             forwardCursor = new CampaignsCursor(lastId);
         }
@@ -324,64 +334,6 @@ public partial class CampaignManager
                          .Include(x => x.CampaignAdditionalGroups)
                          .AsNoTracking()
                          .AsQueryable();
-    }
-
-    /// <summary>
-    /// Validation, the dependency check and the mechanics conversion all happen before anything is
-    /// added to the context. A failure in any of them throws with nothing written.
-    /// </summary>
-    public async Task<CampaignOutputDto> Create(CampaignDto request)
-    {
-        using var logScope = _logger.BeginScopeWith(("CampaignCreate", request));
-
-        await _dtoValidator.ValidateAndThrowAsync(request);
-        await CheckDependenciesExistStorage(request);
-
-        var mechanicsDefinition =
-            request.CampaignMechanics.ToDefinitionOrThrow(
-                _mechanicsDefinitionConverter.ConvertDefault);
-
-        var id = Guid.NewGuid();
-
-        // The cache is filled before the storage entity is built from the same facet groups.
-        await RemoteOperationsCache.InitializeCache(request.FacetGroups,
-            _facetGroupCriteriaConverter, _mediator);
-
-        var campaignStorage =
-            await CreateCampaignStorageEntity(request, id);
-        _dbContext.Campaigns.Add(campaignStorage);
-        
-        // A referenced KKT list that does not exist yet is created with Number 1. It is saved in
-        // the same SaveChangesAsync as the campaign, so the campaign's KktListId points at a
-        // stored row.
-        if (campaignStorage.KktListId is not null)
-        {
-            var kktlist =
-                await _dbContext.KktLists.SingleOrDefaultAsync(
-                    k => k.Id == campaignStorage.KktListId.Value);
-            if (kktlist is null)
-            {
-                kktlist = new KktList()
-                          {
-                              Id        = campaignStorage.KktListId.Value,
-                              CreatedAt = DateTime.UtcNow,
-                              Number    = 1
-                          };
-                _dbContext.KktLists.Add(kktlist);
-            }
-        }
-
-        await _kktListNameEnricher.Enrich(new[] { request });
-
-        // Audit initialisation and output validation both run after this commit. If either throws,
-        // the campaign is already stored.
-        await _dbContext.SaveChangesAsync();
-
-        await _campaignAudit.Initialize(campaignStorage);
-        var result = CampaignStorageEntityToDto(campaignStorage);
-        _outputDtoValidator.ValidateAndThrow(result);
-
-        return result;
     }
 
     /// <summary>
@@ -421,27 +373,12 @@ public partial class CampaignManager
                                             ids.Distinct().Count());
     }
 
-    public async Task<CampaignOutputDto> Update(Guid campaignId,
-                                                CampaignDto request)
-    {
-        using var logScope = _logger.BeginScopeWith(
-            ("CampaignUpdate", request));
-        await _dtoValidator.ValidateAndThrowAsync(request);
-
-        var campaignStorage = await UpdateCampaignEntity(campaignId, request);
-
-        await _kktListNameEnricher.Enrich(new[] { request });
-
-        // DbSet.Update marks the entity and the graph reachable from it for writing, whatever the
-        // tracker already knew about them.
-        _dbContext.Campaigns.Update(campaignStorage);
-        await _dbContext.SaveChangesAsync();
-
-        // The audit entry is written only after the save has succeeded.
-        await _campaignAudit.Change(campaignStorage);
-
-        return CampaignStorageEntityToDto(campaignStorage);
-    }
+    /// <summary>
+    /// Applies the request to the tracked campaigns through MassUpdateAsync (CampaignManager.8.cs).
+    /// </summary>
+    private Task ModifyCampaignEntitiesAsync(
+        IEnumerable<Campaign.Storage.Campaign> campaigns, CampaignMassUpdateRequest request)
+        => MassUpdateAsync(campaigns.Select(c => c.Id).ToArray(), request);
 
     /// <summary>
     /// Each name yields a new tag with a fresh Id. Repeated names give separate tags, and existing
@@ -562,4 +499,10 @@ public partial class CampaignManager
     private readonly ILogger<CampaignManager> _logger;
     private readonly IJsonObjectConverter<GroupCampaignRestrictions>
         _groupCampaignRestrictionsConverter;
+
+    // Read by CampaignManager.6.cs under these names.
+    private readonly ICampaignRepository campaignRepository;
+    private readonly ICampaignMechanicsCalculator campaignMechanicsCalculator;
+    private readonly ICampaignGeoFiltersCalculator campaignGeoFiltersCalculator;
+    private readonly ICampaignSaver campaignSaver;
 }

@@ -1,3 +1,5 @@
+using Campaign.Storage;
+
 namespace Campaign.Management.Campaigns;
 
 /// <summary>
@@ -38,4 +40,14 @@ public class CampaignMassUpdateRequest
     public IReadOnlyCollection<Guid> IncludeRetailersGroupsIds { get; set; }
     
     public IReadOnlyCollection<Guid> ExcludeRetailersGroupsIds { get; set; }
+
+    public string Name { get; set; }
+    public string? DetailedDescription { get; set; }
+    public int? Priority { get; set; }
+    public TimeSpan? RewardDelayInterval { get; set; }
+
+    /// <summary>
+    /// The request carries no facet-group data, so it never changes a facet group.
+    /// </summary>
+    public bool IsFacetGroupChanged() => false;
 }

@@ -17,4 +17,9 @@ public class CampaignOutputDto : CampaignDto
     public IdNameDto Owner { get; set; }
 
     public IdNameDto Brand { get; set; }
+
+    public DateTime LastModified { get; set; }
+    public int? ParticipantsCount { get; set; }
+    public bool PersonalDataConsentRequired { get; set; }
+    public string? PersonalDataOfferText { get; set; }
 }

@@ -113,7 +113,7 @@ public class CampaignOwnersManager : ICampaignOwnersManager
 
     public async Task<CampaignOwner> Create(CreateOrUpdateCampaignOwnerRequest request)
     {
-        await _createCampaignOwnerRequestValidator.ValidateAsync(request);
+        await _createCampaignOwnerRequestValidator.ValidateAndThrowAsync(request);
 
         // The name is stored trimmed, so " Acme " is saved as "Acme". The Id is read only after
         // SaveChangesAsync.

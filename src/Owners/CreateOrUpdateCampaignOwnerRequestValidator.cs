@@ -18,7 +18,7 @@ public class
     {
         // Name must be non-empty, and its trimmed value must not equal the name of any owner not
         // marked deleted. Otherwise validation fails with "duplicate".
-        RuleFor(o => o.Name)
+        RuleFor(o => o.Name).Cascade(CascadeMode.Stop)
             .NotEmpty()
             .MustAsync(async (o, ct) =>
             {

@@ -8,7 +8,7 @@ namespace Campaign.Management.Owners;
 /// Paged, name-filtered and sorted request for campaign owners.
 /// </summary>
 public class
-    GetCampaignOwnersPageableRequest : IPagingOptions, IQueryableSortOptions<CampaignOwner,
+    GetCampaignOwnersPageableRequest : IPagingOptions, IQueryableSortOptions<Storage.CampaignOwner,
         CampaignOwnersSortOptions>
 {
     /// <summary>
@@ -24,8 +24,8 @@ public class
     public CampaignOwnersSortOptions SortBy { get; set; }
     public SortOptionsDirection? SortDirection { get; set; }
 
-    public IOrderedQueryable<CampaignOwner> SortQueryable(
-        IQueryable<CampaignOwner> source)
+    public IOrderedQueryable<Storage.CampaignOwner> SortQueryable(
+        IQueryable<Storage.CampaignOwner> source)
     {
         // Any SortBy other than Name sorts by CreatedAt. Both branches default to descending when
         // no direction is given.

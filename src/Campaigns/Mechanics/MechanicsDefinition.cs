@@ -1,11 +1,12 @@
 using System.Collections.Generic;
+using Campaign.Management.Contracts.Campaigns.Mechanics;
 
 namespace Campaign.Management.Campaigns.Mechanics;
 
 /// <summary>
 ///     Описание механики
 /// </summary>
-public class MechanicsDefinition
+public record MechanicsDefinition
 {
 	/// <summary>
 	///     Тип
@@ -41,4 +42,11 @@ public class MechanicsDefinition
 	/// должны быть 1 продукт с ProductType.RewardedBonus
 	/// </summary>
 	public IReadOnlyCollection<string> RewardableCampaignProductCodes { get; set; } = null!;
+
+	public TimeSpan? RewardLifetime { get; set; }
+	public uint? MaxCalculationsCount { get; set; }
+	public string? TimeZone { get; set; }
+	public CampaignMechanicsType MechanicsType { get; set; }
+	public string? LimitGoalReachOperand { get; set; }
+	public MechanicsFacetGroupValueType FacetGroupValueType { get; set; }
 }

@@ -1,4 +1,3 @@
-using Campaign.Management.Contracts.Campaigns.Create;
 using Core.Exceptions;
 using MediatR;
 using Platform.Retailers.Contracts.RetailersGroups.GetPage;

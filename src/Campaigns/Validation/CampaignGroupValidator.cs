@@ -1,4 +1,3 @@
-using Campaign.Management.Campaigns.Endpoints.ValidateGroupCampaign;
 using Campaign.Storage;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using Campaign.Contracts;
-using Campaign.Management.Campaigns.Endpoints.ValidateGroupCampaign;
 using FluentValidation;
 
 namespace Campaign.Management.Campaigns.Validation;

@@ -1,4 +1,5 @@
 using System.Linq;
+using Campaign.Storage;
 using Platform.Publishers.Storage;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;

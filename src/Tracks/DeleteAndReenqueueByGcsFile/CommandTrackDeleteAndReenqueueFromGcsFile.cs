@@ -113,7 +113,7 @@ public class GcsFileUrlParser
         var uri = new Uri(_fileUrl);
         // Empty segments are dropped: /bucket/dir/file.csv gives bucket "bucket" and file
         // "dir/file.csv".
-        var subs = uri.AbsolutePath
+        var subs = Uri.UnescapeDataString(uri.AbsolutePath)
             .Split('/')
             .Where(x => !string.IsNullOrEmpty(x))
             .ToArray();

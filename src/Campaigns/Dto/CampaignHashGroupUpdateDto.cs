@@ -1,0 +1,10 @@
+namespace Campaign.Management.Campaigns.Dto;
+
+public class CampaignHashGroupUpdateDto
+{
+    public Guid Id { get; set; }
+
+    public string[] HashValues { get; set; } = [];
+
+    public int NonFixedSizeHashValuesCount { get; set; }
+}

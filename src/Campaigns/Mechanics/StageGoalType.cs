@@ -1,0 +1,8 @@
+namespace Campaign.Management.Campaigns.Mechanics;
+
+/// <summary>
+/// What a stage goal is measured in.
+/// </summary>
+public enum StageGoalType
+{
+}

@@ -1,0 +1,7 @@
+namespace Campaign.Management.Contracts.Campaigns.Mechanics;
+
+public enum CampaignMechanicsType
+{
+    Stairs,
+    Infinity,
+}

@@ -1,0 +1,10 @@
+using Campaign.Management.Campaigns;
+using Core.Contracts.Http;
+
+namespace Campaign.Management.Contracts;
+
+public class CampaignDtoFacetList
+{
+    public IReadOnlyCollection<CampaignDtoFacetGroup> Items { get; set; } = [];
+    public IReadOnlyCollection<IdNameDto>? Include { get; set; }
+}

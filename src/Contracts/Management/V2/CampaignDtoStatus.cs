@@ -1,0 +1,8 @@
+namespace Campaign.Management.Contracts;
+
+public enum CampaignDtoStatus
+{
+    Active,
+    Paused,
+    Deleted,
+}

@@ -1,0 +1,8 @@
+using Core.Contracts.Http;
+
+namespace Campaign.Management.Contracts;
+
+public class IdNameList
+{
+    public IReadOnlyList<IdNameDto> Items { get; set; } = [];
+}

@@ -1,0 +1,6 @@
+namespace Campaign.Management.Currency;
+
+public interface ICurrencyRetriever
+{
+    Task<PageableReadOnlyCollection<IdNameDto>> Get(GetCurrencyPageRequest request);
+}

@@ -1,0 +1,52 @@
+// Stand-in for Google Cloud Storage: an IGoogleStorage over a local folder, where a bucket is a sub-folder and an
+// object name is a relative path in it. Used when the setting "GoogleStorage:Folder" is given. It lives here rather
+// than in stubs/ because IGoogleStorage is this project's own interface (stubs cannot reference src).
+using System.Net;
+using Google;
+using Google.Apis.Storage.v1.Data;
+using Microsoft.Extensions.Configuration;
+
+namespace Campaign.Management.GoogleCloudStorage;
+
+public sealed class FolderGoogleStorage(IConfiguration configuration) : IGoogleStorage
+{
+    private readonly string _folder = configuration["GoogleStorage:Folder"]
+                                      ?? throw new InvalidOperationException("GoogleStorage:Folder is not set");
+
+    public Task<Google.Apis.Storage.v1.Data.Object> GetObjectAsync(string bucket, string name, CancellationToken cancellationToken)
+    {
+        var file = new FileInfo(GetPath(bucket, name));
+        return Task.FromResult(new Google.Apis.Storage.v1.Data.Object
+        {
+            Bucket = bucket, Name = name, Size = (ulong)file.Length
+        });
+    }
+
+    public async Task<MemoryStream> DownloadObjectAsync(string bucket, string name, CancellationToken cancellationToken)
+    {
+        return new MemoryStream(await File.ReadAllBytesAsync(GetPath(bucket, name), cancellationToken));
+    }
+
+    public Google.Api.Gax.PagedAsyncEnumerable<Objects, Google.Apis.Storage.v1.Data.Object> ListObjectsAsync(string bucket, string name)
+    {
+        throw new NotSupportedException("Listing is not supported by the folder storage.");
+    }
+
+    public Task DeleteAsync(string bucket, string name, CancellationToken cancellationToken)
+    {
+        // A missing object counts as already deleted, as in GoogleStorage.
+        var path = Path.Combine(_folder, bucket, name);
+        if (File.Exists(path))
+            File.Delete(path);
+        return Task.CompletedTask;
+    }
+
+    // A missing object throws what the server's 404 gives.
+    private string GetPath(string bucket, string name)
+    {
+        var path = Path.Combine(_folder, bucket, name);
+        if (!File.Exists(path))
+            throw new GoogleApiException("storage", $"No such object: {bucket}/{name}") { HttpStatusCode = HttpStatusCode.NotFound };
+        return path;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Campaign.Management.Owners;
+
+public enum CampaignOwnersSortOptions
+{
+    CreatedAt,
+    Name
+}

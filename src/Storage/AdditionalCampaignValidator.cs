@@ -1,0 +1,6 @@
+namespace Campaign.Storage;
+
+public enum AdditionalCampaignValidator
+{
+    Unknown
+}

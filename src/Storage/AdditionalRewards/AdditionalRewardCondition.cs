@@ -1,0 +1,6 @@
+namespace Campaign.Storage.AdditionalRewards;
+
+public class AdditionalRewardCondition
+{
+    public TotalCampaignCashbackCondition? TotalCampaignCashback { get; set; }
+}

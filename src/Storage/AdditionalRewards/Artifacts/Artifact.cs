@@ -1,0 +1,6 @@
+namespace Campaign.Storage.AdditionalRewards.Artifacts;
+
+public class Artifact
+{
+    public ArtifactPool? FromArtifactPool { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Campaign.Storage.AdditionalRewards.Artifacts;
+
+public class ArtifactPool
+{
+    public Guid Id { get; set; }
+}

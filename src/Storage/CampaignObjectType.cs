@@ -1,0 +1,16 @@
+namespace Campaign.Storage;
+
+public enum CampaignObjectType
+{
+    Unknown,
+    ReceiptItem,
+    ProgressByReceiptRewardByItems,
+    Receipt,
+    AdditionalCampaign,
+    GroupCampaign,
+    Defect,
+    BrandShop,
+    Metro,
+    Group = GroupCampaign,
+    Additional = AdditionalCampaign
+}

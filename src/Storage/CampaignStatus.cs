@@ -1,0 +1,7 @@
+namespace Campaign.Storage;
+
+public enum CampaignStatus
+{
+    Draft,
+    Active
+}

@@ -1,0 +1,5 @@
+namespace Campaign.Storage;
+
+public enum CampaignTaxationType
+{
+}

@@ -1,0 +1,11 @@
+namespace Campaign.Storage;
+
+public enum CampaignType
+{
+    VisibleAndCounting,
+    VisibleOnly,
+    CountingOnly,
+    Partner,
+    TimeLimited,
+    Unlimited
+}

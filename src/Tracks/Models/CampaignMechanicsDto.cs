@@ -1,0 +1,7 @@
+namespace Campaign.Management.Tracks.Models;
+
+public class CampaignMechanicsDto
+{
+    public Guid Id { get; set; }
+    public string Code { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Campaign.Management.Tracks.Models;
+
+public class PublisherDto
+{
+    public Guid Id { get; set; }
+}

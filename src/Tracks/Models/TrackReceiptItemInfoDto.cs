@@ -1,0 +1,7 @@
+namespace Campaign.Management.Tracks.Models;
+
+public class TrackReceiptItemInfoDto
+{
+    public DateTime CreatedAt { get; set; }
+    public int Position { get; set; }
+}

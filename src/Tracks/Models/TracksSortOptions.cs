@@ -1,0 +1,7 @@
+namespace Campaign.Management.Tracks.Models;
+
+public enum TracksSortOptions
+{
+    CreatedAt,
+    UpdatedAt
+}

@@ -1,0 +1,11 @@
+// Stands in for the Publishers service's publisher entity (Platform.Publishers.Storage.Publisher), a row of table "Publishers".
+namespace Platform.Publishers.Storage;
+
+public class Publisher
+{
+    public Guid Id { get; set; }
+
+    public string? Name { get; set; }
+
+    public DateTime? DeletedAt { get; set; }
+}
