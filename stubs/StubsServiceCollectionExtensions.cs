@@ -27,7 +27,7 @@ public static class StubsServiceCollectionExtensions
             options.UseNpgsql(provider.GetRequiredService<IConfiguration>().GetConnectionString("Campaign")));
         services.AddSingleton<Platform.Audit.Contracts.AuditEvents>();
         // Receipts ("Receipts"), Receipt Requests ("ReceiptRequests"), Recalculator, Background Jobs, document locks
-        // ("Locking:LockedDocumentIds"); the Google Cloud Storage folder stand-in is src's FolderGoogleStorage.
+        // ("Locking:LockedDocumentIds"); the Google Cloud Storage folder stand-in is stubs/GoogleCloudStorage, compiled into src.
         services.AddSingleton<Platform.Receipts.ReceiptsStore>();
         services.AddSingleton<Platform.ReceiptRequests.App.Client.ReceiptRequestsClient>();
         services.AddSingleton<Platform.ReceiptRequestRecalculator.RecalculationQueue>();

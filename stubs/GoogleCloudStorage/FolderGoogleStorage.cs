@@ -1,6 +1,6 @@
 // Stand-in for Google Cloud Storage: an IGoogleStorage over a local folder, where a bucket is a sub-folder and an
-// object name is a relative path in it. Used when the setting "GoogleStorage:Folder" is given. It lives here rather
-// than in stubs/ because IGoogleStorage is this project's own interface (stubs cannot reference src).
+// object name is a relative path in it. Used when the setting "GoogleStorage:Folder" is given. It is compiled into
+// src (see Campaign.Management.csproj), since IGoogleStorage is the service's own interface.
 using System.Net;
 using Google;
 using Google.Apis.Storage.v1.Data;
