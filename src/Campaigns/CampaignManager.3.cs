@@ -91,7 +91,7 @@ public partial class CampaignManager : ICampaignManager
 
         // Goal is rounded to two decimals, so 10.456 is stored as 10.46. Math.Round's default
         // midpoint rule is to-even. Reward is kept exactly as sent.
-        mechanicsDefinition.Stages = dto.Stages.Select(y => new CampaignStage
+        mechanicsDefinition.Stages = (dto.Stages ?? []).Select(y => new CampaignStage
             {
                 Goal = Math.Round(y.Goal.GetValueOrDefault(), 2),
                 Reward = y.Reward.GetValueOrDefault()

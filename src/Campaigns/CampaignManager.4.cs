@@ -987,7 +987,7 @@ public partial class CampaignManager : ICampaignManager
         CampaignDtoMechanicsDefinition mechanics,
         IEnumerable<string>? rewardableCodes)
     {
-        var def = new MechanicsDefinition
+        var def = MechanicsDtoToMechanicsDefinition(mechanics, null) with
         {
             RewardLifetime = mechanics.RewardLifetime,
             Type = (MechanicsType)mechanics.Type.GetValueOrDefault(),
