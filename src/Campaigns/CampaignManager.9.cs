@@ -587,7 +587,7 @@ public partial class CampaignManager : ICampaignManager
 
 		void AddFacetGroup(CampaignDtoFacetGroup f)
 		{
-			campaign.CampaignFacetGroups.Add(new CampaignFacetGroup
+			_dbContext.CampaignFacetGroups.Add(new CampaignFacetGroup
 			{
 				Id = Guid.NewGuid(),
 				Code = f.Code,
