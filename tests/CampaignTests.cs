@@ -349,6 +349,15 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
     }
 
     [Fact]
+    public async Task Update_of_many_counts_found_and_distinct_ids()
+    {
+        var a = (await Create(Dto("many-a", Publisher()))).Id;
+        var counts = await Ok<TotalAndAffectedCountDto>(Patch, $"/campaigns?ids={a}&ids={a}&ids={Guid.NewGuid()}", new CampaignMassUpdateRequest { Budget = 77 });
+        Assert.Equal((1u, 2u), (counts.AffectedCount, counts.TotalCount));
+        Assert.Equal(77, (await Read(a!.Value)).Budget);
+    }
+
+    [Fact]
     public async Task MassUpdate_sets_fields_inns_and_retailer_groups()
     {
         var c = (await Create(Dto("mass-fields", Publisher(), d => d.OnlyForInns = ["1", "2"]))).Id;
