@@ -51,7 +51,6 @@ services.AddScoped<ICampaignRepository, CampaignRepository>();
 services.AddScoped<ICampaignMechanicsCalculator, CampaignMechanicsCalculator>();
 services.AddScoped<ICampaignGeoFiltersCalculator, CampaignGeoFiltersCalculator>();
 services.AddScoped<ICampaignSaver, CampaignSaver>();
-services.AddScoped<ITracksManager, SqlTracksManager>();
 // Google Cloud Storage: a local folder when "GoogleStorage:Folder" is set, else the real service with the configured credentials.
 services.Configure<GoogleContentManagerClientOptions>(builder.Configuration.GetSection("GoogleStorage"));
 services.AddSingleton<IGoogleStorage>(provider => provider.GetRequiredService<IConfiguration>()["GoogleStorage:Folder"] is null

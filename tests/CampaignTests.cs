@@ -39,7 +39,7 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         return result;
     }
 
-    private Guid Publisher() => Db(db => db.Publishers.Add(new() { Id = Guid.NewGuid(), Name = "pub" }).Entity.Id);
+    private Guid Publisher() => Db(db => db.Publishers.Add(new() { Id = Guid.NewGuid() }).Entity.Id);
 
     private Guid KktList(string name)
     {

@@ -24,8 +24,8 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
     {
         Guid[] kkt = [Guid.NewGuid(), Guid.NewGuid()], pub = [Guid.NewGuid(), Guid.NewGuid()];
         db.FacetGroups.Add(new FacetGroup { Id = Guid.NewGuid(), Code = "seed", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
-        db.KktLists.AddRange(kkt.Select(id => new KktList { Id = id, CreatedAt = DateTime.UtcNow }));
-        db.Publishers.AddRange(pub.Select(id => new Publisher { Id = id, Name = "p" }));
+        db.KktLists.AddRange(kkt.Select(id => new KktList { Id = id }));
+        db.Publishers.AddRange(pub.Select(id => new Publisher { Id = id }));
         await db.SaveChangesAsync();
         return (kkt, pub);
     });

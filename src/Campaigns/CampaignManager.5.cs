@@ -65,8 +65,7 @@ public partial class CampaignManager : ICampaignManager
                         UnitOfMeasure = x.UnitOfMeasure,
                         RemainingVolume = null,
                         IsRewardable = x.IsRewardable,
-                        NomenclatureGroupCode = x.NomenclatureGroupCode,
-                        FacetGroupFacets = []
+                        NomenclatureGroupCode = x.NomenclatureGroupCode
                     }
                 }
             ).ToImmutableList();

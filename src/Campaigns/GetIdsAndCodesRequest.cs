@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace Campaign.Management.Campaigns;
 
 /// <summary>
@@ -14,11 +12,8 @@ public class GetIdsAndCodesRequest
     public IdsAndCodesPagination Pagination { get; set; } = new();
 
     /// <summary>
-    /// Called with each page's ids before the page is streamed; not part of the JSON request.
+    /// No caller registers a per-page callback, so there is none to await.
     /// </summary>
-    [JsonIgnore]
-    public Func<IEnumerable<Guid>, CancellationToken, Task>? Callback { get; set; }
-
     public Task<Func<IEnumerable<Guid>, CancellationToken, Task>?> GetCallbackAndAwaitToken()
-        => Task.FromResult(Callback);
+        => Task.FromResult<Func<IEnumerable<Guid>, CancellationToken, Task>?>(null);
 }

@@ -1,5 +1,3 @@
-using Campaign.Storage;
-
 namespace Campaign.Management.Campaigns;
 
 /// <summary>

@@ -42,7 +42,6 @@ public class Campaign
     public CampaignOwner? Owner { get; set; }
     public Guid? BrandId { get; set; }
     public Brand? Brand { get; set; }
-    public Guid? KktListId { get; set; }
 
     // Start/Finish (epoch numbers) and the int CampaignType are columns of their own beside
     // StartedAt/FinishedAt and Type.
@@ -78,13 +77,9 @@ public class Campaign
     public CampaignGroupItem? CampaignGroupItem { get; set; }
 
     // Read in memory only, from the columns above.
-    [NotMapped]
     public string? DefaultMechanic => CampaignMechanics?.FirstOrDefault(m => m.DeletedAt == null && m.IsDefault)?.Code;
-    [NotMapped]
     public Guid? PublisherId => PublisherCampaigns?.FirstOrDefault(p => p.DeletedAt == null)?.PublisherId;
-    [NotMapped]
     public DateTime StartTime => StartedAt;
-    [NotMapped]
     public DateTime EndTime => FinishedAt;
     [NotMapped]
     public CampaignState CurrentState { get => (CampaignState)Status; set => Status = (CampaignStatus)value; }

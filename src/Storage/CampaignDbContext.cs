@@ -48,19 +48,6 @@ public class CampaignDbContext : DbContext
             e.Property(x => x.Constraints).HasConversion(
                 v => JsonConvert.SerializeObject(v),
                 v => JsonConvert.DeserializeObject<CampaignConstraints>(v));
-            e.HasOne(x => x.Owner).WithMany(x => x.Campaigns).HasForeignKey(x => x.OwnerId);
-            e.HasOne(x => x.Brand).WithMany().HasForeignKey(x => x.BrandId);
-            e.HasMany(x => x.CampaignMechanics).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.PublisherCampaigns).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.CampaignFacetGroups).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.CampaignAdditionalGroups).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.CampaignAcceptGroups).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.CampaignCampaignTags).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.OnlyForKktLists).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.ExceptForKktLists).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasMany(x => x.CampaignsHashGroups).WithOne().HasForeignKey(x => x.CampaignId);
-            e.HasOne(x => x.CampaignGroup).WithOne().HasForeignKey<CampaignGroup>(x => x.CampaignId);
-            e.HasOne(x => x.CampaignGroupItem).WithOne().HasForeignKey<CampaignGroupItem>(x => x.CampaignId);
         });
 
         modelBuilder.Entity<CampaignMechanics>(e =>
@@ -71,9 +58,6 @@ public class CampaignDbContext : DbContext
             e.Property(x => x.UniqueBuyersMetadata).HasConversion(
                 v => v.ToString(Formatting.None),
                 v => JObject.Parse(v));
-            e.HasMany(x => x.FilterMechanicsGeoObjects).WithOne().HasForeignKey(x => x.CampaignMechanicsId);
-            e.HasMany(x => x.FilterMechanicsRetailers).WithOne().HasForeignKey(x => x.CampaignMechanicsId);
-            e.HasOne(x => x.HashGroup).WithOne().HasForeignKey<CampaignsHashGroup>(x => x.CampaignMechanicsId);
         });
 
         modelBuilder.Entity<CampaignsHashGroup>(e =>
@@ -82,34 +66,15 @@ public class CampaignDbContext : DbContext
             e.HasIndex(x => x.CampaignMechanicsId).IsUnique().HasFilter("\"DeletedAt\" IS NULL");
         });
 
-        modelBuilder.Entity<CampaignFacetGroup>().HasOne(x => x.FacetGroup).WithMany().HasForeignKey(x => x.FacetGroupId);
-        modelBuilder.Entity<FacetGroup>().HasMany(x => x.FacetGroupFacets).WithOne().HasForeignKey(x => x.FacetGroupId);
-        modelBuilder.Entity<FacetGroupFacet>().HasOne(x => x.Facet).WithMany().HasForeignKey(x => x.FacetId);
-
+        // Two relationships to the same type: conventions cannot tell them apart.
         modelBuilder.Entity<AcceptGroup>(e =>
         {
             e.HasMany(x => x.FirstAcceptGroupProhibitions).WithOne().HasForeignKey(x => x.FirstGroupId);
             e.HasMany(x => x.SecondAcceptGroupProhibitions).WithOne().HasForeignKey(x => x.SecondGroupId);
-            e.HasMany(x => x.CampaignAcceptGroups).WithOne(x => x.AcceptGroup).HasForeignKey(x => x.AcceptGroupId);
         });
 
-        modelBuilder.Entity<CampaignCampaignTag>(e =>
-        {
-            e.HasKey(x => new { x.CampaignId, x.CampaignTagId });
-            e.HasOne(x => x.Tag).WithMany().HasForeignKey(x => x.CampaignTagId);
-        });
+        modelBuilder.Entity<CampaignCampaignTag>().HasKey(x => new { x.CampaignId, x.CampaignTagId });
         modelBuilder.Entity<CampaignKktList>().HasKey(x => new { x.CampaignId, x.KktListId });
         modelBuilder.Entity<ExceptedCampaignKktList>().HasKey(x => new { x.CampaignId, x.KktListId });
-
-        modelBuilder.Entity<CampaignGroup>()
-            .HasMany(x => x.CampaignGroupItems).WithOne(x => x.CampaignGroup).HasForeignKey(x => x.CampaignGroupId);
-
-        modelBuilder.Entity<Track>(e =>
-        {
-            e.HasOne(x => x.Campaign).WithMany().HasForeignKey(x => x.CampaignId);
-            e.HasOne(x => x.CampaignMechanics).WithMany().HasForeignKey(x => x.CampaignMechanicsId);
-            e.HasMany(x => x.TrackReceipts).WithOne(x => x.Track).HasForeignKey(x => x.TrackId);
-            e.HasMany(x => x.TrackReceiptItems).WithOne(x => x.Track).HasForeignKey(x => x.TrackId);
-        });
     }
 }

@@ -10,7 +10,5 @@ public enum CampaignObjectType
     GroupCampaign,
     Defect,
     BrandShop,
-    Metro,
-    Group = GroupCampaign,
-    Additional = AdditionalCampaign
+    Metro
 }

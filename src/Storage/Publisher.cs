@@ -4,6 +4,5 @@ namespace Campaign.Storage;
 public class Publisher
 {
     public Guid Id { get; set; }
-    public string? Name { get; set; }
     public DateTime? DeletedAt { get; set; }
 }

@@ -1,5 +1,3 @@
-using MediatR;
-using Platform.ReceiptRequests.App.Client;
 using System;
 using System.Collections.Generic;
 using Platform.ReceiptRequestRecalculator.Contracts;

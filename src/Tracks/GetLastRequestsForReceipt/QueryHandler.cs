@@ -15,7 +15,6 @@ public sealed class QueryHandler(ReceiptRequestsClient receiptRequestsClient) : 
             .Select(g => g.MaxBy(r => r.CreatedAt)!)
             .OrderByDescending(r => r.CreatedAt)
             .Select(r => r.Id)
-            .Distinct()
             .ToArray();
     }
 }

@@ -1,7 +1,6 @@
 using Campaign.Storage;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 
 namespace Campaign.Management.Tracks.SendTrackUpdatedById;
 

@@ -4,7 +4,6 @@ namespace Platform.BackgroundJobs.App.Client;
 public sealed class JobOfJobs
 {
     public Guid Id { get; set; }
-    public string Name { get; set; } = string.Empty;
     public string Type { get; set; } = string.Empty;
     public string? CreatedBy { get; set; }
     public JobStatusOfJobs Status { get; set; }

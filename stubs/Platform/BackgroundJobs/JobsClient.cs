@@ -15,7 +15,6 @@ public sealed class JobsClient(ILogger<JobsClient> logger)
         var job = new JobOfJobs
         {
             Id = Guid.NewGuid(),
-            Name = request.Name,
             Type = request.Type,
             CreatedBy = request.CreatedBy,
             Status = JobStatusOfJobs.Pending,

@@ -5,7 +5,5 @@ public class Publisher
 {
     public Guid Id { get; set; }
 
-    public string? Name { get; set; }
-
     public DateTime? DeletedAt { get; set; }
 }

@@ -10,12 +10,11 @@ public sealed class NsJsonUnspecifiedDateTimeConverter : JsonConverter<DateTime?
     public override DateTime? ReadJson(JsonReader reader, Type objectType, DateTime? existingValue, bool hasExistingValue,
         JsonSerializer serializer)
     {
-        // An offset, where the reader kept one, is dropped: the clock time is taken as written.
+        // An offset in a string the reader left unparsed is dropped: the clock time is taken as written.
         return reader.Value switch
         {
             null => null,
             DateTime dateTime => DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified),
-            DateTimeOffset dateTimeOffset => dateTimeOffset.DateTime,
             var value => DateTimeOffset.Parse(Convert.ToString(value, CultureInfo.InvariantCulture)!, CultureInfo.InvariantCulture).DateTime
         };
     }

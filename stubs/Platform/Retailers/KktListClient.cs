@@ -10,12 +10,12 @@ public class KktListClient
     public List<KktList> KktLists { get; }
 
     /// <summary>
-    /// The lists with the given ids (all when none are given), zero-based page of pageSize.
+    /// The lists with the given ids, zero-based page of pageSize.
     /// </summary>
-    public Task<PageableReadOnlyCollection<KktList>> GetAsync(int page, int pageSize, IEnumerable<Guid>? kktListIds = null)
+    public Task<PageableReadOnlyCollection<KktList>> GetAsync(int page, int pageSize, IEnumerable<Guid> kktListIds)
     {
-        var ids = kktListIds?.ToHashSet();
-        var found = KktLists.Where(x => ids is null || ids.Contains(x.Id)).ToList();
+        var ids = kktListIds.ToHashSet();
+        var found = KktLists.Where(x => ids.Contains(x.Id)).ToList();
         return Task.FromResult(new PageableReadOnlyCollection<KktList>(
             (uint)found.Count, found.Skip(page * pageSize).Take(pageSize)));
     }

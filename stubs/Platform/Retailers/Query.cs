@@ -12,5 +12,5 @@ public class Query : IRequest<PageableReadOnlyCollection<RetailersGroup>>
 
     public uint Page { get; set; }
 
-    public uint? PageCount { get; set; }
+    public uint PageCount { get; set; }
 }

@@ -11,12 +11,12 @@ public class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<Re
     public QueryHandler(RetailersGroupsData retailersGroups) => _retailersGroups = retailersGroups;
 
     /// <summary>
-    /// Page is zero-based; without PageCount every group found is returned.
+    /// Page is zero-based.
     /// </summary>
     public Task<PageableReadOnlyCollection<RetailersGroup>> Handle(Query request, CancellationToken cancellationToken)
     {
         var found = _retailersGroups.Groups.Where(x => request.Ids.Contains(x.Id)).ToList();
-        var pageCount = (int)(request.PageCount ?? (uint)found.Count);
+        var pageCount = (int)request.PageCount;
         return Task.FromResult(new PageableReadOnlyCollection<RetailersGroup>(
             (uint)found.Count, found.Skip((int)Math.Min((long)request.Page * pageCount, int.MaxValue)).Take(pageCount)));
     }

@@ -1,5 +1,3 @@
-using Core.Storage.EntityFrameworkCore.Http;
-
 namespace Campaign.Management.Contracts.AcceptGroups;
 
 /// <summary>

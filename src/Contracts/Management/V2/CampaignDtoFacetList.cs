@@ -1,5 +1,4 @@
 using Campaign.Management.Campaigns;
-using Core.Contracts.Http;
 
 namespace Campaign.Management.Contracts;
 

@@ -1,5 +1,3 @@
-using Core.Contracts.Http;
-
 namespace Campaign.Management.Contracts;
 
 public class IdNameList
