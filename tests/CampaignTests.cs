@@ -101,7 +101,7 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
     {
         var (p1, p2, k1) = (Publisher(), Publisher(), KktList("till one"));
         var acceptGroup = await Id("/accept-groups", "accept-create");
-        await Create(Dto("tags-first", p1, d => d.Tags = ["sale"]));
+        await Create(Dto("tags-first", p1, d => (d.Tags, d.FacetGroups) = (["sale"], new(1, [Group("g1", false)]))));
         var dto = Dto("create-full", p1, d =>
         {
             d.PublisherIds = new(2, [p1, p2]);
@@ -137,6 +137,7 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal(created.FacetGroups.Items.Select(x => (x.Id, x.FacetCriteria.CriteriaGroups!.Single().BrandNames!.Single())).Order(),
             events.Select(x => (x.NewValue!.FacetGroupId, x.NewValue.FacetCriteria!.CriteriaGroups!.Single().BrandNames!.Single())).Order());
         Assert.All(events, e => Assert.Null(e.OldValue));
+        await Create(Dto("create-copy", p1, d => d.Mechanics = read.Mechanics)); // mechanics ids of another campaign
     }
 
     [Fact]
@@ -210,9 +211,9 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
     [Fact]
     public async Task GetPage_counts_and_GetAll_pages_skip_no_row()
     {
-        var p = Publisher();
+        var (p, k) = (Publisher(), KktList("till all"));
         for (var i = 0; i < 5; i++)
-            await Create(Dto($"all-{i}", p));
+            await Create(Dto($"all-{i}", p, d => d.OnlyForKktLists = [new() { Id = k }]));
         var live = Db(db => db.Campaigns.Where(x => x.DeletedAt == null).Select(x => x.Id).ToList()).Order().ToList();
         var page = await Ok<PageableReadOnlyCollection<CampaignOutputDto>>(Post, "/campaigns/page", new { PageCount = 2 });
         Assert.Equal(((uint)live.Count, 2), (page.TotalCount, page.Items.Count));
@@ -223,6 +224,7 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         {
             var all = await Ok<CampaignScrollingCollection>(Get, "/campaigns/all?pageSize=2" + (last is { } l ? $"&lastId={l}" : ""));
             seen.AddRange(all.Items.Select(x => x.Id!.Value));
+            Assert.All(all.Items.Where(x => x.Code.StartsWith("all-")), x => Assert.Equal("till all", x.OnlyForKktLists.Single().Name));
             last = all.ForwardCursor?.LastId;
         } while (last != null);
         Assert.Equal(live, seen);
@@ -280,7 +282,7 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         {
             (d.Name, d.Budget, d.Status, d.StartedAt) = ("Renamed", 2000, CampaignStatus.Active, new(2025, 2, 3, 18, 30, 0));
             (d.PublisherIds, d.FacetGroups) = (new(1, [p2]), new(2, [g2, Group("g3", false)]));
-            d.Mechanics = [Mechanics("m1", true, c.Mechanics.Single().Id, 20), Mechanics("m2", false, Guid.Empty)];
+            d.Mechanics = [Mechanics("m1", true, c.Mechanics.Single().Id, 20), Mechanics("m2", false)];
             (d.Tags, d.OnlyForKktLists, d.AcceptGroup) = (["KEEP", "fresh"], [new() { Id = k2 }], new() { Id = accept2 });
         }), "editor");
 
@@ -336,16 +338,18 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal((3u, 2u), (counts.TotalCount, counts.AffectedCount));
         Assert.Equal(new[] { p2, p3 }.Order(), await Publishers(a));
         Assert.Equal(new[] { p2, p3 }.Order(), await Publishers(b));
+        await Mass(new() { PublisherIds = [p1, p2] }, a); // p1's only link was retired above
+        Assert.Equal(new[] { p1, p2 }.Order(), await Publishers(a));
 
-        await Mass(new() { PublisherIds = [p3], PublishersUpdateMode = CampaignPublishersUpdateMode.Remove }, a);
+        await Mass(new() { PublisherIds = [p1], PublishersUpdateMode = CampaignPublishersUpdateMode.Remove }, a);
         Assert.Equal([p2], await Publishers(a));
         await Mass(new() { PublisherIds = [p1, p3], PublishersUpdateMode = CampaignPublishersUpdateMode.Add }, a);
         Assert.Equal(new[] { p1, p2, p3 }.Order(), await Publishers(a));
-        Assert.Equal(3, Db(db => db.PublisherCampaigns.Count(x => x.CampaignId == a)));
+        Assert.Equal(4, Db(db => db.PublisherCampaigns.Count(x => x.CampaignId == a)));
 
         counts = await Mass(new() { PublisherIds = [Guid.NewGuid()], PublishersUpdateMode = CampaignPublishersUpdateMode.Remove }, a);
         Assert.Equal((1u, 0u), (counts.TotalCount, counts.AffectedCount));
-        Assert.Equal(Enumerable.Repeat("mass-user", 4), app.Get<AuditEvents>().Events.Skip(audits).Select(x => x.UserName));
+        Assert.Equal(Enumerable.Repeat("mass-user", 5), app.Get<AuditEvents>().Events.Skip(audits).Select(x => x.UserName));
     }
 
     [Fact]

@@ -71,6 +71,7 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
             Assert.Equal(("name read", "read", 1000L, 2000L, 3, CampaignType.Partner), (v1.Name, v1.Code, v1.Start, v1.Finish, v1.Priority, v1.CampaignType));
             Assert.Equal(["new", "sale"], v1.Tags.Order());
             Assert.Equal(pub.Order(), v1.PublisherIds.Items);
+            Assert.Equal(2u, v1.PublisherIds.TotalCount);
             Assert.Equal(("fg1", "nfg1", true), v1.FacetGroupsList!.Items.Select(f => (f.CampaignProductCode, f.Name, f.IsRewardable)).Single());
             Assert.Equal(("ag1", false), v1.AdditionalGroupsList!.Items.Select(a => (a.CampaignProductCode, a.IsRewardable)).Single());
             var mechanics = Assert.Single(v1.MechanicsList!.Items);
@@ -83,6 +84,8 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
             Assert.Equal((id, "name read", 1000L, 2000L, 3), (v2.Id, v2.Name, v2.Start, v2.Finish, v2.Priority));
             Assert.Equal(pub.Order(), v2.PublisherIds);
             Assert.Equal("fg1", v2.FacetGroupsList.Items.Single().CampaignProductCode);
+            Assert.Equal(v2.FacetGroupsList.Items.Single().CampaignFacetGroupId, v2.DefaultFacetGroupVersion.Id);
+            Assert.Equal(["new", "sale"], v2.Tags.Order());
             Assert.Equal("m1", v2.MechanicsList.Items.Single().Code);
             Assert.Equal(combined ? [] : [kkt[0]], v2.KktLists.Include.Items.Select(k => k.Id));
         }
@@ -114,11 +117,11 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
     public async Task Edit_keeps_matched_children_and_saves_new_ones_as_rows()
     {
         var (kkt, pub) = await Seed();
-        var (id, created) = await Create(Body("edit", [kkt[0]], [], [pub[0]]));
+        var (id, created) = await Create(Body("edit", [kkt[0]], [kkt[1]], [pub[0]]));
         var m1 = created.MechanicsList!.Items.Single().Id!.Value;
         var ag1 = created.AdditionalGroupsList!.Items.Single().Id;
 
-        var edit = Body("edit", [kkt[0], kkt[1]], [], [pub[0], pub[1]], [Facet("fg1"), Facet("fg2")], [Mech("m1", m1), Mech("m2")],
+        var edit = Body("edit", [kkt[1]], [], [pub[0], pub[1]], [Facet("fg1"), Facet("fg2")], [Mech("m1", m1), Mech("m2")],
             [new { Id = ag1, CampaignProductCode = "ag1" }, new { Id = Guid.Empty, CampaignProductCode = "ag2" }], ["new", "extra"]);
         Assert.Equal(HttpStatusCode.OK, (await app.Send(HttpMethod.Put, $"/campaigns/v2/{id}", edit)).StatusCode);
 
@@ -126,12 +129,20 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal(["fg1", "fg2"], read.FacetGroupsList!.Items.Select(f => f.CampaignProductCode).Order());
         Assert.Equal(["ag1", "ag2"], read.AdditionalGroupsList!.Items.Select(f => f.CampaignProductCode).Order());
         Assert.Equal(pub.Order(), read.PublisherIds.Items);
-        Assert.Equal(kkt.Order(), read.KktLists!.Include.Items.Select(k => k.Id).Order());
-        Assert.Contains("extra", read.Tags);
+        Assert.Equal([kkt[1]], read.KktLists!.Include.Items.Select(k => k.Id));
+        Assert.Equal(["extra", "new"], read.Tags.Order());
         var mechanics = read.MechanicsList!.Items.ToDictionary(m => m.Code, m => m.Id);
         Assert.Equal(m1, mechanics["m1"]);
         Assert.NotEqual(m1, mechanics["m2"]);
         Assert.Equal(2, await Db(db => db.CampaignMechanics.CountAsync(m => m.CampaignId == id)));
+
+        // Taking back what the edit dropped, and renaming a kept product group.
+        edit = Body("edit", [kkt[0]], [kkt[1]], [pub[0]], [new { CampaignProductCode = "fg1", Name = "renamed", IsRewardable = true }], [Mech("m1", m1)]);
+        Assert.Equal(HttpStatusCode.OK, (await app.Send(HttpMethod.Put, $"/campaigns/v2/{id}", edit)).StatusCode);
+        read = await Get<CampaignOutputDto>($"/campaigns/v2/{id}/output");
+        Assert.Equal([kkt[0], kkt[1]], read.KktLists!.Include.Items.Concat(read.KktLists.Exclude!.Items).Select(k => k.Id));
+        Assert.Equal(["new", "sale"], read.Tags.Order());
+        Assert.Equal("renamed", read.FacetGroupsList!.Items.Single().Name);
     }
 
     [Fact]
@@ -147,6 +158,8 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
         {
             var read = await Get<CampaignOutputDto>($"/campaigns/v2/{id}/output");
             Assert.Equal(("mass", 7, pub[1]), (read.Name, read.Priority, read.PublisherIds.Items.Single()));
+            Assert.Equal(HttpStatusCode.OK, (await app.Send(HttpMethod.Patch, $"/campaigns/v2?ids={id}", new { Name = "mass" })).StatusCode);
+            Assert.Equal(pub[1], (await Get<CampaignOutputDto>($"/campaigns/v2/{id}/output")).PublisherIds.Items.Single());
             var links = await Db(db => db.PublisherCampaigns.Where(l => l.CampaignId == id).ToListAsync());
             Assert.NotNull(links.Single(l => l.PublisherId == pub[0]).DeletedAt);
             Assert.Null(links.Single(l => l.PublisherId == pub[1]).DeletedAt);

@@ -30,7 +30,7 @@ public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         Code = code, Name = name, StartedAt = "2030-01-01T00:00:00", FinishedAt = "2030-02-01T00:00:00",
         PublisherIds = new { Items = new[] { PublisherId } }, LoyaltyPaymentLimit = 500, MaxDiscountTotal = 900,
         Mechanics = mechanics.Select((m, i) => new { Code = m, Name = m, IsDefault = i == mechanics.Length - 1,
-            Type = "Accumulative", Stages = new[] { new { Goal = 100, Reward = 10 } } }),
+            Type = "Accumulative", MechanicsType = "Infinity", Stages = new[] { new { Goal = 100, Reward = 10 } } }),
         MechanicsFilters = new[] { new { MechanicCode = mechanics[0], FilterGeometry = box, FilterRetailers = new[]
         {
             new { FilterType = RetailersFilterTypeDto.Include, ListContent = new[] { "r1", "r2" } },
@@ -86,7 +86,7 @@ public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         var geo = await Ok<GeometryCampaignOutputDto>(HttpMethod.Get, $"/campaigns/geo/{added.Id}/geometry");
         Assert.Equal((PublisherId, 500L, 900L, new DateTime(2030, 1, 1)),
             (geo.PublisherId!.Value, geo.LoyaltyPaymentLimit!.Value, geo.MaxDiscountTotal!.Value, geo.StartDateTime));
-        Assert.Equal(["m2", "m1"], geo.Mechanics.Select(m => m.Code));
+        Assert.Equal([("m2", "Infinity"), ("m1", "Infinity")], geo.Mechanics.Select(m => (m.Code, m.MechanicsTypeCode)));
         Assert.Null(geo.Mechanics[0].FilterGeometry);
         var filtered = geo.Mechanics[1];
         Assert.Equal(0.02, Assert.Single(filtered.FilterGeometry!).Geometry.Area, 6);

@@ -145,6 +145,8 @@ public class TrackDeletionTests(TrackDeletionTests.App app) : IClassFixture<Trac
         Assert.Equal("All requests failed", (await RunJob("https://storage.googleapis.com/bkt/header-only.csv", JobStatusOfJobs.Failed)).Error);
         var missing = await app.Send(HttpMethod.Post, "/tracks/delete-and-reenqueue-by-gcs-file", new { FileUrl = "https://storage.googleapis.com/bkt/none.csv" });
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        var around = await app.Send(HttpMethod.Post, "/tracks/delete-and-reenqueue-by-gcs-file", new { FileUrl = "see https://storage.googleapis.com/bkt/" + name });
+        Assert.Equal(HttpStatusCode.BadRequest, around.StatusCode);
     }
 
     private async Task<JobOfJobs> RunJob(string url, JobStatusOfJobs status)

@@ -102,7 +102,7 @@ public class TrackQueriesTests(CampaignApp app) : IClassFixture<CampaignApp>
         await Expect(new { CampaignId = c, ReceiptId = R1 }, t[1], t[0]); // by an item link or a receipt link
         await Expect(new { CampaignId = c, ReceiptId = R2 }, t[0]);
         await Expect(new { CampaignId = c, IsActive = false }, t[1]);
-        await Expect(new { CampaignId = c, CreatedAtFrom = t[0].CreatedAt, CreatedAtTo = t[1].CreatedAt }, t[1]); // (from, to]
+        await Expect(new { CampaignId = c, CreatedAtFrom = "2024-05-01T11:00:00", CreatedAtTo = "2024-05-01T12:00:00" }, t[1]); // (from, to], no offset
     }
 
     [Fact]
@@ -150,7 +150,7 @@ public class CustomerTracksTests(CampaignApp app) : IClassFixture<CampaignApp>
 {
     private static string Url(Guid campaign, Guid publisher, string query = "") => $"/campaigns/{campaign}/publishers/{publisher}/customers/c1/tracks{query}";
 
-    private static string At(int hour) => T0.AddHours(hour).ToString("yyyy-MM-ddTHH:mm:ssZ");
+    private static string At(int hour) => T0.AddHours(hour).ToString("yyyy-MM-ddTHH:mm:ss"); // no UTC offset
 
     private static readonly string Bounds = $"updatedAtFrom={At(2)}&updatedAtTo={At(3)}";
 

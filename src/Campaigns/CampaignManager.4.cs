@@ -46,6 +46,8 @@ public partial class CampaignManager : ICampaignManager
                     .ThenInclude(cfg => cfg.FacetGroup!.FacetGroupFacets.Where(f => !f.DeletedAt.HasValue))
                 .Include(c => c.CampaignMechanics.Where(cm => !cm.DeletedAt.HasValue))
                 .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
+                .Include(c => c.CampaignCampaignTags.Where(ct => !ct.DeletedAt.HasValue))
+                    .ThenInclude(ct => ct.Tag)
                 .FirstOrDefaultAsync(cancellationToken)
             : await campaignsQuery
                 .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
@@ -55,6 +57,8 @@ public partial class CampaignManager : ICampaignManager
                     .ThenInclude(cfg => cfg.FacetGroup!.FacetGroupFacets.Where(f => !f.DeletedAt.HasValue))
                 .Include(c => c.CampaignMechanics.Where(cm => !cm.DeletedAt.HasValue))
                 .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
+                .Include(c => c.CampaignCampaignTags.Where(ct => !ct.DeletedAt.HasValue))
+                    .ThenInclude(ct => ct.Tag)
                 .FirstOrDefaultAsync(cancellationToken);
 
         if (campaign == null)
@@ -76,7 +80,7 @@ public partial class CampaignManager : ICampaignManager
         var campaign = showCombinedCampaigns
            ? await campaignsQuery
                .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
-               .Include(c => c.CampaignCampaignTags)
+               .Include(c => c.CampaignCampaignTags.Where(ct => !ct.DeletedAt.HasValue))
                    .ThenInclude(ct => ct.Tag)
                .Include(c => c.CampaignAdditionalGroups.Where(cag => !cag.DeletedAt.HasValue))
                .Include(c => c.CampaignFacetGroups.Where(cfg => !cfg.DeletedAt.HasValue))
@@ -85,7 +89,7 @@ public partial class CampaignManager : ICampaignManager
                .FirstOrDefaultAsync(cancellationToken)
            : await campaignsQuery
                .Include(c => c.PublisherCampaigns.Where(pc => !pc.DeletedAt.HasValue))
-               .Include(c => c.CampaignCampaignTags)
+               .Include(c => c.CampaignCampaignTags.Where(ct => !ct.DeletedAt.HasValue))
                    .ThenInclude(ct => ct.Tag)
                .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
                .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
@@ -130,7 +134,7 @@ public partial class CampaignManager : ICampaignManager
         var query = _dbContext.Campaigns
             .AsNoTracking()
             .Include(c => c.OnlyForKktLists)
-            .Include(c => c.CampaignCampaignTags)
+            .Include(c => c.CampaignCampaignTags.Where(ct => !ct.DeletedAt.HasValue))
                 .ThenInclude(ct => ct.Tag)
             .AsQueryable();
 
@@ -377,7 +381,7 @@ public partial class CampaignManager : ICampaignManager
             if (request.RewardDelayInterval is not null)
                 campaign.RewardDelayInterval = request.RewardDelayInterval;
 
-            foreach (var publisherCampaign in campaign.PublisherCampaigns.Where(o => !request.PublisherIds.Contains(o.PublisherId)))
+            foreach (var publisherCampaign in campaign.PublisherCampaigns.Where(o => request.PublisherIds is not null && !request.PublisherIds.Contains(o.PublisherId)))
                 publisherCampaign.DeletedAt = utcNow;
 
             var toAdd = request.PublisherIds?
@@ -409,15 +413,15 @@ public partial class CampaignManager : ICampaignManager
             .Include(c => c.CampaignGroup)
                 .ThenInclude(g => g.CampaignGroupItems.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.PublisherCampaigns.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.CampaignCampaignTags.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.CampaignCampaignTags)
                 .ThenInclude(ct => ct.Tag)
             .Include(c => c.CampaignAdditionalGroups.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.CampaignMechanics.Where(o => !o.DeletedAt.HasValue))
             .Include(c => c.CampaignFacetGroups.Where(o => !o.DeletedAt.HasValue))
                 .ThenInclude(x => x.FacetGroup)
                     .ThenInclude(x => x!.FacetGroupFacets.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue))
-            .Include(c => c.ExceptForKktLists.Where(o => !o.DeletedAt.HasValue))
+            .Include(c => c.OnlyForKktLists)
+            .Include(c => c.ExceptForKktLists)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (campaign == null)
@@ -457,6 +461,18 @@ public partial class CampaignManager : ICampaignManager
         }
 
         // Добавляем новые или обновляем существующие FacetGroup
+        foreach (var item in campaign.CampaignFacetGroups.Where(x => !x.DeletedAt.HasValue))
+        {
+            var dto = requestFacetGroups.First(x => x.CampaignProductCode == item.Code);
+            item.UpdatedAt = utcNow;
+            item.FacetGroup!.UpdatedAt = utcNow;
+            item.FacetGroup.Name = dto.Name ?? item.FacetGroup.Name;
+            item.FacetGroup.Description = dto.Description ?? item.FacetGroup.Description;
+            item.FacetCriteria = dto.FacetCriteria is not null ? _facetGroupCriteriaConverter.Serialize(dto.FacetCriteria) : null;
+            item.IncludeClassIds = dto.IncludeClassIds?.ToArray();
+            item.ExcludeClassIds = dto.ExcludeClassIds?.ToArray();
+        }
+
         foreach (var item in requestFacetGroups
             .Where(x => !campaign.CampaignFacetGroups.Any(y => x.CampaignProductCode == y.Code) && x.CampaignProductCode != null)
             .ToArray())
@@ -542,7 +558,7 @@ public partial class CampaignManager : ICampaignManager
         if (request.KktLists is not null)
         {
             // Include entries are compared by KktListId. Dropped ones are soft-deleted, and
-            // missing ones are added without repeating an id already present.
+            // missing ones are revived or added without repeating an id already present.
             foreach (var item in campaign.OnlyForKktLists.Where(o => !o.DeletedAt.HasValue).ToArray())
             {
                 if (!request.KktLists.Include.Items.Select(x => x.Id).Contains(item.KktListId))
@@ -551,7 +567,9 @@ public partial class CampaignManager : ICampaignManager
 
             foreach (var requestOnlyForKktList in request.KktLists.Include.Items)
             {
-                if (!campaign.OnlyForKktLists.Any(o => o.KktListId == requestOnlyForKktList.Id))
+                if (campaign.OnlyForKktLists.FirstOrDefault(o => o.KktListId == requestOnlyForKktList.Id) is { } existing)
+                    existing.DeletedAt = null;
+                else
                     campaign.OnlyForKktLists.Add(new CampaignKktList()
                     {
                         CreatedAt = DateTime.UtcNow,
@@ -569,7 +587,9 @@ public partial class CampaignManager : ICampaignManager
 
                 foreach (var requestExceptForKktList in request.KktLists.Exclude.Items)
                 {
-                    if (!campaign.ExceptForKktLists.Any(o => o.KktListId == requestExceptForKktList.Id))
+                    if (campaign.ExceptForKktLists.FirstOrDefault(o => o.KktListId == requestExceptForKktList.Id) is { } existing)
+                        existing.DeletedAt = null;
+                    else
                         campaign.ExceptForKktLists.Add(new ExceptedCampaignKktList()
                         {
                             CreatedAt = DateTime.UtcNow,
@@ -585,11 +605,15 @@ public partial class CampaignManager : ICampaignManager
 
         // Удаляем устаревшие CampaignCampaignTag
         foreach (var item in campaign.CampaignCampaignTags
-            .Where(x => !editedTagsNames.Contains(x.Tag.Name))
+            .Where(x => !x.DeletedAt.HasValue && !editedTagsNames.Contains(x.Tag.Name))
             .ToArray())
         {
             item.DeletedAt = utcNow;
         }
+
+        // Links dropped by an earlier edit are revived rather than added again.
+        foreach (var item in campaign.CampaignCampaignTags.Where(x => editedTagsNames.Contains(x.Tag.Name)))
+            item.DeletedAt = null;
 
         // Добавляем новые, если их ещё нет
         var formedTags = request.Tags!.Select(x => x.Trim().ToLowerInvariant()).ToImmutableList();
@@ -844,7 +868,7 @@ public partial class CampaignManager : ICampaignManager
                         .Select(x => MechanicsDefinitionToDto(x.Entity, x.Definition))
                         .ToArray()
             },
-            PublisherIds = new() { Items = [.. campaign.PublisherCampaigns.Where(x => !x.DeletedAt.HasValue).Select(x => x.PublisherId).OrderBy(o => o)] },
+            PublisherIds = campaign.PublisherCampaigns.Where(x => !x.DeletedAt.HasValue).Select(x => x.PublisherId).OrderBy(o => o).ToPageableReadOnlyCollection(),
             Tags = [.. campaign.CampaignCampaignTags.Select(x => x?.Tag?.Name)],
             KktLists = new CampaignDtoKktLists
             {
@@ -985,9 +1009,9 @@ public partial class CampaignManager : ICampaignManager
     /// </summary>
     private CampaignMechanics MechanicsDtoToCampaignMechanics(
         CampaignDtoMechanicsDefinition mechanics,
-        IEnumerable<string>? rewardableCodes)
+        IEnumerable<string> rewardableCodes)
     {
-        var def = MechanicsDtoToMechanicsDefinition(mechanics, null) with
+        var def = MechanicsDtoToMechanicsDefinition(mechanics, rewardableCodes) with
         {
             RewardLifetime = mechanics.RewardLifetime,
             Type = (MechanicsType)mechanics.Type.GetValueOrDefault(),
@@ -1017,13 +1041,6 @@ public partial class CampaignManager : ICampaignManager
                     ? MechanicsFacetGroupValueType.Uids
                     : MechanicsFacetGroupValueType.Money
         };
-
-        // Rewardable codes are stored only when the list is non-empty and the definition has at
-        // least one stage. Otherwise the property keeps its initializer value.
-        if (rewardableCodes != null && rewardableCodes.Any() && def.Stages.Any())
-        {
-            def = def with { RewardableCampaignProductCodes = rewardableCodes.ToArray() };
-        }
 
         return new CampaignMechanics
         {

@@ -238,6 +238,7 @@ public partial class CampaignManager : ICampaignManager
             campaign.CampaignMechanics = request.Mechanics.Select(md =>
             {
                 var mechanics = MechanicsDtoToCampaignMechanics(md, rewardableCodes);
+                mechanics.Id = Guid.NewGuid();
                 mechanics.CampaignId = campaignId;
                 mechanics.Type = md.Type!.Value;
                 mechanics.Attributes = JsonConvert.SerializeObject(md);

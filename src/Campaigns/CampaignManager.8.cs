@@ -69,10 +69,8 @@ public partial class CampaignManager : ICampaignManager
                             hasChanges = true;
                         }
 
-                        // All() also matches soft-deleted links, so a publisher whose only link is
-                        // soft-deleted gets no new row here.
                         foreach (var requestPublisherId in request.PublisherIds.Where(requestPublisherId =>
-                                     campaign.PublisherCampaigns.All(o => o.PublisherId != requestPublisherId)))
+                                     campaign.PublisherCampaigns.All(o => o.PublisherId != requestPublisherId || o.DeletedAt != null)))
                         {
                             await _dbContext.PublisherCampaigns.AddAsync(new PublisherCampaign
                             {

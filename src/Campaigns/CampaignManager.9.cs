@@ -257,9 +257,9 @@ public partial class CampaignManager : ICampaignManager
 					rewardableFacetGroupCodes = oldMechanics.RewardableCampaignProductCodes?.ToImmutableArray() ?? [];
 				}
 
-				// A request entry with an Id updates an existing mechanics row. An entry with
-				// Guid.Empty creates a new one below.
-				foreach (var mechanicsId in request.Mechanics.Where(x => x.Id != Guid.Empty).Select(x => x.Id))
+				// A request entry with an Id updates an existing mechanics row. An entry with no
+				// Id or Guid.Empty creates a new one below.
+				foreach (var mechanicsId in request.Mechanics.Where(x => x.Id.GetValueOrDefault() != Guid.Empty).Select(x => x.Id))
 				{
 					var cm = campaign.CampaignMechanics
 						.SingleOrDefault(x => x.Id == mechanicsId)
@@ -339,7 +339,7 @@ public partial class CampaignManager : ICampaignManager
 					cm.UpdatedAt = utcNow;
 				}
 
-				var additionalMechanics = request.Mechanics.Where(x => x.Id == Guid.Empty).Select(dto =>
+				var additionalMechanics = request.Mechanics.Where(x => x.Id.GetValueOrDefault() == Guid.Empty).Select(dto =>
 				{
 					var mechanics = MechanicsDtoToCampaignMechanics(dto, rewardableFacetGroupCodes);
 					mechanics.CampaignId = campaign.Id;

@@ -332,6 +332,8 @@ public partial class CampaignManager
                          .Include(x => x.CampaignCampaignTags)
                          .ThenInclude(x => x.Tag)
                          .Include(x => x.CampaignAdditionalGroups)
+                         .Include(x => x.OnlyForKktLists)
+                         .Include(x => x.ExceptForKktLists)
                          .AsNoTracking()
                          .AsQueryable();
     }

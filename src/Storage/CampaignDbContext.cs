@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -58,6 +59,15 @@ public class CampaignDbContext : DbContext
             e.Property(x => x.UniqueBuyersMetadata).HasConversion(
                 v => v.ToString(Formatting.None),
                 v => JObject.Parse(v));
+        });
+
+        // Date bounds sent without a UTC offset arrive as unspecified kind; they are taken as UTC.
+        var utc = new ValueConverter<DateTime, DateTime>(
+            v => v.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(v, DateTimeKind.Utc) : v.ToUniversalTime(), v => v);
+        modelBuilder.Entity<Track>(e =>
+        {
+            e.Property(x => x.CreatedAt).HasConversion(utc);
+            e.Property(x => x.UpdatedAt).HasConversion(utc);
         });
 
         modelBuilder.Entity<CampaignsHashGroup>(e =>

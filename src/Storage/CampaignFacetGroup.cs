@@ -10,7 +10,7 @@ public class CampaignFacetGroup
     public string? FacetCriteria { get; set; }
     public Guid[]? IncludeClassIds { get; set; }
     public Guid[]? ExcludeClassIds { get; set; }
-    public int Version { get; set; }
+    public int Version { get; set; } = 1;
     public DateTime? ModifiedAt { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }

@@ -33,7 +33,7 @@ public class CampaignMechanicsCalculator : ICampaignMechanicsCalculator
                 Name = dto.Name,
                 IsDefault = dto.IsDefault,
                 Type = dto.Type.GetValueOrDefault(),
-                MechanicsType = dto.Type?.ToString(),
+                MechanicsType = dto.MechanicsType?.ToString(),
                 CreatedAt = utcNow,
                 UpdatedAt = utcNow,
                 Class = "default",

@@ -19,7 +19,7 @@ public record Command(string FileUrl, string UserName) : IRequest<Response>;
 
 public sealed class CommandValidator : AbstractValidator<Command>
 {
-    private static readonly Regex FileUrlRegex = new Regex(@"https:\/\/storage\.googleapis\.com\/[^\/]+\/.+",
+    private static readonly Regex FileUrlRegex = new Regex(@"^https:\/\/storage\.googleapis\.com\/[^\/]+\/.+$",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public CommandValidator()
