@@ -64,7 +64,7 @@ app.Use(async (context, next) =>
 {
     try { await next(context); }
     catch (NotFoundException e) { await Program.Write(context, 404, new { e.Message }); }
-    catch (Exception e) when (e is ValidationException or NotValidException or BusinessValidationException)
+    catch (Exception e) when (e is ValidationException or BusinessValidationException)
     {
         var errors = (e as ValidationException)?.Errors.Select(f => new { f.PropertyName, f.ErrorMessage, f.ErrorCode });
         await Program.Write(context, 400, new { e.Message, Errors = errors });
@@ -119,7 +119,7 @@ api.MapGet("/campaigns/geo/{id:guid}", (CampaignManager m, Guid id, Cancellation
 api.MapPut("/campaigns/geo/{id:guid}", (CampaignManager m, Guid id, Body<CampaignInputDto> b, CancellationToken ct) => m.UpdateCampaign(id, b.Value, ct));
 api.MapGet("/campaigns/geo/{id:guid}/mechanics", (CampaignManager m, Guid id, CancellationToken ct) => m.GetMechanicsById(id, ct));
 api.MapGet("/campaigns/geo/{id:guid}/geometry", (CampaignManager m, Guid id, CancellationToken ct) => m.GetMechanicsWithGeometryById(id, ct));
-api.MapPut("/campaigns/geo/{id:guid}/state/{state}", (CampaignManager m, Guid id, CampaignState state, CancellationToken ct) => m.SetStateById(id, state, ct));
+api.MapPut("/campaigns/geo/{id:guid}/state/{state}", (CampaignManager m, Guid id, CampaignStatus state, CancellationToken ct) => m.SetStateById(id, state, ct));
 api.MapGet("/campaigns/geo/by-code/{code}", (CampaignManager m, string code, CancellationToken ct) => m.GetCampaignByCode(code, ct));
 api.MapPost("/campaigns/suggestions", (SuggestionsHandler h, Body<SuggestionsQuery> b, CancellationToken ct) => h.Handle(b.Value, ct));
 
@@ -191,7 +191,9 @@ public partial class Program
     }
 }
 
-/// <summary>A request body read with Newtonsoft.Json.</summary>
+/// <summary>
+/// A request body read with Newtonsoft.Json.
+/// </summary>
 public sealed record Body<T>(T Value)
 {
     public static async ValueTask<Body<T>> BindAsync(HttpContext context) =>

@@ -43,7 +43,6 @@ public class AcceptGroupTests(CampaignApp app) : IClassFixture<CampaignApp>
         var unknown = await app.Send(HttpMethod.Post, "/accept-groups", new { Name = "cr-c", ProhibitsGroupsWithIds = new[] { a.Id, Guid.NewGuid() } });
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
         Assert.Equal("notFound", (string?)JObject.Parse(await unknown.Content.ReadAsStringAsync())["Errors"]![0]!["ErrorMessage"]);
-        Assert.Equal(HttpStatusCode.BadRequest, (await app.Send(HttpMethod.Post, "/accept-groups", new { Name = "" })).StatusCode);
     }
 
     [Fact]

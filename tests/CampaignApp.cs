@@ -33,7 +33,9 @@ public class CampaignApp : WebApplicationFactory<Program>
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    /// <summary>Sends a request with a Newtonsoft JSON body and the sign-in header.</summary>
+    /// <summary>
+    /// Sends a request with a Newtonsoft JSON body and the sign-in header.
+    /// </summary>
     public Task<HttpResponseMessage> Send(HttpMethod method, string url, object? body = null, string user = "tester")
     {
         var request = new HttpRequestMessage(method, url) { Headers = { { "X-User-Name", user } } };

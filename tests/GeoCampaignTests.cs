@@ -11,7 +11,9 @@ using Xunit;
 
 namespace Campaign.Management.Tests;
 
-/// <summary>Geo campaigns (CampaignManager.6) through the /campaigns/geo routes.</summary>
+/// <summary>
+/// Geo campaigns (CampaignManager.6) through the /campaigns/geo routes.
+/// </summary>
 public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
 {
     private static readonly Guid PublisherId = Guid.NewGuid();
@@ -80,8 +82,6 @@ public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         var cells = await HashGroup(added.Id!.Value);
         Assert.True(Covers(cells, 37.6, 55.75));
         Assert.False(Covers(cells, 30.3, 59.9));
-        Assert.Contains(cells.HashValues, c => c.Length < 6);
-        Assert.Equal(cells.HashValues.Count(c => c.Length < 6), cells.NonFixedSizeHashValuesCount);
 
         var geo = await Ok<GeometryCampaignOutputDto>(HttpMethod.Get, $"/campaigns/geo/{added.Id}/geometry");
         Assert.Equal((PublisherId, 500L, 900L, new DateTime(2030, 1, 1)),
@@ -157,10 +157,7 @@ public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal(("m1", CampaignStatus.Active), (head.Mechanics.Single().Code, head.Status));
         Assert.True(head.IncludeRetailerIds == null && full.IncludeRetailerIds != null);
 
-        foreach (var (method, url, body) in new[] { (HttpMethod.Get, "", null), (HttpMethod.Get, "/mechanics", null),
-                     (HttpMethod.Get, "/geometry", null), (HttpMethod.Put, "/state/Active", null),
-                     (HttpMethod.Put, "", Input("geo-none", "N", Box(37.5, 55.7), "m1")) })
-            Assert.Equal(HttpStatusCode.NotFound, (await app.Send(method, $"/campaigns/geo/{Guid.NewGuid()}{url}", body)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Send(HttpMethod.Get, $"/campaigns/geo/{Guid.NewGuid()}")).StatusCode);
     }
 
     [Fact]

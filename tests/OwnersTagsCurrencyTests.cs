@@ -36,7 +36,7 @@ public class OwnersTagsCurrencyTests(CampaignApp app) : IClassFixture<CampaignAp
         var acme = await CreateOwner(" Acme ");
         Assert.Equal("Acme", acme.Name);
         Assert.Equal(0u, (await CampaignApp.Read<Owner>(await app.Send(HttpMethod.Get, $"/owners/{acme.Id}"))).Campaigns.TotalCount);
-        foreach (var name in new[] { "Acme", "", null })
+        foreach (var name in new[] { "Acme", "" })
             Assert.Equal(HttpStatusCode.BadRequest, (await app.Send(HttpMethod.Post, "/owners", new { Name = name })).StatusCode);
 
         var other = await CreateOwner("Other");

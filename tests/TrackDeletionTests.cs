@@ -12,7 +12,9 @@ namespace Campaign.Management.Tests;
 
 public class TrackDeletionTests(TrackDeletionTests.App app) : IClassFixture<TrackDeletionTests.App>
 {
-    /// <summary>The program with the Google Cloud Storage folder stand-in on a temp folder.</summary>
+    /// <summary>
+    /// The program with the Google Cloud Storage folder stand-in on a temp folder.
+    /// </summary>
     public class App : CampaignApp
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("gcs").FullName;
@@ -25,7 +27,9 @@ public class TrackDeletionTests(TrackDeletionTests.App app) : IClassFixture<Trac
         }
     }
 
-    /// <summary>Adds two requests of one requester and one of another; returns the last ones (the newer, the other).</summary>
+    /// <summary>
+    /// Adds two requests of one requester and one of another; returns the last ones (the newer, the other).
+    /// </summary>
     private Guid[] Requests(Guid receipt)
     {
         Guid p = Guid.NewGuid(), newer = Guid.NewGuid(), other = Guid.NewGuid();

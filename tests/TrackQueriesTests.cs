@@ -13,7 +13,9 @@ using Names = Platform.Receipts.Primitives.Documents.PropertyNames.RussianFns;
 
 namespace Campaign.Management.Tests;
 
-/// <summary>A campaign with mechanics, tracks and their receipt links, as the platform's calculation writes them.</summary>
+/// <summary>
+/// A campaign with mechanics, tracks and their receipt links, as the platform's calculation writes them.
+/// </summary>
 internal static class TrackSeed
 {
     public static readonly DateTime T0 = new(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
@@ -33,7 +35,9 @@ internal static class TrackSeed
         return (campaign.Id, mechanics.Id);
     }
 
-    /// <summary>A track created and updated at T0 + the hours given; noMechanics leaves its mechanics out.</summary>
+    /// <summary>
+    /// A track created and updated at T0 + the hours given; noMechanics leaves its mechanics out.
+    /// </summary>
     public static Track Track(Guid publisher, string customer, int created, int updated, bool active = true, bool deleted = false,
         bool noMechanics = false, TrackReceipt[]? receipts = null, TrackReceiptItem[]? items = null) => new()
     {
@@ -59,7 +63,9 @@ internal static class TrackSeed
         ((InMemoryBusPublisher<TrackUpdatedEvent>)app.Get<IBusPublisher<TrackUpdatedEvent>>()).Published
         .Where(e => tracks.Any(t => t.Id == e.TrackId)).ToArray();
 
-    /// <summary>The tracks deleted together with all their receipt links.</summary>
+    /// <summary>
+    /// The tracks deleted together with all their receipt links.
+    /// </summary>
     public static Guid[] Deleted(CampaignApp app, params Track[] tracks)
     {
         using var scope = app.Services.CreateScope();

@@ -2,5 +2,4 @@ namespace Campaign.Management.CampaignTags;
 
 public interface ICampaignTagsRetriever
 {
-    Task<PageableReadOnlyCollection<IdNameDto>> GetSuggestions(GetCampaignTagsSuggestionsRequest request, CancellationToken ct = default);
 }

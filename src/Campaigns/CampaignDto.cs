@@ -117,7 +117,6 @@ public class CampaignDtoFacetGroup
     public string Name { get; set; }
     public string Description { get; set; }
     public string CampaignProductCode { get; set; }
-    [JsonIgnore] public string Code { get => CampaignProductCode; set => CampaignProductCode = value; }
     public FacetCriteria FacetCriteria { get; set; }
     public bool IsRewardable { get; set; }
     public uint? FacetsCount { get; set; }
@@ -135,7 +134,6 @@ public class CampaignDtoAdditionalGroup
 {
     public Guid Id { get; set; }
     public string CampaignProductCode { get; set; }
-    [JsonIgnore] public string Code { get => CampaignProductCode; set => CampaignProductCode = value; }
     public bool IsRewardable { get; set; }
     public AdditionalCampaignCriteria Criteria { get; set; }
 

@@ -334,7 +334,7 @@ public partial class CampaignManager : ICampaignManager
         await _dbContext.CampaignTags.AddRangeAsync(newTags, cancellationToken);
         await _dbContext.CampaignCampaignTags.AddRangeAsync(campaign.CampaignCampaignTags, cancellationToken);
 
-        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.SaveChangesAsync(cancellationToken);
 
         // The campaign is re-read in the non-combined form so the result includes the
         // cash-register lists. It cannot be null because it was just saved.
@@ -392,7 +392,7 @@ public partial class CampaignManager : ICampaignManager
             campaign.PublisherCampaigns = [.. campaign.PublisherCampaigns, .. toAdd ?? []];
         }
 
-        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.SaveChangesAsync(cancellationToken);
     }
 
     public async Task EditCampaignAsync(
@@ -715,7 +715,7 @@ public partial class CampaignManager : ICampaignManager
 
         _dbContext.CampaignCampaignTags.AddRange(newCampaignTags);
 
-        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.SaveChangesAsync(cancellationToken);
 
         await CommitTransaction();
     }
@@ -771,7 +771,7 @@ public partial class CampaignManager : ICampaignManager
         if (campaign.CampaignGroupItem is { DeletedAt: null } groupItem)
             groupItem.DeletedAt = utcNow;
 
-        await _dbContext.ExecuteSaveChangesAsync(cancellationToken);
+        await _dbContext.SaveChangesAsync(cancellationToken);
     }
 
     // --- Helpers ---
@@ -1039,7 +1039,7 @@ public partial class CampaignManager : ICampaignManager
             Class = "default",
             Version = 1,
             DefinitionVersion = 1,
-            Definition = _dbContext.Json.Serialize(def),
+            Definition = _mechanicsDefinitionConverter.Serialize(def),
         };
     }
 

@@ -206,15 +206,15 @@ namespace Campaign.Management.Campaigns
 				Id = campaign.Id,
 				Code = campaign.Code,
 				PublisherId = campaign.PublisherId,
-				StartDateTime = campaign.StartTime,
-				EndDateTime = campaign.EndTime,
+				StartDateTime = campaign.StartedAt,
+				EndDateTime = campaign.FinishedAt,
 				LoyaltyPaymentLimit = campaign.LoyaltyPaymentLimit,
 				MaxDiscountTotal = campaign.MaxDiscountSum,
 				Mechanics = campaignMechanics
 			};
 		}
 
-		public async Task<CampaignOutputDto> SetStateById(Guid id, CampaignState state, CancellationToken ct)
+		public async Task<CampaignOutputDto> SetStateById(Guid id, CampaignStatus state, CancellationToken ct)
 		{
 			var strategy = _dbContext.Database.CreateExecutionStrategy();
 			// EF Core execution strategies do not allow a user-started transaction outside them,
@@ -225,7 +225,7 @@ namespace Campaign.Management.Campaigns
 				await using var transaction = await _dbContext.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
 
 				var campaign = await campaignRepository.GetCampaignById(id, cancellationToken);
-				campaign.CurrentState = state;
+				campaign.Status = state;
 
 				await campaignRepository.SaveChangesAsync(cancellationToken);
 

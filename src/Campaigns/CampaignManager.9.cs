@@ -77,7 +77,7 @@ public partial class CampaignManager : ICampaignManager
 					await _brandValidator.ValidateAndThrowAsync(facetGroup);
 				}
 
-				var codes = request.FacetGroups.Items.Select(x => x.Code).ToImmutableList();
+				var codes = request.FacetGroups.Items.Select(x => x.CampaignProductCode).ToImmutableList();
 				var seenCodes = new List<string>();
 				foreach (var existingCampaignFacetGroup in campaign.CampaignFacetGroups)
 				{
@@ -116,7 +116,7 @@ public partial class CampaignManager : ICampaignManager
 
 					// Single throws if the request has two groups with the same code. Validation
 					// above does not check for duplicates across groups.
-					var dto = request.FacetGroups.Items.Single(x => x.Code == existingCampaignFacetGroup.Code);
+					var dto = request.FacetGroups.Items.Single(x => x.CampaignProductCode == existingCampaignFacetGroup.Code);
 
 					existingCampaignFacetGroup.FacetGroup.Name = dto.Name ?? existingCampaignFacetGroup.FacetGroup.Name;
 					existingCampaignFacetGroup.FacetGroup.Description = dto.Description ?? existingCampaignFacetGroup.FacetGroup.Description;
@@ -130,7 +130,7 @@ public partial class CampaignManager : ICampaignManager
 
 				// добавляем новые группы что не были добавлены
 				request.FacetGroups.Items
-					.Where(x => !seenCodes.Contains(x.Code))
+					.Where(x => !seenCodes.Contains(x.CampaignProductCode))
 					.ForAll(AddFacetGroup);
 				// seenCodes is used only to decide which request items are new, so it is cleared
 				// once that is done.
@@ -242,11 +242,11 @@ public partial class CampaignManager : ICampaignManager
 				ImmutableArray<string> rewardableFacetGroupCodes;
 				if (request.FacetGroups is not null)
 				{
-					rewardableFacetGroupCodes = [.. request.FacetGroups.Items.Where(x => x.IsRewardable is true).Select(x => x.Code)];
+					rewardableFacetGroupCodes = [.. request.FacetGroups.Items.Where(x => x.IsRewardable is true).Select(x => x.CampaignProductCode)];
 				}
 				else if (request.AdditionalCampaignGroups is not null)
 				{
-					rewardableFacetGroupCodes = [.. request.AdditionalCampaignGroups.Items.Where(x => x.IsRewardable is true).Select(x => x.Code)];
+					rewardableFacetGroupCodes = [.. request.AdditionalCampaignGroups.Items.Where(x => x.IsRewardable is true).Select(x => x.CampaignProductCode)];
 				}
 				else
 				{
@@ -590,7 +590,7 @@ public partial class CampaignManager : ICampaignManager
 			_dbContext.CampaignFacetGroups.Add(new CampaignFacetGroup
 			{
 				Id = Guid.NewGuid(),
-				Code = f.Code,
+				Code = f.CampaignProductCode,
 				CampaignId = campaign.Id,
 				CreatedAt = utcNow,
 				UpdatedAt = utcNow,
@@ -600,7 +600,7 @@ public partial class CampaignManager : ICampaignManager
 				FacetGroup = new()
 				{
 					Name = f.Name,
-					Code = f.Code,
+					Code = f.CampaignProductCode,
 					CreatedAt = utcNow,
 					UpdatedAt = utcNow,
 					Description = f.Description,

@@ -2,5 +2,4 @@ namespace Campaign.Management.Currency;
 
 public interface ICurrencyRetriever
 {
-    Task<PageableReadOnlyCollection<IdNameDto>> Get(GetCurrencyPageRequest request);
 }

@@ -9,9 +9,13 @@ public class AcceptGroup
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
     public DateTime? DeletedAt { get; set; }
-    /// <summary>Prohibitions where this group is FirstGroupId.</summary>
+    /// <summary>
+    /// Prohibitions where this group is FirstGroupId.
+    /// </summary>
     public ICollection<AcceptGroupProhibition> FirstAcceptGroupProhibitions { get; set; } = new List<AcceptGroupProhibition>();
-    /// <summary>Prohibitions where this group is SecondGroupId.</summary>
+    /// <summary>
+    /// Prohibitions where this group is SecondGroupId.
+    /// </summary>
     public ICollection<AcceptGroupProhibition> SecondAcceptGroupProhibitions { get; set; } = new List<AcceptGroupProhibition>();
     public ICollection<CampaignAcceptGroup> CampaignAcceptGroups { get; set; } = new List<CampaignAcceptGroup>();
 }

@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-
 namespace Campaign.Storage;
 
 public class Campaign
@@ -71,16 +69,16 @@ public class Campaign
     public ICollection<CampaignKktList> OnlyForKktLists { get; set; } = new List<CampaignKktList>();
     public ICollection<ExceptedCampaignKktList> ExceptForKktLists { get; set; } = new List<ExceptedCampaignKktList>();
     public ICollection<CampaignsHashGroup> CampaignsHashGroups { get; set; } = new List<CampaignsHashGroup>();
-    /// <summary>The group this campaign owns (group campaigns).</summary>
+    /// <summary>
+    /// The group this campaign owns (group campaigns).
+    /// </summary>
     public CampaignGroup? CampaignGroup { get; set; }
-    /// <summary>This campaign's membership in a group, as a child.</summary>
+    /// <summary>
+    /// This campaign's membership in a group, as a child.
+    /// </summary>
     public CampaignGroupItem? CampaignGroupItem { get; set; }
 
     // Read in memory only, from the columns above.
     public string? DefaultMechanic => CampaignMechanics?.FirstOrDefault(m => m.DeletedAt == null && m.IsDefault)?.Code;
     public Guid? PublisherId => PublisherCampaigns?.FirstOrDefault(p => p.DeletedAt == null)?.PublisherId;
-    public DateTime StartTime => StartedAt;
-    public DateTime EndTime => FinishedAt;
-    [NotMapped]
-    public CampaignState CurrentState { get => (CampaignState)Status; set => Status = (CampaignStatus)value; }
 }

@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>Campaign constraints, stored as JSON text.</summary>
+/// <summary>
+/// Campaign constraints, stored as JSON text.
+/// </summary>
 public class CampaignConstraints
 {
 }

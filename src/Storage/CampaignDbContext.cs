@@ -34,10 +34,6 @@ public class CampaignDbContext : DbContext
     public DbSet<FilterMechanicsRetailer> FilterMechanicsRetailers { get; set; } = null!;
     public DbSet<CampaignsHashGroup> CampaignsHashGroups { get; set; } = null!;
 
-    public StorageJson Json { get; } = new();
-
-    public Task<int> ExecuteSaveChangesAsync(CancellationToken cancellationToken) => SaveChangesAsync(cancellationToken);
-
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<Campaign>(e =>
@@ -62,7 +58,6 @@ public class CampaignDbContext : DbContext
 
         modelBuilder.Entity<CampaignsHashGroup>(e =>
         {
-            e.HasIndex(x => x.HashValues).HasMethod("gin");
             e.HasIndex(x => x.CampaignMechanicsId).IsUnique().HasFilter("\"DeletedAt\" IS NULL");
         });
 

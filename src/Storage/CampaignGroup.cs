@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>The group a group campaign owns.</summary>
+/// <summary>
+/// The group a group campaign owns.
+/// </summary>
 public class CampaignGroup
 {
     public Guid Id { get; set; }

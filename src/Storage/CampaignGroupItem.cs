@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A child campaign's membership in a group.</summary>
+/// <summary>
+/// A child campaign's membership in a group.
+/// </summary>
 public class CampaignGroupItem
 {
     public Guid Id { get; set; }

@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A KKT list the campaign is limited to.</summary>
+/// <summary>
+/// A KKT list the campaign is limited to.
+/// </summary>
 public class CampaignKktList
 {
     public Guid CampaignId { get; set; }

@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A KKT list the campaign excludes.</summary>
+/// <summary>
+/// A KKT list the campaign excludes.
+/// </summary>
 public class ExceptedCampaignKktList
 {
     public Guid CampaignId { get; set; }

@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A row of the Publishers table (the Publishers service's storage reads the same table).</summary>
+/// <summary>
+/// A row of the Publishers table (the Publishers service's storage reads the same table).
+/// </summary>
 public class Publisher
 {
     public Guid Id { get; set; }

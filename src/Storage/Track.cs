@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A customer's progress in a campaign.</summary>
+/// <summary>
+/// A customer's progress in a campaign.
+/// </summary>
 public class Track
 {
     public Guid Id { get; set; }

@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A receipt counted in a track.</summary>
+/// <summary>
+/// A receipt counted in a track.
+/// </summary>
 public class TrackReceipt
 {
     public Guid Id { get; set; }

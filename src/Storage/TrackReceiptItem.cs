@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>A receipt item counted in a track.</summary>
+/// <summary>
+/// A receipt item counted in a track.
+/// </summary>
 public class TrackReceiptItem
 {
     public Guid Id { get; set; }

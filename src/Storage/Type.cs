@@ -1,6 +1,8 @@
 namespace Campaign.Storage;
 
-/// <summary>Target of the `using Type = Campaign.Storage.Type;` aliases.</summary>
+/// <summary>
+/// Target of the `using Type = Campaign.Storage.Type;` aliases.
+/// </summary>
 public enum Type
 {
 }

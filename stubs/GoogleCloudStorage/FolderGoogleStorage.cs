@@ -3,15 +3,13 @@
 // src (see Campaign.Management.csproj), since IGoogleStorage is the service's own interface.
 using System.Net;
 using Google;
-using Google.Apis.Storage.v1.Data;
 using Microsoft.Extensions.Configuration;
 
 namespace Campaign.Management.GoogleCloudStorage;
 
 public sealed class FolderGoogleStorage(IConfiguration configuration) : IGoogleStorage
 {
-    private readonly string _folder = configuration["GoogleStorage:Folder"]
-                                      ?? throw new InvalidOperationException("GoogleStorage:Folder is not set");
+    private readonly string _folder = configuration["GoogleStorage:Folder"]!;
 
     public Task<Google.Apis.Storage.v1.Data.Object> GetObjectAsync(string bucket, string name, CancellationToken cancellationToken)
     {
@@ -25,20 +23,6 @@ public sealed class FolderGoogleStorage(IConfiguration configuration) : IGoogleS
     public async Task<MemoryStream> DownloadObjectAsync(string bucket, string name, CancellationToken cancellationToken)
     {
         return new MemoryStream(await File.ReadAllBytesAsync(GetPath(bucket, name), cancellationToken));
-    }
-
-    public Google.Api.Gax.PagedAsyncEnumerable<Objects, Google.Apis.Storage.v1.Data.Object> ListObjectsAsync(string bucket, string name)
-    {
-        throw new NotSupportedException("Listing is not supported by the folder storage.");
-    }
-
-    public Task DeleteAsync(string bucket, string name, CancellationToken cancellationToken)
-    {
-        // A missing object counts as already deleted, as in GoogleStorage.
-        var path = Path.Combine(_folder, bucket, name);
-        if (File.Exists(path))
-            File.Delete(path);
-        return Task.CompletedTask;
     }
 
     // A missing object throws what the server's 404 gives.

@@ -1,6 +1,8 @@
 namespace Campaign.Storage.AdditionalRewards;
 
-/// <summary>Met when the campaign's total cashback reaches MoreOrEqualTo.</summary>
+/// <summary>
+/// Met when the campaign's total cashback reaches MoreOrEqualTo.
+/// </summary>
 public class TotalCampaignCashbackCondition
 {
     public long MoreOrEqualTo { get; set; }

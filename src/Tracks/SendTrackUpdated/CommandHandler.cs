@@ -5,12 +5,10 @@ namespace Campaign.Management.Tracks.SendTrackUpdated;
 
 public sealed class CommandHandler(IBusPublisher<TrackUpdatedEvent> busPublisher) : IRequestHandler<Command, Unit>
 {
-    private readonly IBusPublisher<TrackUpdatedEvent> _busPublisher = busPublisher;
-
     public async Task<Unit> Handle(Command request, CancellationToken cancellationToken)
     {
         var track = request.Track;
-        await _busPublisher.Publish(new TrackUpdatedEvent(
+        await busPublisher.Publish(new TrackUpdatedEvent(
             track.Id,
             track.CampaignId,
             track.Campaign?.Code,
