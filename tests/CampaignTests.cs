@@ -6,6 +6,7 @@ using Campaign.Storage;
 using Core.Contracts.Http;
 using Core.RabbitMqTransport;
 using SortDirectionType = Core.Contracts.SortDirectionType;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Platform.Audit.Contracts;
@@ -158,7 +159,10 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
     [Fact]
     public async Task Create_answers_400_for_an_empty_code_or_unknown_publisher()
     {
-        foreach (var (dto, message) in new[] { (Dto("", Publisher()), "missing"), (Dto("bad-publisher", Guid.NewGuid()), "invalid") })
+        var noStages = Dto("no-stages", Publisher(), d => d.Mechanics.Single().Type = MechanicsType.InstantRepeatable);
+        noStages.Mechanics.Single().Stages = null!;
+        foreach (var (dto, message) in new[] { (Dto("", Publisher()), "missing"), (Dto("bad-publisher", Guid.NewGuid()), "invalid"),
+                     (Dto("no-reward-parts", Publisher(), d => d.AdditionalRewards = [new()]), "missing"), (noStages, "missing") })
         {
             var response = await app.Send(Post, "/campaigns", dto);
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
@@ -185,6 +189,10 @@ public class CampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal(new[] { true, true, false, false }, new[] { await Ok<bool>(Get, $"/campaigns/{c.Id}/exists"),
             await Ok<bool>(Get, "/campaigns/by-code/read-one/exists"), await Ok<bool>(Get, $"/campaigns/{Guid.NewGuid()}/exists"),
             await Ok<bool>(Get, "/campaigns/by-code/read-none/exists") });
+
+        Db(db => db.CampaignMechanics.Where(x => x.CampaignId == c.Id).ExecuteUpdate(x => x.SetProperty(m => m.DeletedAt, DateTime.UtcNow)));
+        var read = await Read(c.Id!.Value);
+        Assert.Equal((0, false), (read.Mechanics.Count, read.FacetGroups.Items.Single().IsRewardable));
     }
 
     [Fact]

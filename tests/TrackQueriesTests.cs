@@ -4,6 +4,7 @@ using Campaign.Management.Tracks.SendTrackUpdated;
 using Campaign.Storage;
 using Core.RabbitMqTransport;
 using Core.Contracts.Http;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Receipts;
 using Platform.Receipts.Primitives.Documents;
@@ -202,5 +203,26 @@ public class CustomerTracksTests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.All(sent, e => Assert.True(e.DeletedAt != null && e.CampaignMechanicsId == m && e.CampaignCode != null));
         Assert.Equal(2, sent.Single(e => e.TrackId == t[0].Id).ReceiptsIds.Count);
         Assert.Equal(1u, (await app.Call<TotalAndAffectedCountDto>(HttpMethod.Delete, Url(c, p))).TotalCount); // the one left
+    }
+
+    [Fact]
+    public async Task TryDeleteAll_keeps_a_track_whose_update_could_not_be_sent()
+    {
+        var p = Guid.NewGuid();
+        Track[] t = [Track(p, "c1", 1, 1, receipts: [Receipt(Guid.NewGuid())]), Track(p, "c1", 2, 2)];
+        t[0].Id = Guid.Parse("00000000" + Guid.NewGuid().ToString()[8..]); // loaded, and failing, first
+        var (c, _) = await Save(app, t);
+        using var failing = app.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddSingleton<IBusPublisher<TrackUpdatedEvent>>(new FailingFor(t[0].Id))));
+
+        var result = await CampaignApp.Read<TotalAndAffectedCountDto>(await failing.CreateClient().DeleteAsync(Url(c, p)));
+        Assert.Equal((2u, 1u), (result.TotalCount, result.AffectedCount));
+        Same([t[1].Id], Deleted(app, t));
+    }
+
+    private sealed class FailingFor(Guid trackId) : IBusPublisher<TrackUpdatedEvent>
+    {
+        public Task Publish(TrackUpdatedEvent message) =>
+            message.TrackId == trackId ? throw new InvalidOperationException("bus down") : Task.CompletedTask;
     }
 }

@@ -267,13 +267,12 @@ namespace Campaign.Management.Campaigns
 
             // Rewardable flags are set after the DTO is built because they need both the mapped
             // items and the deserialized mechanics.
-            if (mechanicsDefinitions != null)
+            if (mechanicsDefinitions.Any())
             {
                 // First() runs inside the predicate, so it is evaluated once per facet group item,
                 // and each call deserializes the first mechanics again. "First" follows the order
-                // of the CampaignMechanics collection as loaded. If a campaign has facet groups
-                // but no non-deleted mechanics, First() throws InvalidOperationException. With no
-                // items, First() is never reached.
+                // of the CampaignMechanics collection as loaded. A campaign with no non-deleted
+                // mechanics skips this block, so its groups keep the default flag.
                 campaignDto.FacetGroups?.Items
                     ?.Where(x => mechanicsDefinitions.First().mechanicsDefinition.RewardableCampaignProductCodes.Contains(x.CampaignProductCode))
                     .ForAll(x => x.IsRewardable = true);

@@ -156,8 +156,8 @@ public partial class CampaignManager : ICampaignManager
         }).ToImmutableList() ?? ImmutableList<PublisherCampaign>.Empty;
 
         // Tag names are trimmed and lower-cased before lookup, so " Sale" and "sale" match the
-        // same stored tag. Duplicate names in the request are not removed.
-        var formedNames = request.Tags?.Select(x => x.Trim().ToLowerInvariant()).ToImmutableList() ?? ImmutableList<string>.Empty;
+        // same stored tag. Duplicate names in the request are removed.
+        var formedNames = request.Tags?.Select(x => x.Trim().ToLowerInvariant()).Distinct().ToImmutableList() ?? ImmutableList<string>.Empty;
         // This query runs synchronously, unlike the other database calls in this method.
         var existedNames = _dbContext.CampaignTags.Where(x => formedNames.Contains(x.Name)).ToImmutableList();
 

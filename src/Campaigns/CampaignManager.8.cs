@@ -255,7 +255,10 @@ public partial class CampaignManager : ICampaignManager
                 }
                 catch(Exception e)
                 {
-                    // The failure is logged and the loop goes on with the next campaign.
+                    // The failed changes are dropped, so the next campaign's save neither stores nor
+                    // retries them. The failure is logged and the loop goes on with the next campaign.
+                    foreach (var entry in _dbContext.ChangeTracker.Entries().Where(e => e.State != EntityState.Unchanged).ToList())
+                        entry.State = EntityState.Detached;
                     _logger.LogWarning(e, "Exception occured on update campaign");
                 }
             }

@@ -358,7 +358,7 @@ public partial class CampaignManager : ICampaignManager
 			{
 				foreach (var existingExclusion in campaign.OnlyForKktLists.Where(x => x.DeletedAt == null))
 				{
-					if(!request.OnlyForKktLists.Select(x => x.Id).Contains(existingExclusion.CampaignId))
+					if(!request.OnlyForKktLists.Select(x => x?.Id).Contains(existingExclusion.KktListId))
 					{
 						existingExclusion.DeletedAt = DateTime.UtcNow;
 					}
@@ -400,7 +400,7 @@ public partial class CampaignManager : ICampaignManager
 		{
 			foreach (var existingExclusion in campaign.ExceptForKktLists.Where(x => x.DeletedAt == null))
 			{
-				if (!request.ExceptForKktLists.Select(x => x.Id).Contains(existingExclusion.CampaignId))
+				if (!request.ExceptForKktLists.Select(x => x?.Id).Contains(existingExclusion.KktListId))
 				{
 					existingExclusion.DeletedAt = DateTime.UtcNow;
 				}

@@ -363,13 +363,13 @@ public partial class CampaignManager
         }
 
         await ModifyCampaignEntitiesAsync(campaigns, request);
-        // The event is published with no properties set, and before SaveChangesAsync below.
+        await _dbContext.SaveChangesAsync();
+
+        // The event is published with no properties set, and only after SaveChangesAsync above.
         if (request.IsFacetGroupChanged())
         {
             await _facetChangedPublisher.Publish(new FacetGroupChangedEvent());
         }
-
-        await _dbContext.SaveChangesAsync();
 
         return new TotalAndAffectedCountDto(campaigns.Length,
                                             ids.Distinct().Count());
@@ -438,7 +438,8 @@ public partial class CampaignManager
             .ThenInclude(x => x.FacetGroup)
             .ThenInclude(x => x.FacetGroupFacets)
             .Where(x => x.Id == campaignId)
-            .SingleOrDefaultAsync();
+            .SingleOrDefaultAsync()
+            ?? throw new Core.Exceptions.NotFoundException();
 
         // Soft delete: the row stays and only DeletedAt and UpdatedAt change. UpdatedAt moves too,
         // so readers ordering by it see the change.

@@ -13,7 +13,7 @@ public sealed class AdditionalRewardValidator : AbstractValidator<AdditionalRewa
     public AdditionalRewardValidator()
     {
         // On condition
-        RuleFor(r => r.On)
+        RuleFor(r => r.On).Cascade(CascadeMode.Stop)
             .NotNull()
             .WithMessage("missing")
             .Must(v => v.TotalCampaignCashback != null && v.TotalCampaignCashback.MoreOrEqualTo > 0)
@@ -21,7 +21,7 @@ public sealed class AdditionalRewardValidator : AbstractValidator<AdditionalRewa
 
         // Stuff for issuance
 
-        RuleFor(r => r.Issue)
+        RuleFor(r => r.Issue).Cascade(CascadeMode.Stop)
             .NotNull()
             .WithMessage("missing")
             .Must(v => v.Artifact?.FromArtifactPool != null && v.Artifact.FromArtifactPool.Id != default)

@@ -48,7 +48,7 @@ public class CampaignDtoMechanicsDefinitionValidator : AbstractValidator<Campaig
 
     When(o => o.Type == MechanicsType.InstantRepeatable, () =>
     {
-      RuleFor(x => x.Stages)
+      RuleFor(x => x.Stages).Cascade(CascadeMode.Stop)
         .NotNull()
         .WithMessage("missing")
         .NotEmpty()

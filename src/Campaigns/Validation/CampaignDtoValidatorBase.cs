@@ -84,6 +84,7 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 				// Codes A, B, A give A a count of 2, which fails with "duplicate".
 				RuleFor(x => x.Mechanics)
 					.Must(x => !x
+						.Where(y => y?.Code != null)
 						.GroupBy(y => y.Code)
 						.ToImmutableDictionary(y => y.Key, y => y.Count())
 						.Any(y => y.Value > 1))
@@ -91,7 +92,7 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
                 
 				// Exactly one mechanic must be the default. Zero or two defaults both fail.
 				RuleFor(x => x.Mechanics)
-					.Must(x => x.Count(y => y.IsDefault) == 1)
+					.Must(x => x.Count(y => y?.IsDefault == true) == 1)
                     .WithMessage("invalid");
 			});
             
@@ -134,8 +135,8 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 	
 			RuleFor(x => x.Currency)
 				.NotNull().WithMessage("missing")
-				.MinimumLength(2).MaximumLength(10)
-				.WithMessage("invalid");
+				.MinimumLength(2).WithMessage("invalid")
+				.MaximumLength(10).WithMessage("invalid");
 
 			// Group campaigns must have a budget of exactly 0. Every other object type needs at
 			// least 100.
@@ -182,13 +183,14 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 
 				RuleFor(x => x.Mechanics)
 					.Must(x => !x
+						.Where(y => y?.Code != null)
 						.GroupBy(y => y.Code)
 						.ToImmutableDictionary(y => y.Key, y => y.Count())
 						.Any(y => y.Value > 1))
                     .WithMessage("duplicate");
                 
 				RuleFor(x => x.Mechanics)
-					.Must(x => x.Count(y => y.IsDefault) == 1)
+					.Must(x => x.Count(y => y?.IsDefault == true) == 1)
                     .WithMessage("invalid");
 			});
             
@@ -223,8 +225,8 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 
 			RuleFor(o => o.Currency)
 				.NotNull().WithMessage("missing")
-				.MinimumLength(2).MaximumLength(10)
-				.WithMessage("invalid");
+				.MinimumLength(2).WithMessage("invalid")
+				.MaximumLength(10).WithMessage("invalid");
 
 			When(x => x.ObjectType == CampaignObjectType.GroupCampaign, () => {
 				RuleFor(o => o.Budget)
@@ -265,7 +267,7 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 		// InstantRepeatable mechanics.
 		When(o => o.ObjectType is CampaignObjectType.Receipt or CampaignObjectType.ProgressByReceiptRewardByItems, () => {
 			RuleForEach(o => o.Mechanics)
-				.Must(x => x.Type != MechanicsType.InstantRepeatable)
+				.Must(x => x?.Type != MechanicsType.InstantRepeatable)
                 .WithMessage("invalid");
 		});
             
@@ -319,7 +321,7 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
         CampaignDto request,
         IReadOnlyCollection<SwitchDefinition> definitions) =>
         request.Mechanics
-            .Select(y => y.Code)
+            .Select(y => y?.Code)
             .ToImmutableHashSet()
             .IsSupersetOf(
                 definitions

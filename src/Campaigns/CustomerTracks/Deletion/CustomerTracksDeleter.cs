@@ -83,6 +83,9 @@ public sealed class CustomerTracksDeleter
             }
             catch (Exception ex)
             {
+                // The failed track's changes are dropped, so the next save neither stores nor retries them.
+                foreach (var entry in _dbContext.ChangeTracker.Entries().Where(e => e.State != EntityState.Unchanged).ToList())
+                    entry.State = EntityState.Detached;
                 _logger.LogError(ex, "Failed to delete customer track, skipping.");
             }
         }

@@ -28,9 +28,9 @@ public sealed class CustomerTracksRetriever
         if (updatedAtTo.HasValue)
             tracksQueryable = tracksQueryable.Where(t => t.UpdatedAt <= updatedAtTo);
         // Paging applies only when both values are given, and page is zero-based: page 2 with
-        // pageCount 10 skips 20 tracks and takes 10.
+        // pageCount 10 skips 20 tracks, in creation order, and takes 10.
         if (page.HasValue && pageCount.HasValue)
-            tracksQueryable = tracksQueryable.Skip((int)(page.Value * pageCount.Value)).Take((int)pageCount.Value);
+            tracksQueryable = tracksQueryable.OrderBy(t => t.CreatedAt).ThenBy(t => t.Id).Skip((int)(page.Value * pageCount.Value)).Take((int)pageCount.Value);
 
         IAsyncEnumerable<Track> tracks = tracksQueryable.AsAsyncEnumerable();
 
