@@ -131,6 +131,7 @@ public class CampaignV2Tests(CampaignApp app) : IClassFixture<CampaignApp>
         Assert.Equal(pub.Order(), read.PublisherIds.Items);
         Assert.Equal([kkt[1]], read.KktLists!.Include.Items.Select(k => k.Id));
         Assert.Equal(["extra", "new"], read.Tags.Order());
+        Assert.Equal(["extra", "new"], (await Get<CampaignShortDto[]>("/campaigns/v2")).Single(c => c.Id == id).Tags.Order());
         var mechanics = read.MechanicsList!.Items.ToDictionary(m => m.Code, m => m.Id);
         Assert.Equal(m1, mechanics["m1"]);
         Assert.NotEqual(m1, mechanics["m2"]);
