@@ -84,7 +84,7 @@ var api = app.MapGroup("").AddEndpointFilter(async (context, next) => await next
     var value => Program.Json(value),
 });
 
-// CampaignManager (.cs, .5, .7, .8, .9)
+// CampaignManager (.cs, .Create, .FindMany, .MassUpdate, .Update)
 api.MapPost("/campaigns", (CampaignManager m, Body<CampaignDto> b) => m.Create(b.Value));
 api.MapGet("/campaigns/{id:guid}", (CampaignManager m, Guid id) => m.Get(id));
 api.MapPut("/campaigns/{id:guid}", (CampaignManager m, Guid id, Body<CampaignDto> b) => m.Update(id, b.Value));
@@ -101,7 +101,7 @@ api.MapPost("/campaigns/ids-codes", (CampaignManager m, Body<GetIdsAndCodesReque
 api.MapGet("/campaigns/by-code/{code}", (CampaignManager m, string code) => m.GetByCode(code));
 api.MapGet("/campaigns/by-code/{code}/exists", (CampaignManager m, string code) => m.CheckExistsByCode(code));
 api.MapGet("/campaigns/by-code/{code}/ids-codes", (CampaignManager m, string code, CancellationToken ct) => m.GetIdsAndCodesByCode(code, ct));
-// CampaignManager.4 (Start/Finish, Priority, KKT lists, V2 view)
+// CampaignManager.V2 (Start/Finish, Priority, KKT lists, V2 view)
 api.MapPost("/campaigns/v2", (CampaignManager m, Body<CampaignDto> b, CancellationToken ct) => m.CreateCampaignAsync(b.Value, ct));
 api.MapGet("/campaigns/v2", (CampaignManager m, Guid? kktListId, CancellationToken ct, bool showCombinedCampaigns = false) => m.GetCampaignList(kktListId, showCombinedCampaigns, ct));
 api.MapPatch("/campaigns/v2", (CampaignManager m, [FromQuery] Guid[] ids, Body<CampaignMassUpdateRequest> b, CancellationToken ct) => m.MassUpdateCampaignAsync(ids, b.Value, ct));
@@ -110,7 +110,7 @@ api.MapGet("/campaigns/v2/{id:guid}/output", (CampaignManager m, Guid id, Cancel
 api.MapGet("/campaigns/v2/{id:guid}/interval", (CampaignManager m, Guid id, CancellationToken ct) => m.GetCampaignIntervalWithParticipantCountAsync(id, ct));
 api.MapPut("/campaigns/v2/{id:guid}", (CampaignManager m, Guid id, Body<CampaignDto> b, CancellationToken ct) => m.EditCampaignAsync(id, b.Value, ct));
 api.MapDelete("/campaigns/v2/{id:guid}", (CampaignManager m, Guid id, CancellationToken ct) => m.DeleteCampaignAsync(id, ct));
-// CampaignManager.6 (geo and retailer filters, hash groups)
+// CampaignManager.GeoFilters (geo and retailer filters, hash groups)
 api.MapPost("/campaigns/geo", (CampaignManager m, Body<CampaignInputDto> b, CancellationToken ct) => m.AddCampaign(b.Value, ct));
 api.MapGet("/campaigns/geo", (CampaignManager m) => m.GetCampaigns());
 api.MapPatch("/campaigns/geo", (CampaignManager m, Body<CampaignPatchInputDto[]> b, CancellationToken ct) => m.UpsertPatchCampaigns(b.Value, ct));

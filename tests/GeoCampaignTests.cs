@@ -12,7 +12,7 @@ using Xunit;
 namespace Campaign.Management.Tests;
 
 /// <summary>
-/// Geo campaigns (CampaignManager.6) through the /campaigns/geo routes.
+/// Geo campaigns (CampaignManager.GeoFilters.cs) through the /campaigns/geo routes.
 /// </summary>
 public class GeoCampaignTests(CampaignApp app) : IClassFixture<CampaignApp>
 {

@@ -376,7 +376,7 @@ public partial class CampaignManager
     }
 
     /// <summary>
-    /// Applies the request to the tracked campaigns through MassUpdateAsync (CampaignManager.8.cs).
+    /// Applies the request to the tracked campaigns through MassUpdateAsync (CampaignManager.MassUpdate.cs).
     /// </summary>
     private Task ModifyCampaignEntitiesAsync(
         IEnumerable<Campaign.Storage.Campaign> campaigns, CampaignMassUpdateRequest request)
@@ -503,7 +503,7 @@ public partial class CampaignManager
     private readonly IJsonObjectConverter<GroupCampaignRestrictions>
         _groupCampaignRestrictionsConverter;
 
-    // Read by CampaignManager.6.cs under these names.
+    // Read by CampaignManager.GeoFilters.cs under these names.
     private readonly ICampaignRepository campaignRepository;
     private readonly ICampaignMechanicsCalculator campaignMechanicsCalculator;
     private readonly ICampaignGeoFiltersCalculator campaignGeoFiltersCalculator;

@@ -1,5 +1,0 @@
-namespace Campaign.Management.Campaigns;
-
-public partial class CampaignManager : ICampaignManager
-{
-}
