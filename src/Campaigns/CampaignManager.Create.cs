@@ -31,7 +31,7 @@ public partial class CampaignManager : ICampaignManager
         var additionalGroups = ImmutableList<CampaignAdditionalGroup>.Empty;
         // Facet groups are built only for standard product campaigns. Receipt, additional and
         // group campaigns, and VisibleOnly ones, keep the empty list; the same condition guards
-        // publishing at 260.
+        // publishing after the save.
         if (request.Type != CampaignType.VisibleOnly
             && request.ObjectType != CampaignObjectType.Receipt
             && request.ObjectType != CampaignObjectType.AdditionalCampaign
@@ -40,7 +40,7 @@ public partial class CampaignManager : ICampaignManager
             // Each item is validated before any entity is built, so an invalid item throws before
             // anything is added to the context.
             foreach (var facetGroup in request.FacetGroups.Items)
-                await _brandValidator.ValidateAndThrowAsync(facetGroup);
+                await _facetGroupValidator.ValidateAndThrowAsync(facetGroup);
 
             facetGroups = request.FacetGroups.Items.Select(x =>
                 new CampaignFacetGroup
@@ -103,7 +103,7 @@ public partial class CampaignManager : ICampaignManager
                 .Where(x => request.GroupCampaign!.ChildrenCampaignIds.Contains(x.CampaignId) && x.DeletedAt != null)
                 .ToListAsync();
 
-            // Child campaign ids that already have a soft-deleted item; the loop at 110 skips
+            // Child campaign ids that already have a soft-deleted item; the loop below skips
             // these so each child ends up with exactly one item.
             var deletedIds = allGroupItems.Select(x => x.CampaignId).ToHashSet();
 
@@ -132,12 +132,12 @@ public partial class CampaignManager : ICampaignManager
 
             // Children with no soft-deleted item get a fresh item. A child id that appears twice
             // in the request gets two items, because the list is not deduplicated.
-            foreach (var campaignGroupItemId in request.GroupCampaign.ChildrenCampaignIds.Where(x => !deletedIds.Contains(x)))
+            foreach (var childCampaignId in request.GroupCampaign.ChildrenCampaignIds.Where(x => !deletedIds.Contains(x)))
             {
                 var campaignGroupItem = new Storage.CampaignGroupItem
                 {
                     Id = Guid.NewGuid(),
-                    CampaignId = campaignGroupItemId,
+                    CampaignId = childCampaignId,
                     CampaignGroup = campaignGroup,
                     CreatedAt = utcNowOffset,
                     UpdatedAt = utcNowOffset,
@@ -159,9 +159,9 @@ public partial class CampaignManager : ICampaignManager
         // same stored tag. Duplicate names in the request are removed.
         var formedNames = request.Tags?.Select(x => x.Trim().ToLowerInvariant()).Distinct().ToImmutableList() ?? ImmutableList<string>.Empty;
         // This query runs synchronously, unlike the other database calls in this method.
-        var existedNames = _dbContext.CampaignTags.Where(x => formedNames.Contains(x.Name)).ToImmutableList();
+        var existedTags = _dbContext.CampaignTags.Where(x => formedNames.Contains(x.Name)).ToImmutableList();
 
-        List<string> existedTagNames = existedNames.Select(x => x.Name).ToList();
+        List<string> existedTagNames = existedTags.Select(x => x.Name).ToList();
 
         // Only names with no stored tag become new CampaignTag rows; existing tags are linked by
         // their stored Id.
@@ -174,13 +174,13 @@ public partial class CampaignManager : ICampaignManager
         }).ToImmutableList();
 
         // Each link row joins the campaign to a new or existing tag. The same list is also set on
-        // the campaign and added to the set at 256.
+        // the campaign and added to its set before the save.
         var campaignTags = tags
             .Select(t => new CampaignCampaignTag
             {
                 CampaignId = campaignId,
                 CampaignTagId = t.Id
-            }).Concat(existedNames
+            }).Concat(existedTags
             .Select(t => new CampaignCampaignTag
             {
                 CampaignId = campaignId,
@@ -210,8 +210,8 @@ public partial class CampaignManager : ICampaignManager
             MarkupTags = request.MarkupTags != null ? _dictionaryConverter.Serialize(request.MarkupTags!.ToDictionary(pair => pair.Key, pair => pair.Value)) : null,
             OwnerId = request.Owner?.Id,
             BrandId = request.Brand?.Id,
-            AdditionalValidators = request.AdditionalValidators?.Cast<Storage.AdditionalCampaignValidator>()?.ToArray()!,
-            TaxationTypes = request.TaxationTypes?.Cast<Storage.CampaignTaxationType>()?.ToArray()!,
+            AdditionalValidators = request.AdditionalValidators?.ToArray()!,
+            TaxationTypes = request.TaxationTypes?.ToArray()!,
             CampaignCampaignTags = campaignTags,
             SwitchPeriod = request.SwitchPeriod,
             MechanicsSwitchDefinition = request.MechanicsSwitchDefinition != null ? JsonConvert.SerializeObject(request.MechanicsSwitchDefinition) : null,
@@ -291,7 +291,7 @@ public partial class CampaignManager : ICampaignManager
         }
 
         // All new entities are added first and written by a single SaveChangesAsync, so a failure
-        // at 258 leaves none of them stored.
+        // of that save leaves none of them stored.
         await _dbContext.CampaignFacetGroups.AddRangeAsync(facetGroups);
         await _dbContext.CampaignAdditionalGroups.AddRangeAsync(additionalGroups);
         await _dbContext.PublisherCampaigns.AddRangeAsync(publishers);

@@ -37,7 +37,7 @@ namespace Campaign.Management.Campaigns
         {
             // PublisherIds.TotalCount and Items use the same DeletedAt filter, so the count always
             // equals the number of ids returned.
-            var response = new CampaignOutputDto
+            return new CampaignOutputDto
             {
                 Id = campaign.Id,
                 Type = campaign.Type,
@@ -95,7 +95,7 @@ namespace Campaign.Management.Campaigns
                     },
                 AcceptGroup = TryGetAcceptGroup(campaign.CampaignAcceptGroups),
                 TaxationTypes = campaign
-                    .TaxationTypes.Cast<CampaignTaxationType>()
+                    .TaxationTypes
                     .ToImmutableArray(),
                 Tags = campaign.CampaignCampaignTags
                     .Select(cct => cct?.Tag?.Name)
@@ -109,8 +109,6 @@ namespace Campaign.Management.Campaigns
                     : null,
                 Constraints = campaign.Constraints,
             };
-
-            return response;
         }
 
         /// <summary>
@@ -165,7 +163,7 @@ namespace Campaign.Management.Campaigns
                 Mechanics = mechanicsDefinitions
                     .Select(x => MechanicsDefinitionToDto(x.mechanics, x.mechanicsDefinition))
                     .ToImmutableArray(),
-                FacetGroups = (PageableReadOnlyCollection<CampaignDtoFacetGroup>)campaign.CampaignFacetGroups
+                FacetGroups = campaign.CampaignFacetGroups
                     ?.Where(x => x.DeletedAt == null && x.FacetGroup.DeletedAt == null)
                     .Select(
                         x => new CampaignDtoFacetGroup
@@ -182,7 +180,7 @@ namespace Campaign.Management.Campaigns
                             ExcludeClassIds = x.ExcludeClassIds
                         })
                     .ToPageableReadOnlyCollection(),
-                AdditionalCampaignGroups = (PageableReadOnlyCollection<CampaignDtoAdditionalGroup>)campaign.CampaignAdditionalGroups
+                AdditionalCampaignGroups = campaign.CampaignAdditionalGroups
                     ?.Where(x => x.DeletedAt == null)
                     .Select(
                         x => new CampaignDtoAdditionalGroup
@@ -192,7 +190,7 @@ namespace Campaign.Management.Campaigns
                             Criteria = x.Criteria == null ? null : _additionalCampaignCriteriaConverter.Deserialize(x.Criteria)
                         })
                     .ToPageableReadOnlyCollection(),
-                PublisherIds = (PageableReadOnlyCollection<Guid>)campaign.PublisherCampaigns
+                PublisherIds = campaign.PublisherCampaigns
                     ?.Where(x => x.DeletedAt == null)
                     .Select(
                         x => x.PublisherId)
@@ -229,12 +227,10 @@ namespace Campaign.Management.Campaigns
                         Name = campaign.Owner.Name
                     },
                 AdditionalValidators = campaign.AdditionalValidators
-                    ?.Cast<AdditionalCampaignValidator>()
-                    .ToImmutableArray(),
+                    ?.ToImmutableArray(),
                 AcceptGroup = TryGetAcceptGroup(campaign.CampaignAcceptGroups),
                 TaxationTypes = campaign.TaxationTypes
-                    ?.Cast<CampaignTaxationType>()
-                    .ToImmutableArray(),
+                    ?.ToImmutableArray(),
                 Tags = campaign.CampaignCampaignTags
                     .Select(x => x?.Tag?.Name)
                     .ToImmutableArray(),

@@ -85,6 +85,6 @@ public partial class CampaignManager
             .SortWithOptions(request)
             .ToPageableReadOnlyCollectionAsync(request, ct);
 
-        return (PageableReadOnlyCollection<CampaignOutputDto>)page.Select(CampaignStorageEntityToHeadDto);
+        return page.Select(CampaignStorageEntityToHeadDto);
     }
 }

@@ -30,7 +30,7 @@ namespace Campaign.Management.Campaigns
 	{
 		public async IAsyncEnumerable<CampaignIdCodesOutputDto> GetCampaignsIdCodes(GetIdsAndCodesRequest request, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
 		{
-			var r = campaignRepository.Campaigns
+			var query = campaignRepository.Campaigns
 				.AsQueryable()
 				.Include(c => c.CampaignMechanics)
 				.AsNoTracking()
@@ -39,16 +39,16 @@ namespace Campaign.Management.Campaigns
 			// Null or empty Ids or Codes apply no filter. When both are given, a campaign must
 			// match both.
 			if (request.Ids?.Any() == true) {
-				r = r.Where(c => request.Ids.Contains(c.Id));
+				query = query.Where(c => request.Ids.Contains(c.Id));
 			}
 
 			if (request.Codes?.Any() == true) {
-				r = r.Where(c => request.Codes.Contains(c.Code));
+				query = query.Where(c => request.Codes.Contains(c.Code));
 			}
 
 			// Campaigns are streamed as they are read, not buffered, and the token stops the
 			// enumeration.
-			await foreach (var campaign in r.AsAsyncEnumerable().WithCancellation(ct)) {
+			await foreach (var campaign in query.AsAsyncEnumerable().WithCancellation(ct)) {
 				yield return new CampaignIdCodesOutputDto()
 				{
 					Id = campaign.Id,
@@ -220,7 +220,7 @@ namespace Campaign.Management.Campaigns
 			// EF Core execution strategies do not allow a user-started transaction outside them,
 			// so the transaction is begun inside the delegate. A retry then reruns the whole
 			// block: it opens a new transaction, reloads the campaign and sets the state again.
-			var campaignDto = await strategy.ExecuteAsync(async cancellationToken =>
+			return await strategy.ExecuteAsync(async cancellationToken =>
 			{
 				await using var transaction = await _dbContext.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
 
@@ -234,7 +234,6 @@ namespace Campaign.Management.Campaigns
 				// saved.
 				return GetOutputCampaign(campaign, true);
 			}, ct);
-			return campaignDto;
 		}
 
 		private async Task<CampaignOutputDto> UpsertCampaign(CampaignInputDto input, CancellationToken ct, Guid? campaignId = null)

@@ -189,12 +189,12 @@ public partial class CampaignManager : ICampaignManager
 
         // This runs after the links are filtered, so facets are trimmed only for groups that
         // remain.
-        foreach (var campaignFacetGroups in campaign?.CampaignFacetGroups ?? ImmutableList<CampaignFacetGroup>.Empty)
+        foreach (var campaignFacetGroup in campaign?.CampaignFacetGroups ?? ImmutableList<CampaignFacetGroup>.Empty)
         {
-            if (campaignFacetGroups.FacetGroup?.FacetGroupFacets is not null)
+            if (campaignFacetGroup.FacetGroup?.FacetGroupFacets is not null)
             {
-                campaignFacetGroups.FacetGroup.FacetGroupFacets =
-                    campaignFacetGroups.FacetGroup.FacetGroupFacets?
+                campaignFacetGroup.FacetGroup.FacetGroupFacets =
+                    campaignFacetGroup.FacetGroup.FacetGroupFacets?
                         .Where(x => x.DeletedAt == null)
                         .ToImmutableList();
             }
@@ -247,8 +247,8 @@ public partial class CampaignManager : ICampaignManager
         return (mechanics, definition);
     }
 
-    private CampaignDtoMechanicsDefinition GetMechanicsDto((CampaignMechanics CampaignMechanics, MechanicsDefinition Definition) y)
+    private CampaignDtoMechanicsDefinition GetMechanicsDto((CampaignMechanics CampaignMechanics, MechanicsDefinition Definition) mechanicsWithDefinition)
     {
-        return MechanicsDefinitionToDto(y.CampaignMechanics, y.Definition);
+        return MechanicsDefinitionToDto(mechanicsWithDefinition.CampaignMechanics, mechanicsWithDefinition.Definition);
     }
 }

@@ -168,7 +168,7 @@ public partial class CampaignManager : ICampaignManager
 
             if (request.TaxationTypes != null)
             {
-                campaign.TaxationTypes = request.TaxationTypes.Cast<CampaignTaxationType>().ToArray();
+                campaign.TaxationTypes = request.TaxationTypes.ToArray();
                 hasChanges = true;
             }
 

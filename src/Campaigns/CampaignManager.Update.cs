@@ -74,7 +74,7 @@ public partial class CampaignManager : ICampaignManager
 			{
 				foreach (var facetGroup in request.FacetGroups.Items)
 				{
-					await _brandValidator.ValidateAndThrowAsync(facetGroup);
+					await _facetGroupValidator.ValidateAndThrowAsync(facetGroup);
 				}
 
 				var codes = request.FacetGroups.Items.Select(x => x.CampaignProductCode).ToImmutableList();
@@ -83,7 +83,7 @@ public partial class CampaignManager : ICampaignManager
 				{
 					// The version is taken before the entity is changed, so it holds the "from"
 					// side of the change event. Later edits to the entity do not affect it.
-					var stableId = CreateFacetGroupVersion(existingCampaignFacetGroup);
+					var fromVersion = CreateFacetGroupVersion(existingCampaignFacetGroup);
 
 					if (!codes.Contains(existingCampaignFacetGroup.Code)
 					    && existingCampaignFacetGroup.DeletedAt is null)
@@ -93,7 +93,7 @@ public partial class CampaignManager : ICampaignManager
 						existingCampaignFacetGroup.FacetGroup.UpdatedAt = utcNow;
 						existingCampaignFacetGroup.FacetGroup.FacetGroupFacets.ForAll(f => f.DeletedAt = utcNow);
 
-						facetGroupChanges.Add((stableId, null));
+						facetGroupChanges.Add((fromVersion, null));
 						// A removed code is marked as seen, so the later AddFacetGroup pass does
 						// not add it again.
 						seenCodes.Add(existingCampaignFacetGroup.Code);
@@ -124,7 +124,7 @@ public partial class CampaignManager : ICampaignManager
 					existingCampaignFacetGroup.IncludeClassIds = dto.IncludeClassIds?.ToArray();
 					existingCampaignFacetGroup.ExcludeClassIds = dto.ExcludeClassIds?.ToArray();
 
-					facetGroupChanges.Add((stableId, CreateFacetGroupVersion(existingCampaignFacetGroup)));
+					facetGroupChanges.Add((fromVersion, CreateFacetGroupVersion(existingCampaignFacetGroup)));
 					seenCodes.Add(existingCampaignFacetGroup.Code);
 				}
 
@@ -192,11 +192,11 @@ public partial class CampaignManager : ICampaignManager
 
 			if (request.AdditionalCampaignGroups is not null && campaign.ObjectType == CampaignObjectType.AdditionalCampaign)
 			{
-				var codes = request.AdditionalCampaignGroups.Items.Select(x => x.Id).ToImmutableList();
+				var requestIds = request.AdditionalCampaignGroups.Items.Select(x => x.Id).ToImmutableList();
 				var seenIds = new List<Guid>();
 				foreach (var existingGroup in campaign.CampaignAdditionalGroups)
 				{
-					if (!codes.Contains(existingGroup.Id) && existingGroup.DeletedAt is null)
+					if (!requestIds.Contains(existingGroup.Id) && existingGroup.DeletedAt is null)
 					{
 						existingGroup.UpdatedAt = utcNowOffset;
 						existingGroup.DeletedAt = utcNowOffset;
@@ -204,7 +204,7 @@ public partial class CampaignManager : ICampaignManager
 						continue;
 					}
 
-					if (!codes.Contains(existingGroup.Id) || existingGroup.DeletedAt is not null)
+					if (!requestIds.Contains(existingGroup.Id) || existingGroup.DeletedAt is not null)
 					{
 						continue;
 					}
@@ -356,11 +356,11 @@ public partial class CampaignManager : ICampaignManager
 			}
 			else
 			{
-				foreach (var existingExclusion in campaign.OnlyForKktLists.Where(x => x.DeletedAt == null))
+				foreach (var existingInclusion in campaign.OnlyForKktLists.Where(x => x.DeletedAt == null))
 				{
-					if(!request.OnlyForKktLists.Select(x => x?.Id).Contains(existingExclusion.KktListId))
+					if(!request.OnlyForKktLists.Select(x => x?.Id).Contains(existingInclusion.KktListId))
 					{
-						existingExclusion.DeletedAt = DateTime.UtcNow;
+						existingInclusion.DeletedAt = DateTime.UtcNow;
 					}
 				}
 				foreach(var requestOnlyForKktList in request.OnlyForKktLists)
@@ -373,10 +373,10 @@ public partial class CampaignManager : ICampaignManager
 						continue;
 
 					// SingleOrDefault throws if two rows share the same KktListId.
-					var existingExclusion = campaign.OnlyForKktLists.SingleOrDefault(x => x.KktListId == requestOnlyForKktList.Id);
-					if(existingExclusion != null)
+					var existingInclusion = campaign.OnlyForKktLists.SingleOrDefault(x => x.KktListId == requestOnlyForKktList.Id);
+					if(existingInclusion != null)
 					{
-						existingExclusion.DeletedAt = null;
+						existingInclusion.DeletedAt = null;
 					} 
 					else
 					{
@@ -486,13 +486,13 @@ public partial class CampaignManager : ICampaignManager
 				editedTagsNames.Remove(remainEntity.Tag.Name);
 			}
 
-			var existingCampaignTagsQuery = await _dbContext.CampaignTags
+			var existingCampaignTags = await _dbContext.CampaignTags
 				.Where(x => editedTagsNames.Contains(x.Name))
 				.ToListAsync();
 
 			// If none of the remaining names exist yet, all of them are created. Otherwise the
 			// existing tags are linked and only the leftover names are created.
-			if (existingCampaignTagsQuery.Empty())
+			if (existingCampaignTags.Empty())
 			{
 				var campaignTags = CreateCampaignTags(editedTagsNames);
 				_dbContext.CampaignTags.AddRange(campaignTags);
@@ -501,7 +501,7 @@ public partial class CampaignManager : ICampaignManager
 			}
 			else
 			{
-				var campaignCampaignTags = CreateCampaignCampaignTags(existingCampaignTagsQuery, campaignId);
+				var campaignCampaignTags = CreateCampaignCampaignTags(existingCampaignTags, campaignId);
 				foreach (var cct in campaignCampaignTags)
 				{
 					// Names that matched an existing tag are removed from the list. What remains
@@ -520,7 +520,7 @@ public partial class CampaignManager : ICampaignManager
 			}
 		}
 
-		campaign.Status = (Campaign.Storage.CampaignStatus?)request.Status ?? campaign.Status;
+		campaign.Status = request.Status ?? campaign.Status;
 		// Start and finish are cut to the date part. Example: 2024-03-05T18:30 becomes
 		// 2024-03-05T00:00.
 		campaign.StartedAt = (request.StartedAt ?? campaign.StartedAt).Date;
@@ -541,8 +541,8 @@ public partial class CampaignManager : ICampaignManager
 		campaign.ExceptForInns = request.ExceptForInns?.ToArray();
 		campaign.BrandId = request.Brand?.Id;
 		campaign.OwnerId = request.Owner?.Id;
-		campaign.AdditionalValidators = request.AdditionalValidators?.Cast<Campaign.Storage.AdditionalCampaignValidator>().ToArray() ?? campaign.AdditionalValidators;
-		campaign.TaxationTypes = request.TaxationTypes?.Cast<Campaign.Storage.CampaignTaxationType>().ToArray() ?? campaign.TaxationTypes;
+		campaign.AdditionalValidators = request.AdditionalValidators?.ToArray() ?? campaign.AdditionalValidators;
+		campaign.TaxationTypes = request.TaxationTypes?.ToArray() ?? campaign.TaxationTypes;
 		campaign.SwitchPeriod = request.SwitchPeriod ?? campaign.SwitchPeriod;
 		campaign.MechanicsSwitchDefinition = request.MechanicsSwitchDefinition is not null
 			? JsonConvert.SerializeObject(request.MechanicsSwitchDefinition)

@@ -154,7 +154,7 @@ public partial class CampaignManager : ICampaignManager
         var campaigns = await query
             .ToArrayAsync(cancellationToken);
 
-        var dtos = campaigns
+        return campaigns
             .Select(c => new CampaignShortDto()
             {
                 CampaignType = c.CampaignType,
@@ -170,7 +170,6 @@ public partial class CampaignManager : ICampaignManager
                 Priority = c.Priority,
                 Tags = [.. c.CampaignCampaignTags.Select(cct => cct?.Tag?.Name)]
             }).ToArray();
-        return dtos;
     }
 
     public async Task<CampaignOutputDto> CreateCampaignAsync(
@@ -371,7 +370,6 @@ public partial class CampaignManager : ICampaignManager
             var utcNow = DateTime.UtcNow;
             var campaignId = campaign.Id;
 
-            campaign.Id = campaignId;
             campaign.UpdatedAt = utcNow;
             campaign.Name = request.Name;
             campaign.LastModified = utcNow;
@@ -428,7 +426,6 @@ public partial class CampaignManager : ICampaignManager
             throw BusinessValidationException.OfMessage($"Кампания с идентификатором {campaignId} не найдена.");
 
         // --- Редактирование других основных полей кампании ---
-        campaign.Id = campaignId;
         campaign.UpdatedAt = utcNow;
         // Start and Finish must be present in an edit request. A null value throws here before
         // anything is changed.
@@ -1014,7 +1011,7 @@ public partial class CampaignManager : ICampaignManager
         var def = MechanicsDtoToMechanicsDefinition(mechanics, rewardableCodes) with
         {
             RewardLifetime = mechanics.RewardLifetime,
-            Type = (MechanicsType)mechanics.Type.GetValueOrDefault(),
+            Type = mechanics.Type.GetValueOrDefault(),
             MaxCalculationsCount = mechanics.MechanicsType switch
             {
                 CampaignMechanicsType.Stairs => 1,
@@ -1048,7 +1045,7 @@ public partial class CampaignManager : ICampaignManager
             Code = mechanics.Code,
             Name = mechanics.Name,
             IsDefault = mechanics.IsDefault,
-            Type = (MechanicsType)(int)(mechanics.Type ?? MechanicsType.Accumulative),
+            Type = mechanics.Type ?? MechanicsType.Accumulative,
             MechanicsType = mechanics.MechanicsType?.ToString(),
             ParticipantWinsLimit = null,
             CreatedAt = DateTime.UtcNow,

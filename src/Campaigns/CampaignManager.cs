@@ -51,7 +51,7 @@ public partial class CampaignManager
         _mediator                       = mediator;
         _dbContext                      = dbContext;
         _dtoValidator                   = dtoValidator;
-        _brandValidator                 = facetGroupValidator;
+        _facetGroupValidator                 = facetGroupValidator;
         _outputDtoValidator             = outputDtoValidator;
         _facetGroupCriteriaConverter    = facetGroupCriteriaConverter;
         _additionalCampaignCriteriaConverter
@@ -477,7 +477,7 @@ public partial class CampaignManager
     private readonly IMediator _mediator;
     private readonly CampaignDbContext _dbContext;
     private readonly IValidator<CampaignDto> _dtoValidator;
-    private readonly IValidator<CampaignDtoFacetGroup> _brandValidator;
+    private readonly IValidator<CampaignDtoFacetGroup> _facetGroupValidator;
     private readonly IValidator<CampaignOutputDto> _outputDtoValidator;
     private readonly IJsonObjectConverter<FacetCriteria>
         _facetGroupCriteriaConverter;
