@@ -41,13 +41,11 @@ public class AcceptGroupManager : IAcceptGroupManager
         // Ordering by Id after Name keeps the order stable across pages when names repeat.
         query = query.OrderBy(x => x.Name).ThenBy(x => x.Id);
 
-        var result = await query.Select(x => new IdNameDto
+        return await query.Select(x => new IdNameDto
         {
             Id = x.Id,
             Name = x.Name,
         }).ToPageableReadOnlyCollectionAsync(request, ct);
-
-        return (PageableReadOnlyCollection<IdNameDto>)result;
     }
 
     public async Task<GetAcceptGroupsPageResponseElement> Get(Guid id, CancellationToken ct = new())
@@ -81,9 +79,7 @@ public class AcceptGroupManager : IAcceptGroupManager
                 .SortWithOptions(request)
                 .ToPageableReadOnlyCollectionAsync(request, ct);
 
-        var entities = rawEntities.Select(StorageEntityToContract);
-
-        return (PageableReadOnlyCollection<GetAcceptGroupsPageResponseElement>)entities;
+        return rawEntities.Select(StorageEntityToContract);
     }
 
     public async Task<GetAcceptGroupsPageResponseElement> Create(CreateAcceptGroupRequest request)

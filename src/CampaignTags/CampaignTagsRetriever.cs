@@ -15,9 +15,9 @@ public class CampaignTagsRetriever : ICampaignTagsRetriever
     /// <summary>
     /// Конструктор.
     /// </summary>
-    public CampaignTagsRetriever(CampaignDbContext campaingnDbContext)
+    public CampaignTagsRetriever(CampaignDbContext campaignDbContext)
     {
-        _campaignDbContext = campaingnDbContext;
+        _campaignDbContext = campaignDbContext;
     }
 
     /// <inheritdoc />
@@ -30,7 +30,7 @@ public class CampaignTagsRetriever : ICampaignTagsRetriever
         request.Name = request.Name?.Trim().ToLowerInvariant() ?? string.Empty;
         // Prefix match, so "ab" finds "abc". The sort is applied before paging so pages stay
         // consistent.
-        return (PageableReadOnlyCollection<IdNameDto>)await _campaignDbContext.CampaignTags
+        return await _campaignDbContext.CampaignTags
             .Where(o => EF.Functions.Like(o.Name, $"{request.Name}%"))
             .SortWithOptions(request)
             .Select(o => new IdNameDto { Id = o.Id, Name = o.Name })

@@ -23,7 +23,7 @@ public class CurrencyRetriever : ICurrencyRetriever
         var name = request.Name?.Trim() ?? string.Empty;
         // Results are ordered alphabetically so paging is stable. Only Name is filled in each
         // IdNameDto.
-        return (PageableReadOnlyCollection<IdNameDto>)await _dbContext.Campaigns
+        return await _dbContext.Campaigns
             .Select(o => o.Currency)
             .Distinct()
             .Where(o => EF.Functions.Like(o, $"{name}%"))

@@ -76,7 +76,7 @@ public class CampaignOwnersManager : ICampaignOwnersManager
         if (campaignOwner is null)
             throw new NotFoundException();
 
-        var entity = new CampaignOwner()
+        return new CampaignOwner()
         {
             Id = campaignOwner.Id,
             Name = campaignOwner.Name,
@@ -87,8 +87,6 @@ public class CampaignOwnersManager : ICampaignOwnersManager
                 TotalCount = (uint)await _dbContext.Campaigns.NotDeleted().Where(o => o.OwnerId == id).CountAsync(ct),
             }
         };
-
-        return entity;
     }
 
     public async Task<PageableReadOnlyCollection<IdNameDto>> GetSuggest(GetCampaignOwnersPageableRequest pageableRequest, CancellationToken ct = default)
@@ -99,7 +97,7 @@ public class CampaignOwnersManager : ICampaignOwnersManager
             query = query.Where(o =>
                 EF.Functions.ILike(o.Name, $"%{pageableRequest.Name}%"));
 
-        var campaignOwnersPage = await query
+        return await query
         .SortWithOptions(pageableRequest)
         .Select(o => new IdNameDto()
         {
@@ -107,8 +105,6 @@ public class CampaignOwnersManager : ICampaignOwnersManager
             Name = o.Name,
         })
         .ToPageableReadOnlyCollectionAsync(pageableRequest, ct);
-
-        return (PageableReadOnlyCollection<IdNameDto>)campaignOwnersPage;
     }
 
     public async Task<CampaignOwner> Create(CreateOrUpdateCampaignOwnerRequest request)

@@ -37,15 +37,14 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
 
 		// Counted before ordering and paging, so the total covers every filtered campaign, not
 		// just this page.
-		var count = await queryable.CountAsync(cancellationToken);
-		var totalCount = (uint)count;
+		var totalCount = (uint)await queryable.CountAsync(cancellationToken);
 		queryable = (request.SortBy == Query.SortType.UpdatedAt
 			? request.SortDirection == SortDirectionType.Asc
-				? queryable.OrderBy(bj => bj.UpdatedAt)
-				: queryable.OrderByDescending(bj => bj.UpdatedAt)
+				? queryable.OrderBy(x => x.UpdatedAt)
+				: queryable.OrderByDescending(x => x.UpdatedAt)
 			: request.SortDirection == SortDirectionType.Asc
-				? queryable.OrderBy(bj => bj.CreatedAt)
-				: queryable.OrderByDescending(bj => bj.CreatedAt)
+				? queryable.OrderBy(x => x.CreatedAt)
+				: queryable.OrderByDescending(x => x.CreatedAt)
 		).Skip((int)(page * pageCount)).Take((int)pageCount);
 		var result = await queryable.ToArrayAsync(cancellationToken);
 		// Null group id arrays are returned as empty arrays.
