@@ -17,9 +17,9 @@ public sealed class GoogleStorage : IGoogleStorage
     /// credential JSON fails here, at construction.
     /// </summary>
     public GoogleStorage(
-        IOptions<GoogleContentManagerClientOptions> credential)
+        IOptions<GoogleContentManagerClientOptions> options)
     {
-        var googleCredential = GoogleCredential.FromJson(credential.Value.Credentials);
+        var googleCredential = GoogleCredential.FromJson(options.Value.Credentials);
         _googleClient = StorageClient.Create(googleCredential);
     }
 

@@ -192,7 +192,7 @@ public class SqlTracksManager : ITracksManager
             return null;
         }
 
-        var dto = new TrackDto
+        return new TrackDto
         {
             Id = track.Id,
             CreatedAt = track.CreatedAt,
@@ -225,8 +225,5 @@ public class SqlTracksManager : ITracksManager
             RewardObjectsLimitedAmount = track.RewardObjectsLimitedAmount,
             TotalCashback = track.TotalCashback
         };
-
-
-        return dto;
     }
 }

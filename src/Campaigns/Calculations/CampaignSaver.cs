@@ -48,8 +48,8 @@ public class CampaignSaver : ICampaignSaver
         campaign.MarkupTags = input.MarkupTags != null ? JsonConvert.SerializeObject(input.MarkupTags) : null;
         campaign.OwnerId = input.Owner?.Id;
         campaign.BrandId = input.Brand?.Id;
-        campaign.AdditionalValidators = input.AdditionalValidators?.Cast<AdditionalCampaignValidator>().ToArray();
-        campaign.TaxationTypes = input.TaxationTypes?.Cast<CampaignTaxationType>().ToArray() ?? [];
+        campaign.AdditionalValidators = input.AdditionalValidators?.ToArray();
+        campaign.TaxationTypes = input.TaxationTypes?.ToArray() ?? [];
         campaign.SwitchPeriod = input.SwitchPeriod;
         campaign.MechanicsSwitchDefinition = input.MechanicsSwitchDefinition != null ? JsonConvert.SerializeObject(input.MechanicsSwitchDefinition) : null;
         campaign.AdditionalRewards = input.AdditionalRewards != null ? JsonConvert.SerializeObject(input.AdditionalRewards) : null;

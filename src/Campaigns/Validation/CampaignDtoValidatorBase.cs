@@ -292,7 +292,7 @@ public abstract class CampaignDtoValidatorBase : AbstractValidator<CampaignDto>
 		When(x => x.IncludeRetailerIds != null && x.ExcludeRetailerIds != null, () =>
 		{
 			RuleFor(x => new { x.IncludeRetailerIds, x.ExcludeRetailerIds })
-				.Must(classIds => classIds.IncludeRetailerIds.Intersect(classIds.ExcludeRetailerIds).Count() == 0)
+				.Must(retailerIds => retailerIds.IncludeRetailerIds.Intersect(retailerIds.ExcludeRetailerIds).Count() == 0)
 				.WithMessage("IncludeAndExcludeRetailersIntersect");
 		});
 				

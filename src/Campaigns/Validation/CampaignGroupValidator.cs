@@ -7,7 +7,7 @@ namespace Campaign.Management.Campaigns.Validation;
 public sealed class CampaignGroupValidator : AbstractValidator<CampaignDto>
 {
     public CampaignGroupValidator(
-        Guid? patentCampaignId,
+        Guid? parentCampaignId,
         CampaignDbContext campaignDbContext
     )
     {
@@ -22,7 +22,7 @@ public sealed class CampaignGroupValidator : AbstractValidator<CampaignDto>
             RuleFor(x => x.GroupCampaign)
                 .SetValidator(
                     new GroupCampaignListValidator(
-                        patentCampaignId,
+                        parentCampaignId,
                         campaignDbContext
                     )
                 );

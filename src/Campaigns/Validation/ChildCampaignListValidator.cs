@@ -9,7 +9,7 @@ public sealed class ChildCampaignListValidator
     : AbstractValidator<Guid>
 {
     public ChildCampaignListValidator(
-        Guid? patentCampaignId,
+        Guid? parentCampaignId,
         CampaignDbContext campaignDbContext
     )
     {
@@ -26,8 +26,8 @@ public sealed class ChildCampaignListValidator
 
                     // With an id given, a child may still belong to a deleted group or to the
                     // group of that same campaign.
-                    if (patentCampaignId != null)
-                        return res == null || res.DeletedAt != null || res.CampaignId == patentCampaignId;
+                    if (parentCampaignId != null)
+                        return res == null || res.DeletedAt != null || res.CampaignId == parentCampaignId;
 
                     // Without an id, any group found makes the child invalid.
                     return res == null;

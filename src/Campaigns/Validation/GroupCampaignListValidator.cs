@@ -6,7 +6,7 @@ namespace Campaign.Management.Campaigns.Validation;
 public sealed class GroupCampaignListValidator : AbstractValidator<GroupCampaignDto>
 {
     public GroupCampaignListValidator(
-        Guid? patentCampaignId,
+        Guid? parentCampaignId,
         Storage.CampaignDbContext campaignDbContext)
     {
         RuleFor(x => x.Restrictions)
@@ -23,7 +23,7 @@ public sealed class GroupCampaignListValidator : AbstractValidator<GroupCampaign
         When(x => x.ChildrenCampaignIds?.Count > 0, () =>
         {
             RuleForEach(x => x.ChildrenCampaignIds)
-                .SetValidator(new ChildCampaignListValidator(patentCampaignId, campaignDbContext));
+                .SetValidator(new ChildCampaignListValidator(parentCampaignId, campaignDbContext));
         });
     }
 }

@@ -64,23 +64,23 @@ public sealed class CommandHandler : IRequestHandler<Command, Response>
         };
 
         // Created first so its id can be passed to the queued work and marked failed on error.
-        var response = await _jobsClient.CreateAsync(createJobRequest, cancellationToken);
+        var createdJob = await _jobsClient.CreateAsync(createJobRequest, cancellationToken);
 
         try
         {
             // None, so a cancelled request cannot abandon queuing once the job already exists.
-            await _callAsync.RunAsync(new Job.Command(response.Id, request.FileUrl), CancellationToken.None);
+            await _callAsync.RunAsync(new Job.Command(createdJob.Id, request.FileUrl), CancellationToken.None);
         }
         catch (Exception ex)
         {
             // Marks the created job failed, then rethrows so the caller still sees the original
             // error.
-            await _mediator.Publish(JobUpdatedEvent.Failed(response.Id, ex.Message));
+            await _mediator.Publish(JobUpdatedEvent.Failed(createdJob.Id, ex.Message));
 
             throw;
         }
 
-        return new Response(response.Id);
+        return new Response(createdJob.Id);
     }
     
     private async Task ValidateFileExist(string fileUrl, CancellationToken cancellationToken)

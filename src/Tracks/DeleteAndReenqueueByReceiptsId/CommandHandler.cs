@@ -27,8 +27,8 @@ public sealed class CommandHandler(IMediator mediator) : IRequestHandler<Command
         // Covers the requested receipt and every other receipt that shared a deleted track.
         foreach (var receiptIdToReenqueue in deleteResult.ReceiptsIdsToReenqueue)
         {
-            var queries = await _mediator.Send(new GetLastRequestsForReceipt.Query(receiptIdToReenqueue), cancellationToken);
-            var recalculationResponses = await _mediator.Send(new Platform.ReceiptRequestRecalculator.Contracts.RecalculationByIds.Command(queries, isRealTime : false, applicationName : null));
+            var requestIds = await _mediator.Send(new GetLastRequestsForReceipt.Query(receiptIdToReenqueue), cancellationToken);
+            var recalculationResponses = await _mediator.Send(new Platform.ReceiptRequestRecalculator.Contracts.RecalculationByIds.Command(requestIds, isRealTime : false, applicationName : null));
             // Results from all re-enqueued receipts are merged into one list.
             result.AddRange(recalculationResponses);
         }

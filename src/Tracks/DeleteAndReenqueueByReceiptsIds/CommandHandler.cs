@@ -55,7 +55,7 @@ public class CommandHandler(IMediator mediator) : IRequestHandler<Command, Respo
     /// </summary>
     private async Task Recalculate(Guid documentId)
     {
-        var queries = await _mediator.Send(new Campaign.Management.Tracks.GetLastRequestsForReceipt.Query(documentId), CancellationToken.None);
-        await _mediator.Send(new Platform.ReceiptRequestRecalculator.Contracts.RecalculationByIds.Command(queries, isRealTime : false, applicationName : "Tracks.DeleteAndReenqueueByReceiptsIds"), CancellationToken.None);
+        var requestIds = await _mediator.Send(new Campaign.Management.Tracks.GetLastRequestsForReceipt.Query(documentId), CancellationToken.None);
+        await _mediator.Send(new Platform.ReceiptRequestRecalculator.Contracts.RecalculationByIds.Command(requestIds, isRealTime : false, applicationName : "Tracks.DeleteAndReenqueueByReceiptsIds"), CancellationToken.None);
     }
 }

@@ -39,7 +39,7 @@ public sealed class CommandHandler(IMediator mediator, CampaignDbContext campaig
         // requested receipt is among them.
         var receiptsIds = tracks
             .SelectMany(track => track.TrackReceipts.Select(trackReceipt => trackReceipt.ReceiptId)
-            .Concat(track.TrackReceiptItems.Select(trackReceipt => trackReceipt.ReceiptId)))
+            .Concat(track.TrackReceiptItems.Select(trackReceiptItem => trackReceiptItem.ReceiptId)))
             .Distinct()
             .ToImmutableArray();
 
@@ -97,7 +97,7 @@ public sealed class CommandHandler(IMediator mediator, CampaignDbContext campaig
             .Select(tr => tr.Track)
             .ToArrayAsync();
         
-        var trackReceiptItems = await _campaignDbContext.TrackReceiptItems
+        var receiptItemTracks = await _campaignDbContext.TrackReceiptItems
             .NotDeleted()
             .Include(tr => tr.Track).ThenInclude(tr => tr.TrackReceipts)
             .Include(tr => tr.Track).ThenInclude(tr => tr.TrackReceiptItems)
@@ -105,6 +105,6 @@ public sealed class CommandHandler(IMediator mediator, CampaignDbContext campaig
             .Select(tri => tri.Track)
             .ToArrayAsync();
         
-        return receiptTracks.Concat(trackReceiptItems).Distinct(new TrackIdEqualityComparer());
+        return receiptTracks.Concat(receiptItemTracks).Distinct(new TrackIdEqualityComparer());
     }
 }

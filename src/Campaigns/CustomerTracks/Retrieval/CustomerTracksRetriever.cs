@@ -107,9 +107,7 @@ public sealed class CustomerTracksRetriever
         if (updatedAtTo.HasValue)
             tracksQueryable = tracksQueryable.Where(t => t.UpdatedAt <= updatedAtTo);
 
-        var count = await tracksQueryable.CountAsync(ct);
-
-        return (uint)count;
+        return (uint)await tracksQueryable.CountAsync(ct);
     }
 
     private IQueryable<Track> GetQueryable(Guid campaignId, Guid publisherId, string customerId, bool? isDeleted = null)

@@ -67,8 +67,8 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
             foreach (var receiptIdToReenqueue in response.ReceiptsIdsToReenqueue)
             {
-                var requestIdToRecalculate = await _mediator.Send(new GetLastRequestsForReceipt.Query(receiptIdToReenqueue), cancellationToken);
-                foreach (var requestId in requestIdToRecalculate)
+                var requestIdsToRecalculate = await _mediator.Send(new GetLastRequestsForReceipt.Query(receiptIdToReenqueue), cancellationToken);
+                foreach (var requestId in requestIdsToRecalculate)
                 {
                     await _mediator.Publish(new RecalculateEvent(requestId, request.JobId, null), CancellationToken.None);
                 }
