@@ -26,7 +26,7 @@ public class BackgroundCallAsync : ICallAsync
             try
             {
                 using var scope = _scopeFactory.CreateScope();
-                await scope.ServiceProvider.GetRequiredService<IMediator>().Send((object)request);
+                await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
             }
             catch (Exception ex)
             {
